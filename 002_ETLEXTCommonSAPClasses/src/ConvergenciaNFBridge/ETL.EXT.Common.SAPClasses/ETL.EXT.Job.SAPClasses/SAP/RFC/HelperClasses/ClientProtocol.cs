@@ -1,0 +1,8 @@
+namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
+{
+	public enum ClientProtocol
+	{
+		RFC,
+		HttpSoap
+	}
+}

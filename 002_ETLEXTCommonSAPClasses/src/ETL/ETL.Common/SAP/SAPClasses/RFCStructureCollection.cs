@@ -1,0 +1,140 @@
+using System;
+using System.Collections;
+using System.ComponentModel;
+
+namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
+{
+	public class RFCStructureCollection : CollectionBase, ITypedList
+	{
+		#region Constructors
+
+		public RFCStructureCollection()
+		{
+			LastRowAddedIndex= 0;
+      _columns = new RFCTableColumnCollection();
+		}
+
+    public RFCStructureCollection(RFCTableColumnCollection Columns)
+    {
+			LastRowAddedIndex= 0;
+      _columns = Columns;
+    }
+		#endregion
+
+		#region Methods
+
+		#region Public
+
+    public virtual RFCStructure Add()
+    {
+      RFCStructure NewParameter = new RFCStructure(_columns);
+      Add(NewParameter);
+      return NewParameter;
+    }
+
+    public virtual void Add(RFCStructure NewParameter)
+		{
+			if (NewParameter.Columns != _columns)
+			{
+        throw new Exception("Can't add this structure because the columns have to be the same");
+			}
+			int i = List.Add(NewParameter);
+			if (NewRowAdded != null) NewRowAdded(this, NewParameter, i);
+
+      NewParameter.ItemCancelEdit += new RFCStructure.OnItemCancelEdit(NewParameter_ItemCancelEdit);
+      NewParameter.StructureElementChanged += new RFCStructure.OnStructureElementChanged(NewParameter_StructureElementChanged);
+			LastRowAddedIndex= i;
+		}
+
+    private void NewParameter_ItemCancelEdit(RFCStructure Sender)
+    {
+      if (LastRowAddedIndex == Count-1)
+      {
+        if (LastRowAddedIndex > 0)
+          List.RemoveAt(LastRowAddedIndex);
+      }
+
+    }
+
+    private void NewParameter_StructureElementChanged(RFCStructure Sender, int ElementIndex, object OldValue, object NewValue)
+    {
+      if (StructureElementChanged != null) StructureElementChanged(this, Sender, List.IndexOf(Sender), ElementIndex, OldValue, NewValue);
+    }
+
+    protected override void OnRemoveComplete(int index, object value)
+		{
+			if (RowDeleted != null) RowDeleted(this, index);
+			base.OnRemoveComplete (index, value);
+		}
+		#endregion
+
+		#region Internal
+		internal delegate void OnNewRowAdded(RFCStructureCollection Sender, RFCStructure NewRow, int NewIndex);
+		internal event OnNewRowAdded NewRowAdded;
+
+		internal delegate void OnRowDeleted(RFCStructureCollection Sender, int Index);
+		internal event OnRowDeleted RowDeleted;
+
+    internal delegate void OnStructureElementChanged(RFCStructureCollection Sender, RFCStructure Struc, int RowIndex, int ElementIndex, object OldValue, object NewValue);
+    internal event OnStructureElementChanged StructureElementChanged;
+
+    internal virtual void AddRFCStructure(byte[] buffer1)
+    {
+      if (_columns.Count == 0)
+        throw new Exception("No columns defined");
+      Add( new RFCStructure(_columns, buffer1));
+    }
+		#endregion
+		#endregion
+
+		#region Properties
+    public virtual RFCStructure this[int Index] // Get Row
+    {
+      get
+      {
+        return (RFCStructure)List[Index];
+      }
+    }
+
+    public virtual object this[int RowIndex, string ColName] //Get Value
+    {
+      get
+      {
+        RFCStructure Struc =(RFCStructure)List[RowIndex];
+        return Struc[ColName];
+      }
+    }
+
+    public virtual object this[int RowIndex, int ColIndex] //Get Value
+    {
+      get
+      {
+        RFCStructure Struc =(RFCStructure)List[RowIndex];
+        return Struc[ColIndex];
+      }
+    }
+
+		#endregion
+
+    #region Implementation ITypedList
+    PropertyDescriptorCollection ITypedList.GetItemProperties(PropertyDescriptor[] listAccessors)
+    {
+      return null;
+    }
+
+    #endregion
+
+    #region Fields
+
+    RFCTableColumnCollection _columns;
+    private int LastRowAddedIndex;
+
+    string ITypedList.GetListName(PropertyDescriptor[] listAccessors)
+    {
+      // Return the name that you want to display.
+      return "RFCTable";
+    }
+    #endregion
+
+  }
+}
