@@ -127,7 +127,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
             else if (Type == RFCTYPE.NUM)
                 _value = "";
             else if (Type == RFCTYPE.FLOAT)
-                _value = 0;
+                _value = 0d;
             else if (Type == RFCTYPE.STRUCTURE)
                 _value = new RFCStructure();
             else
@@ -467,7 +467,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
                         // Converte o objeto para RFCStructure e aloca memória com o comprimento da estrutura...
                         RFCStructure rfcStructParam = this.ToStructure();
-                        this._reference = Converts.GetNewPointer(rfcStructParam.Length);
+                        this._reference = Converts.GetNewPointer(Math.Max(Length, rfcStructParam.Length));
 
                         // Preenche a memória alocada com as conversões necessárias (NET->RFC) de acordo com as colunas...
                         rfcStructParam.SetPointerValue(this._reference);

@@ -27,7 +27,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 		public RFCFunction(string functionName, int timeOutSap, string taskId)
 		{
             _taskId = taskId;
-            _timeOutSap = 5;
+            _timeOutSap = timeOutSap;
 			_imports=new RFCParameterCollection();
 			_exports=new RFCParameterCollection();
 			_changings=new RFCParameterCollection();
@@ -466,7 +466,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                             //
                             try
                             {
-                                rfccall = InteropFunctions.RfcCallReceiveEx(Connection.RFCHandle, Name, imports, exports, changings, tables, out errorInfo);
+                                rfccall = InteropFunctions.RfcCallReceiveEx(Connection.RFCHandle, Name, exports, imports, changings, tables, out errorInfo);
                             }
                             catch (Exception ex)
                             {
@@ -586,7 +586,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                                     for (i = 0; i < Imports.Count; i++)
                                     {
                                         if (Imports[i].Type == RFCTYPE.STRING)
-                                            InteropFunctions.RfcFreeString(imports[i].addr);
+                                            InteropFunctions.RfcFreeString(Marshal.ReadIntPtr(imports[i].addr));
                                     }
                                 }
                                 //
@@ -597,7 +597,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                                     for (i = 0; i < Exports.Count; i++)
                                     {
                                         if (Exports[i].Type == RFCTYPE.STRING)
-                                            InteropFunctions.RfcFreeString(exports[i].addr);
+                                            InteropFunctions.RfcFreeString(Marshal.ReadIntPtr(exports[i].addr));
                                     }
                                 }
                                 //
@@ -608,7 +608,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                                     for (i = 0; i < Changings.Count; i++)
                                     {
                                         if (Changings[i].Type == RFCTYPE.STRING)
-                                            InteropFunctions.RfcFreeString(changings[i].addr);
+                                            InteropFunctions.RfcFreeString(Marshal.ReadIntPtr(changings[i].addr));
                                     }
                                 }
                             }

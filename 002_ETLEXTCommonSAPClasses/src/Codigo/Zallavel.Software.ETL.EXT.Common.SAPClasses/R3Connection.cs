@@ -978,6 +978,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 			if (!_connections.Contains(this))
 			{
 				this.ConnectionString = ConnectionString;
+				if (_connectionPooling) _connections.Add(this);
 			}
 		}
 

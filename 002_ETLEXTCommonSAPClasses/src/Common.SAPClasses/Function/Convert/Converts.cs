@@ -21,7 +21,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
         private static Dictionary<string, int> dictCodepage = null;
 
-        internal static string UnknownMethod01(string text1)
+        internal static string ConvertCodepage(string text1)
         {
             string text = text1;
 
@@ -116,7 +116,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                 int value;
                 if (dictCodepage.TryGetValue(mtext, out value))
                 {
-                    switch (value)
+                    switch (value >= 4 ? value + 2 : value)
                     {
                         case 0:
                             return 1252;
@@ -439,7 +439,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
                 decimal valOut;
 
-                if (!string.IsNullOrEmpty(decString) && decimal.TryParse(decString.Replace(".", ","), out valOut))
+                if (!string.IsNullOrEmpty(decString) && decimal.TryParse(decString, NumberStyles.Number, CultureInfo.InvariantCulture, out valOut))
                 {
                     msgError = string.Format("{0} - Usando Valor decString:'{1}'", msgError, decString);
                     ETLUtils.ETLWriteEventLog("PW.ETL", msgError + CultureInfoText(), EventLogEntryType.Error);
@@ -458,7 +458,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
             //04/09/2015: Teste Conversão 
             try
             {
-                decimal testDecimal = Convert.ToDecimal(decString.Replace(".", ","));
+                decimal testDecimal = Convert.ToDecimal(decString, CultureInfo.InvariantCulture);
 
                 if (retorno < 0)
                 {
@@ -916,15 +916,15 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 					return SOAPValue;
 				case RFCTYPE.BCD:
 					System.Globalization.NumberFormatInfo fmt1 = new System.Globalization.NumberFormatInfo();
-					fmt1.NumberDecimalSeparator = ",";
-					fmt1.NumberGroupSeparator = ".";
+					fmt1.NumberDecimalSeparator = ".";
+					fmt1.NumberGroupSeparator = "";
 					return Convert.ToDecimal(SOAPValue, fmt1);
 				case RFCTYPE.BYTE:
 					return SOAPValue;
 				case RFCTYPE.FLOAT:
 					System.Globalization.NumberFormatInfo fmt2 = new System.Globalization.NumberFormatInfo();
-					fmt2.NumberDecimalSeparator = ",";
-					fmt2.NumberGroupSeparator = ".";
+					fmt2.NumberDecimalSeparator = ".";
+					fmt2.NumberGroupSeparator = "";
 					return Convert.ToDouble(SOAPValue, fmt2);
 				case RFCTYPE.INT:
 					return System.Convert.ToInt32(SOAPValue);
