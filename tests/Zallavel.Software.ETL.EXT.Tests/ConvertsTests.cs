@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Threading;
 using Xunit;
 using Zallavel.Software.ETL.EXT.Common.SAPClasses;
 
@@ -30,6 +32,23 @@ namespace Zallavel.Software.ETL.EXT.Tests
             Assert.Equal(0x04030201, Converts.RawBytesToInt32(le, 0, 4, 2));
             Assert.Equal(0x0304, Converts.RawBytesToInt32(new byte[] { 9, 3, 4 }, 1, 2, 2));
             Assert.Equal(2.5d, Converts.RawBytesToDouble(Converts.DoubleToRawBytes(2.5d, 8), 0, 8, 1));
+        }
+
+        [Fact]
+        public void DecimalCompactadoIdaEVoltaEmQualquerCultura()
+        {
+            var cultura = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            try
+            {
+                byte[] bcd = Converts.DecimalToRawBCDBytes(-1234.5m, 7, 2);
+                Assert.Equal(new byte[] { 0, 0, 0, 1, 0x23, 0x45, 0x0D }, bcd);
+                Assert.Equal(-1234.5m, Converts.RawBCDBytesToDecimal("T", bcd, 0, 7, 2));
+                Assert.Equal(0.07m, Converts.RawBCDBytesToDecimal("T", Converts.DecimalToRawBCDBytes(0.07m, 4, 2), 0, 4, 2));
+                Assert.Equal(42m, Converts.RawBCDBytesToDecimal("T", Converts.DecimalToRawBCDBytes(42m, 3, 0), 0, 3, 0));
+                Assert.Throws<System.Exception>(() => Converts.DecimalToRawBCDBytes(123456m, 2, 0));
+            }
+            finally { Thread.CurrentThread.CurrentCulture = cultura; }
         }
 
         [Fact]
