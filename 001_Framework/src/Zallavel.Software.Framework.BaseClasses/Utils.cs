@@ -1,4 +1,6 @@
 using System;
+using System.Configuration;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -26,6 +28,17 @@ namespace Zallavel.Software.Framework.BaseClasses
                 byte[] texto = des.CreateDecryptor().TransformFinalBlock(dados, 0, dados.Length);
                 return Encoding.UTF8.GetString(texto);
             }
+        }
+
+        /// <summary>
+        /// Pasta dos arquivos de conexão (appSettings "ConnectionsDirectory", relativa à pasta do programa).
+        /// </summary>
+        public static string GetConnectionsDirectory()
+        {
+            string pasta = ConfigurationManager.AppSettings["ConnectionsDirectory"];
+            if (string.IsNullOrEmpty(pasta))
+                pasta = "Conexoes";
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, pasta);
         }
     }
 }

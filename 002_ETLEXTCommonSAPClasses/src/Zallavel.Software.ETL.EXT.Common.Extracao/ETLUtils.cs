@@ -38,6 +38,24 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
 
         #endregion
 
+        #region Pool de Conexões
+
+        /// <summary>
+        /// Se o pool de conexões deve ser limpo quando uma conexão falha (ClearPoolTask).
+        /// </summary>
+        public static bool ClearPoolParam = true;
+
+        public static void ClearPoolTask(string taskId)
+        {
+            if (!ClearPoolParam)
+                return;
+            ETLWriteEventLogTask("PW.ETL", "Limpando o pool de conexões.", EventLogEntryType.Information, taskId);
+            MySqlConnector.MySqlConnection.ClearAllPools();
+            System.Data.SqlClient.SqlConnection.ClearAllPools();
+        }
+
+        #endregion
+
         #region Arquivos Temporários
 
         public static string GetTempPath()

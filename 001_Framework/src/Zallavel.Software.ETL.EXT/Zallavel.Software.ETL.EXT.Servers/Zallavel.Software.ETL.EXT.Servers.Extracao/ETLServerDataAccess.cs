@@ -50,13 +50,6 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
         {
             try
             {
-                
-                if (_dataAccess.Connected) _dataAccess.CloseConnection();
-
-                InternalOpenConnection(0);
-
-                _dataAccess.CloseConnection();
-
                 ServerDataAccess dataAccess = new ServerDataAccess();
 
                 ConnectionInfo connectionInfo = DataUtils.LoadDatabaseConfiguration(connectionFile);
@@ -93,10 +86,9 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
                 if (connectionString == null)
                 {
-                    if (_dataAccess.Connection == null || (!_dataAccess.Connected))
+                    ConnectionInfo connectionInfo = DataUtils.LoadDatabaseConfiguration(connectionFile.ToLower());
+                    if (_dataAccess.Connection == null || (!_dataAccess.Connected) || _dataAccess.ConnectionString != DataUtils.GetConnectionString(connectionInfo))
                     {
-                        ConnectionInfo connectionInfo = DataUtils.LoadDatabaseConfiguration(connectionFile.ToLower());
-
 
                         DatabaseType dataBaseType = connectionInfo.DatabaseType;
 
@@ -235,6 +227,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                     if (_dataAccess.DataBaseException.InnerException != null) msgError = string.Format("{0} - Exception: '{1}' - StackTrace: '{2}'", msgError,
                         _dataAccess.DataBaseException.InnerException.Message, _dataAccess.DataBaseException.InnerException.StackTrace);
                     ETLUtils.ETLWriteEventLogTask("PW.ETL", msgError, System.Diagnostics.EventLogEntryType.Error, TaskId);
+                    throw new Exception(msgError);
                 }
             }
             catch (Exception e)
