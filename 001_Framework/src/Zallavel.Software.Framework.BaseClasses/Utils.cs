@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -28,6 +29,49 @@ namespace Zallavel.Software.Framework.BaseClasses
                 byte[] texto = des.CreateDecryptor().TransformFinalBlock(dados, 0, dados.Length);
                 return Encoding.UTF8.GetString(texto);
             }
+        }
+
+        /// <summary>
+        /// Níveis do trace do servidor (TraceServer).
+        /// </summary>
+        public enum TraceLevels
+        {
+            Logon,
+            Error,
+            Information
+        }
+
+        public static string NewGuid()
+        {
+            return Guid.NewGuid().ToString().ToUpper();
+        }
+
+        public static string Format(string format, params object[] args)
+        {
+            return string.Format(format, args);
+        }
+
+        public static byte[] SerializeObject(object value)
+        {
+            using (MemoryStream stream = new MemoryStream())
+            {
+                new BinaryFormatter().Serialize(stream, value);
+                return stream.ToArray();
+            }
+        }
+
+        public static object DeSerializeObject(byte[] data)
+        {
+            using (MemoryStream stream = new MemoryStream(data))
+                return new BinaryFormatter().Deserialize(stream);
+        }
+
+        /// <summary>
+        /// Endereço .NET Remoting de um serviço no host do framework ("host:porta").
+        /// </summary>
+        public static string GetServiceAddress(string host, string serviceFileName)
+        {
+            return string.Format("http://{0}/{1}", host, serviceFileName);
         }
 
         /// <summary>

@@ -36,6 +36,33 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
             ETLWriteEventLog(source, message, type);
         }
 
+        /// <summary>
+        /// Mensagem para a tela da tarefa: log de eventos e resumo do painel de processos (EPP_LOG_RESUMO).
+        /// </summary>
+        public static void ETLWriteEventLogTaskTela(string source, string message, EventLogEntryType type, string taskId, Zallavel.Software.Framework.Server.BaseClasses.ConnectionInfo frameworkConnection)
+        {
+            ETLWriteEventLogTask(source, message, type, taskId);
+            Zallavel.Software.Framework.Server.BaseClasses.ServerDataAccess sda = new Zallavel.Software.Framework.Server.BaseClasses.ServerDataAccess();
+            try
+            {
+                Zallavel.Software.Framework.Server.BaseClasses.DataUtils.OpenDatabaseConnection(frameworkConnection, sda);
+                Zallavel.Software.Framework.BaseClasses.ParameterList p = new Zallavel.Software.Framework.BaseClasses.ParameterList();
+                p.AddParameter("TASK_ID", Zallavel.Software.Framework.BaseClasses.Operator.Equal, taskId);
+                System.Data.DataTable painel = sda.Select("ETL_PAINEL_PROCESSO", "SELECT * FROM ETL_PAINEL_PROCESSO", p);
+                foreach (System.Data.DataRow row in painel.Rows)
+                    row["EPP_LOG_RESUMO"] = message != null && message.Length > 99 ? message.Substring(0, 99) : message;
+                sda.BatchUpdate(painel);
+            }
+            catch (Exception ex)
+            {
+                ETLWriteEventLogTask(source, "Falha ao gravar a mensagem na tela da tarefa: " + ex.Message, EventLogEntryType.Warning, taskId);
+            }
+            finally
+            {
+                sda.CloseConnection();
+            }
+        }
+
         #endregion
 
         #region Pool de Conexões

@@ -106,7 +106,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             MemoryStream memoryStream = new MemoryStream();
 
             using (ZipFile zipFile = new ZipFile(memoryStream)) {
-                zipFile.NameTransform = new ZipNameTransform(true, basePath);
+                zipFile.NameTransform = new ZipNameTransform(basePath);
                 zipFile.BeginUpdate();
 
                 try {
