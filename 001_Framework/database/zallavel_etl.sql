@@ -191,3 +191,6 @@ CREATE TABLE IF NOT EXISTS CamposEntrada (
   BUS_ID VARCHAR(38),
   CUS_ID VARCHAR(38)
 );
+
+-- Usuário inicial do framework (entrada no servidor: FrameworkServer.Logon).
+INSERT IGNORE INTO PWF_USER (USR_ID, USR_LOGIN) VALUES ('00000000-0000-0000-0000-000000000001', 'ADMIN');

@@ -100,6 +100,7 @@ namespace Zallavel.Software.ETL.EXT.Tests
             {
                 RFCFunction f = con.CreateFunction("z_etl_materiais");
                 Assert.Equal(4, f.Exports.Count);
+                Assert.Equal(3, f.Imports.Count);
                 Assert.Equal(RFCTYPE.BCD, f.Imports["ESTOQUE"].Type);
                 Assert.Equal(3, f.Imports["ESTOQUE"].Decimals);
                 RFCTable t = f.Tables["MATERIAIS"];

@@ -46,11 +46,6 @@ namespace Zallavel.Software.Framework.BaseClasses
             return Guid.NewGuid().ToString().ToUpper();
         }
 
-        public static string Format(string format, params object[] args)
-        {
-            return string.Format(format, args);
-        }
-
         public static byte[] SerializeObject(object value)
         {
             using (MemoryStream stream = new MemoryStream())

@@ -64,7 +64,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                     _timeOutSap = Convert.ToInt32(dtParams.Rows[0]["ESP_VALUE"].ToString());
                 }
 
-                if (_timeOutSap < 0) {
+                if (_timeOutSap <= 0) {
                     _timeOutSap = 5;
                 }
             } catch (Exception ex) {
@@ -89,12 +89,12 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
             string dir = directory;
             if (dir == string.Empty) {
-                dir = string.Format("{0}\\{1}\\", Environment.CurrentDirectory, taskId);
+                dir = Path.Combine(Environment.CurrentDirectory, taskId);
             }
 
             // colocando o separador de pastas de diretório no
             // final da string
-            string basePath = string.Format("{0}\\", dir);
+            string basePath = dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // busca todos os arquivos da pasta selecionada
             // que recebe as saídas do job
             string[] files = Directory.GetFiles(basePath, "*.*", SearchOption.TopDirectoryOnly);
@@ -480,7 +480,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
             allSchemsTable.DefaultView.Sort = "TABLE_NAME, COLUMN_NAME";
 
-            return allSchemsTable;
+            return allSchemsTable.DefaultView.ToTable();
 
         }
 
@@ -565,7 +565,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
                 }
             } catch (ERPException ex) {
-                if (ex.Message == "NO_FUNCTION_FOUND") {
+                if (ex.Message.Contains("NO_FUNCTION_FOUND")) {
                     dtFunctions = new DataTable();
                     dtFunctions.Columns.Add("FUNCNAME", typeof(string));
                     dtFunctions.Columns.Add("STEXT", typeof(string));
@@ -734,7 +734,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                         if (rsFunctions.Tables.Count != 0) {
                             foreach (DataTable dtTable in rsFunctions.Tables) {
                                 foreach (DataColumn dcTable in dtTable.Columns) {
-                                    dtFunctions.Rows.Add(new object[] { dtTable.TableName, dcTable.ColumnName, false, dcTable.GetType().ToString(), dcTable.MaxLength });
+                                    dtFunctions.Rows.Add(new object[] { dtTable.TableName, dcTable.ColumnName, false, dcTable.DataType.ToString(), dcTable.MaxLength });
                                 }
                             }
                         }
@@ -912,7 +912,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                 string host = FrameworkHost.Substring(0, FrameworkHost.IndexOf(':')).ToUpper();
 
                 string strExt = Path.GetExtension(arquivoGrande);
-                fileNovo = arquivoGrande.Replace(strExt, String.Empty) + "_TEMP-{0}" + strExt + "Temp";
+                fileNovo = Path.Combine(Path.GetDirectoryName(arquivoGrande), Path.GetFileNameWithoutExtension(arquivoGrande)) + "_TEMP-{0}" + strExt + "Temp";
 
                 StreamWriter sw = null;
 
@@ -1144,7 +1144,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                             fileRead.Seek(offSet, SeekOrigin.Current);
 
                         //le o arquivo e joga no array de bytes
-                        fileRead.Read(buffer, 0, buffer.Length);
+                        Array.Resize(ref buffer, fileRead.Read(buffer, 0, buffer.Length));
                     }
 
                 } catch (UnauthorizedAccessException ex) {
@@ -1235,7 +1235,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                 bool upload = false;
                 byte[] r = new byte[2048];
 
-                string fileFull = Utils.Format(@"{0}\{1}", new object[] { dirServidor, filename });
+                string fileFull = Path.Combine(dirServidor, filename);
 
                 //variável com o endereço do servidor
                 string host = FrameworkHost.Substring(0, FrameworkHost.IndexOf(':')).ToUpper();
@@ -1309,7 +1309,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             bool upload = false;
             try {
 
-                string fileFull = Utils.Format(@"{0}\{1}", new object[] { dirServidor, filename });
+                string fileFull = Path.Combine(dirServidor, filename);
 
 
                 //variável com o endereço do servidor
@@ -1402,7 +1402,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                 if (myDataTable == null || (myDataTable != null && !(myDataTable.Rows.Count > 0))) {
 
                     myParameterList = new ParameterList();
-                    myParameterList.AddParameter("ETL_SCHEDULER_ERROS_LOG.SCD_TASKID", Operator.Equal, taskId, Condition.Or);
+                    myParameterList.AddParameter("ETL_SCHEDULER_ERROS_LOG.SCD_TASKID", Operator.Equal, taskId, Condition.And);
                     myParameterList.AddParameter("ETL_SCHEDULER_ERROS_LOG.SCD_ID", Operator.Equal, DBNull.Value);
 
 
@@ -1442,7 +1442,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
             try {
                 ParameterList myParameterList = new ParameterList();
-                string innerQuery = @"SELECT COUNT(SCD_ID) AS ERROS , SCD_ID                          
+                string innerQuery = @"SELECT COUNT(*) AS ERROS , SCD_ID                          
                                 FROM ETL_SCHEDULER_ERROS_LOG 
                                 WHERE SCD_TASKID = '{0}' GROUP BY SCD_ID";
 
@@ -1512,7 +1512,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             }
 
             //Caminho para Teste de Diretório
-            string arquivoTeste = dirServidor + @"\" + "PridenorTest.txt";
+            string arquivoTeste = Path.Combine(dirServidor, "PridenorTest.txt");
             try {
                 //exclui o arquivo pré-existente de testes caso ele exista no diretorio fornecido
                 if (File.Exists(arquivoTeste))
@@ -2293,7 +2293,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
             ParameterList filters = new ParameterList();
 
-            filters.AddParameter("ESC_TASKID", Operator.Equal, taskID, Condition.Or);
+            filters.AddParameter("ESC_TASKID", Operator.Equal, taskID, Condition.And);
             filters.AddParameter("ESC_STATUS", Operator.Equal, 0);
 
             BusinessServer bsExt = (BusinessServer)this.CallServer("Zallavel.Software.ETL.EXT.Servers.Extracao.ExtracaoObject.soap");
@@ -2420,7 +2420,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
             ParameterList filters = new ParameterList();
 
-            filters.AddParameter("ESC_TASKID", Operator.Equal, taskID, Condition.Or);
+            filters.AddParameter("ESC_TASKID", Operator.Equal, taskID, Condition.And);
             filters.AddParameter("ESC_STATUS", Operator.Equal, 1);
 
 
@@ -2493,7 +2493,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             this.ConnectToDatabase();
 
             ParameterList filters = new ParameterList();
-            filters.AddParameter("ESC_TASKID", Operator.Equal, taskID, Condition.Or);
+            filters.AddParameter("ESC_TASKID", Operator.Equal, taskID, Condition.And);
             filters.AddParameter("ESC_STATUS", Operator.Equal, 2);
 
 
@@ -2566,7 +2566,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             this.ConnectToDatabase();
 
             ParameterList filters = new ParameterList();
-            filters.AddParameter("ESC_TASKID", Operator.Equal, taskID, Condition.Or);
+            filters.AddParameter("ESC_TASKID", Operator.Equal, taskID, Condition.And);
             filters.AddParameter("ESC_STATUS", Operator.Equal, 3);
 
             BusinessServer bsExt = (BusinessServer)this.CallServer("Zallavel.Software.ETL.EXT.Servers.Extracao.ExtracaoObject.soap");
@@ -2629,7 +2629,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
 
             ParameterList filters = new ParameterList();
-            filters.AddParameter("ESC_TASKID", Operator.Equal, taskID, Condition.Or);
+            filters.AddParameter("ESC_TASKID", Operator.Equal, taskID, Condition.And);
             filters.AddParameter("ESC_STATUS", Operator.Equal, 4);
 
 
@@ -2654,7 +2654,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
 
             ParameterList filters = new ParameterList();
-            filters.AddParameter("ESC_TASKID", Operator.Equal, taskID, Condition.Or);
+            filters.AddParameter("ESC_TASKID", Operator.Equal, taskID, Condition.And);
             filters.AddParameter("ESC_STATUS", Operator.Equal, 4);
 
 
@@ -2715,7 +2715,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             this.ConnectToDatabase();
 
             ParameterList filters = new ParameterList();
-            filters.AddParameter("ESC_TASKID", Operator.Equal, taskID, Condition.Or);
+            filters.AddParameter("ESC_TASKID", Operator.Equal, taskID, Condition.And);
             filters.AddParameter("ESC_STATUS", Operator.Equal, 6);
 
             BusinessServer bsExt = (BusinessServer)this.CallServer("Zallavel.Software.ETL.EXT.Servers.Extracao.ExtracaoObject.soap");
@@ -2840,6 +2840,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             sda = new ServerDataAccess();
 
             try {
+                DataUtils.OpenDatabaseConnection(DataUtils.LoadDatabaseConfiguration(EnvironmentInformation.FrameworkConnection), sda);
                 myDataTable = sda.Select(tableName, sqlText);
 
                 if (sda.DataBaseException != null) exceptionError = sda.DataBaseException;
