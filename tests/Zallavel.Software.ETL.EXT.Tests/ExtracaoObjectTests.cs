@@ -79,6 +79,86 @@ namespace Zallavel.Software.ETL.EXT.Tests
         }
     }
 
+    public class ExtracaoObjectBancoEArquivosTests
+    {
+        [Fact]
+        public void BancoDoCliente()
+        {
+            ExtracaoObject eo = Servidor.Extracao();
+            Assert.Contains("zallavel", eo.GetServerConnections());
+            Assert.Equal("zallavel", eo.GetFrameworkConnection());
+            Assert.True(eo.TestDatabaseConnection("zallavel"));
+            Assert.Equal("MySql", eo.GetDatabaseTypeFromConnection("zallavel"));
+            Assert.Equal("", eo.GetDatabaseNameFromConnection("zallavel"));
+            DataTable usuarios = eo.Select("zallavel", "SELECT USR_LOGIN FROM PWF_USER WHERE USR_LOGIN = 'ADMIN'");
+            Assert.Equal("ADMIN", usuarios.Rows[0]["USR_LOGIN"]);
+            Assert.Equal(0, eo.Select("zallavel", "SELECT * FROM PWF_USER", true).Rows.Count);
+            string cs = Zallavel.Software.Framework.Server.BaseClasses.DataUtils.GetConnectionString(
+                Zallavel.Software.Framework.Server.BaseClasses.DataUtils.LoadDatabaseConfiguration("zallavel"));
+            Assert.Equal(1, eo.Select(ETLDatabaseType.MySql, cs, "SELECT 1 AS UM").Rows.Count);
+            Assert.Contains(eo.GetDatabaseSchema("zallavel", "").Rows.Cast(), r => (string)r["TABLE_NAME"] == "ETL_MAPPING");
+            DataTable colunas = eo.GetTableSchema("zallavel", "ETL_REMOTE_SYSTEM", "");
+            Assert.Equal(new object[] { "ERS_DESC", "ERS_ID" }, new[] { colunas.Rows[0]["COLUMN_NAME"], colunas.Rows[1]["COLUMN_NAME"] });
+            Assert.True(eo.GetTableStructure("ETL_MAPPING").Columns.Contains("ETM_XML"));
+            Assert.True(eo.IsATable("ETL_MAPPING"));
+            Assert.False(eo.IsATable("NAO_EXISTE"));
+            Assert.False(eo.IsATable("X; DROP TABLE Y"));
+            Assert.ThrowsAny<Exception>(() => eo.TestDatabaseConnection("nao_existe"));
+        }
+
+        [Fact]
+        public void PastasEArquivosDoServidor()
+        {
+            ExtracaoObject eo = Servidor.Extracao();
+            string sessao = Servidor.Sessao();
+            string pasta = Path.Combine(Path.GetTempPath(), "etl-teste-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(pasta, "sub"));
+            List<string> log;
+            Assert.True(eo.ValidatePath(pasta));
+            Assert.Equal("sub", eo.GetFoldersServer(pasta, sessao)[0].Name);
+            Assert.True(eo.TestFilesServerConnection(pasta));
+
+            Assert.True(eo.UploadFile(new byte[] { 1, 2, 3 }, "a.txt", pasta, out log, sessao));
+            Assert.True(eo.UploadFileNew(new byte[] { 4, 5 }, "a.txt", pasta, out log, sessao, false));
+            string arquivo = Path.Combine(pasta, "a.txt");
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, eo.DowloadFile(pasta, arquivo, out log, sessao));
+            Assert.Equal(new byte[] { 4, 5 }, eo.DownloadFileNew(10, 3, pasta, arquivo, out log, sessao));
+            Assert.Null(eo.DownloadFileNew(10, 0, pasta, Path.Combine(pasta, "nao.txt"), out log, sessao));
+            Assert.Equal(new[] { arquivo }, eo.GetFilesServer(pasta, out log, sessao).ToArray());
+            ETLUtilsFileInfoContract info = eo.GetFileInfoServer(arquivo, 2, sessao);
+            Assert.Equal(5, info.LengthFileServer);
+            Assert.Equal(3, info.CountBlocksFile);
+            File.WriteAllText(Path.Combine(pasta, "semextensao"), "x");
+            Assert.Equal(new[] { Path.Combine(pasta, "semextensao") }, eo.SplitFilesServer(Path.Combine(pasta, "semextensao"), out log, sessao).ToArray());
+            Assert.True(eo.DeleteFile(pasta, new[] { arquivo }, out log, sessao));
+            Assert.False(File.Exists(arquivo));
+            Assert.ThrowsAny<Exception>(() => eo.GetFileInfoServer(arquivo, 2, sessao));
+        }
+
+        [Fact]
+        public void TestaWebService()
+        {
+            int porta = Servidor.Porta();
+            var http = new System.Net.HttpListener();
+            http.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", porta));
+            http.Start();
+            System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+            {
+                var ctx = http.GetContext();
+                byte[] wsdl = System.Text.Encoding.UTF8.GetBytes("<definitions xmlns=\"http://schemas.xmlsoap.org/wsdl/\" name=\"Teste\" targetNamespace=\"urn:teste\"/>");
+                ctx.Response.OutputStream.Write(wsdl, 0, wsdl.Length);
+                ctx.Response.Close();
+            });
+            try
+            {
+                ExtracaoObject eo = Servidor.Extracao();
+                Assert.True(eo.TestConnectionWebService(string.Format("Wsdl=http://127.0.0.1:{0}/servico?wsdl;UseProxy=false", porta)));
+                Assert.ThrowsAny<Exception>(() => eo.TestConnectionWebService(string.Format("Wsdl=http://127.0.0.1:{0}/nada?wsdl", Servidor.Porta())));
+            }
+            finally { http.Stop(); }
+        }
+    }
+
     internal static class Linhas
     {
         internal static IEnumerable<DataRow> Cast(this DataRowCollection linhas)
