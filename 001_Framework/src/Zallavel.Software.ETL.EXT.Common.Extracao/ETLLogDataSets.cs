@@ -19,6 +19,7 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
         protected ETLLogDetailDataSet(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
+            ETLLogErrosDataSet.Typed<ETL_SCHEDULER_JOBLOGDataTable>(this, "ETL_SCHEDULER_JOBLOG");
         }
 
         public ETL_SCHEDULER_JOBLOGDataTable ETL_SCHEDULER_JOBLOG
@@ -98,6 +99,21 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
         protected ETLLogErrosDataSet(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
+            Typed<ETL_SCHEDULER_ERROS_LOGDataTable>(this, "ETL_SCHEDULER_ERROS_LOG");
+        }
+
+        /// <summary>
+        /// Depois da desserialização, troca a tabela comum pela tabela tipada com as mesmas linhas.
+        /// </summary>
+        internal static void Typed<T>(DataSet dataSet, string tableName) where T : DataTable, new()
+        {
+            DataTable plain = dataSet.Tables[tableName];
+            if (plain == null || plain is T)
+                return;
+            T typed = new T();
+            typed.Merge(plain);
+            dataSet.Tables.Remove(plain);
+            dataSet.Tables.Add(typed);
         }
 
         public ETL_SCHEDULER_ERROS_LOGDataTable ETL_SCHEDULER_ERROS_LOG
