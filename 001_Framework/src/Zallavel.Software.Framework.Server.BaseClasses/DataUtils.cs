@@ -55,6 +55,14 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
         {
             get { return ConfigurationManager.AppSettings["FrameworkConnection"] ?? "zallavel"; }
         }
+
+        /// <summary>
+        /// Minutos em que uma tarefa terminada continua na memória do agendador.
+        /// </summary>
+        public static int RemoveJobFromMemoryMinutes
+        {
+            get { return Convert.ToInt32(ConfigurationManager.AppSettings["RemoveJobFromMemoryMinutes"] ?? "60"); }
+        }
     }
 
     public static class DataUtils

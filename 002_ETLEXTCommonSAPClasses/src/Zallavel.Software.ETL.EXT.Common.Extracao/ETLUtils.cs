@@ -63,7 +63,34 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
             }
         }
 
+        /// <summary>
+        /// Prepara as fontes "PW.ETL" e "PW.Interface" do log de eventos.
+        /// </summary>
+        public static void PreparaEventLogWindows()
+        {
+            foreach (string source in new[] { "PW.ETL", "PW.Interface" })
+            {
+                try
+                {
+                    if (!EventLog.SourceExists(source))
+                        EventLog.CreateEventSource(source, "Application");
+                }
+                catch (Exception)
+                {
+                    // O log de eventos nunca interrompe a extração
+                }
+            }
+        }
+
         #endregion
+
+        /// <summary>
+        /// Duração por extenso: "1 hora(s), 2 minuto(s) e 3 segundo(s)".
+        /// </summary>
+        public static string GetTimeSpamDescription(TimeSpan ts)
+        {
+            return string.Format("{0} hora(s), {1} minuto(s) e {2} segundo(s)", (int)ts.TotalHours, ts.Minutes, ts.Seconds);
+        }
 
         #region Pool de Conexões
 
