@@ -261,7 +261,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
                             if (errorTable.Rows.Count > 0)
                             {
-                                string msg = string.Format("Foram Enviados Registros de Erro para Banco: '{0}'.", _schedulerErros.Count);
+                                string msg = string.Format("Foram Enviados Registros de Erro para Banco: '{0}'.", schedulerErrosAux.Count);
                                 msg = string.Format("{0} Ocorreram erros de Gravação em '{1}' Registros.", msg, errorTable.Rows.Count);
                                 AddLog(msg);
                                 msg = string.Empty;
@@ -299,7 +299,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
                         if (errorTable.Rows.Count > 0)
                         {
-                            string msg = string.Format("Foram Enviados Registros de Erro para Banco: '{0}'.", _schedulerErros.Count);
+                            string msg = string.Format("Foram Enviados Registros de Erro para Banco: '{0}'.", schedulerErrosAux.Count);
                             msg = string.Format("{0} Ocorreram erros de Gravação em '{1}' Registros.", msg, errorTable.Rows.Count);
                             AddLog(msg);
                             msg = string.Empty;
@@ -622,7 +622,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                 {
                     // Validação para Tarefa Criada na Tela do Painel
                     if (JobETL())
-                        ltaskParamOk = ValidaTarefaPainel();
+                        ltaskTPOk = ValidaTarefaPainel();
 
                     if (ltaskParamOk & ltaskTPOk)
                     {
@@ -1301,7 +1301,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                     parameters = new ParameterList();
                     parameters.AddParameter("ITG_PAINEL_PROCESSO.TASK_ID", Operator.Equal, taskId, Condition.None);
 
-                    Scheduler.Execute("DELETE ITG_PAINEL_PROCESSO", parameters);
+                    Scheduler.Execute("DELETE FROM ITG_PAINEL_PROCESSO", parameters);
                 }
             }
             finally
@@ -1683,6 +1683,8 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
                     CurrentJobParams.AddJobParam(param);
                 }
+                else
+                    param.Value = paramValue;
             }
 
             return param;
@@ -1928,6 +1930,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                         msgLogError = string.Format("{0} - Exception: '{1}' - StackTrace: '{2}'", msgLogError, ex.InnerException.Message, ex.InnerException.StackTrace);
 
                     ETLUtils.ETLWriteEventLogTask("PW.ETL", msgLogError, EventLogEntryType.Error, TaskId);
+                    throw;
                 }
             }
 
@@ -2394,14 +2397,15 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                         String.Format("Erro ao buscar os parâmetros desta Extraçãoo.{3} - Detalhes: {0}{3}Trace: '{1}' - InnerException.Trace: '{2}'", exMessage, e.StackTrace, e.InnerException.StackTrace, Environment.NewLine);
 
                     ETLUtils.ETLWriteEventLogTask("PW.ETL", msgBatch, EventLogEntryType.Error, TaskId);
-
+                    throw;
                 }
 
                 if (table.Rows.Count > 0)
                 {
                     _idMapping = table.Rows[0]["ETM_ID"].ToString();
+                    if (!table.Rows[0].IsNull("INT_ID")) CreateJobParam("IntId", table.Rows[0]["INT_ID"].ToString(), "Interface");
 
-                    Trace(string.Format("Identificador do Mapeamento: '{0}'.", param));
+                    Trace(string.Format("Identificador do Mapeamento: '{0}'.", _idMapping));
 
                     #region validacoes
                     // Validações de execuções concorrentes para a Interface associada
@@ -2469,6 +2473,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                     CreateJobParam("XMLFileName", mapXmlName, "Nome do arquivo com a estrutura da extração");
                     CreateJobParam("XMLFile", binaryXML, "Arquivo com a estrutura da extração");
                     CreateJobParam("LogLevel", extractionAux.LogLevel, "Nível de log");
+                    _logLevel = (ETLLogLevel)Enum.Parse(typeof(ETLLogLevel), CurrentJobParams.FindParam("LogLevel").Value.ToString());
                     CreateJobParam("Debug SAP", extractionAux.Debug, "Debug Sap");
                     CreateJobParam("InsertNull", extractionAux.InsertNull, "Inserir Null quando campo vazio");
                     CreateJobParam("TaskId", CurrentSchedulerJob.Scd_TaskId, "TaskId");
@@ -2834,7 +2839,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
                 ParameterList mainFilter = new ParameterList();
                 mainFilter.AddParameter("SC.SCD_TASKNAME", Operator.Equal, "Limpeza das Intermediarias", Condition.And);
-                mainFilter.AddParameter("SC.SCD_TASKSTATUS", Operator.Equal, '2', Condition.And);
+                mainFilter.AddParameter("SC.SCD_TASKSTATUS", Operator.Equal, "2", Condition.And);
                 mainFilter.AddParameter("SC.SCD_REQUESTDATE", Operator.GreaterThan, dtRestAux, Condition.None);
 
                 string query = @"SELECT USR_LOGIN, JP.SJP_PARAMVALUE FROM  PWF_SCHEDULER SC 
@@ -3221,6 +3226,8 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                 #region Controle Flags Resumo
                 bool possuiWarning = false;
                 bool limiteErrosUltrapassado = false;
+                bool possuiLogDetalhe = false;
+                List<ETLSchedulerErrosLog> errosExtracao = new List<ETLSchedulerErrosLog>(_schedulerErros);
                 #endregion Controle Flags Resumo
 
                 try
@@ -3238,6 +3245,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                         SaveLogDetail(out possuiJobLog);
 
                         _msgDetail[CurrentSchedulerJob.Scd_TaskId].Clear();
+                        possuiLogDetalhe = true;
 
                         if (possuiJobLog)
                             AddLog("ATENÇÃO: Verificar informações nas Observações.");
@@ -3433,7 +3441,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                 #region Preenche Campo Resumo e Realiza Limpeza da tabela Scheduler
                 try
                 {
-                    if (_msgDetail.ContainsKey(taskId) && _msgDetail[taskId].Count > 0)
+                    if (possuiLogDetalhe)
                     {
                         if (GetTaskStatus() != SchedulerJob.ScheduleStatus.Suspended)
                         {
@@ -3545,10 +3553,10 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
                     else// Algum registro foi carregado!
                     {
-                        if (_schedulerErros.Count > 0)
+                        if (errosExtracao.Count > 0)
                         {
                             //Validação para execução do resumo que aparece na tela do painel.                               
-                            foreach (ETLSchedulerErrosLog error in _schedulerErros)
+                            foreach (ETLSchedulerErrosLog error in errosExtracao)
                             {
                                 if (error.Status == "0" || error.Status == "2")
                                     possuiWarning = true;
