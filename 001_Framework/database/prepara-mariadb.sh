@@ -14,3 +14,4 @@ GRANT ALL PRIVILEGES ON zallavel_etl.* TO 'zallavel'@'localhost';
 GRANT ALL PRIVILEGES ON zallavel_etl.* TO 'zallavel'@'127.0.0.1';
 SQL
 mariadb zallavel_etl < zallavel_etl.sql
+mariadb zallavel_etl < exemplo_extracao.sql

@@ -104,7 +104,9 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
     /// </summary>
     public class ETLExtraction
     {
-        private static readonly HashSet<string> _fontesEmExecucao = new HashSet<string>();
+        /// <summary>Fontes já pegas pelas threads de uma execução (as threads compartilham os parâmetros da tarefa).</summary>
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<JobParams, HashSet<string>> _fontesDaExecucao =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<JobParams, HashSet<string>>();
         private const string MensagemLimite = "O processo de extração ultrapassou o limite de erros e o processo será abortado";
 
         private readonly ExtracaoDataSet _mapa = new ExtracaoDataSet();
@@ -305,7 +307,7 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
         }
 
         /// <summary>
-        /// Parte de uma execução em paralelo: processa as fontes que nenhuma outra thread da tarefa pegou.
+        /// Parte de uma execução em paralelo: processa as fontes que nenhuma outra thread da execução pegou.
         /// </summary>
         public long ProcessExtractionParallel(bool contApenasCapa, out string execErrorMessage)
         {
@@ -337,38 +339,29 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
                     string chave = string.Format("{0}.{1}", fonte["Funcao"], fonte["TabelaEntrada"]);
                     if (TablesProcessed.Contains(chave))
                         continue;
-                    string execucao = string.Format("{0}|{1}|{2}", TaskId, IdLoop, chave);
+                    HashSet<string> pegas = _fontesDaExecucao.GetOrCreateValue(_jobParams);
                     if (paralelo)
-                        lock (_fontesEmExecucao)
-                            if (!_fontesEmExecucao.Add(execucao))
+                        lock (pegas)
+                            if (!pegas.Add(chave))
                                 continue;
-                    try
+                    if (Suspensa())
                     {
-                        if (Suspensa())
-                        {
-                            Log("Tarefa suspensa: a extração para e continua desta tabela na próxima execução.");
-                            break;
-                        }
-                        Log(string.Format("Lendo '{0}' da função '{1}'...", fonte["TabelaEntrada"], fonte["Funcao"]));
-                        Leitura leitura = LerSAP(fonte);
-                        pendentes += leitura.Pendentes;
-                        long gravados = Gravar(fonte, leitura.Linhas, destino);
-                        lock (_lock)
-                        {
-                            ProcessedRecords += leitura.Linhas.Rows.Count;
-                            ImportedRecords += gravados;
-                            if (fonte.Table.Rows.IndexOf(fonte) == 0)
-                                RecordsProcessCapa = (RecordsProcessCapa ?? 0) + leitura.Linhas.Rows.Count;
-                            TablesProcessed.Add(chave);
-                        }
-                        Log(string.Format("'{0}': {1} registro(s) lido(s), {2} gravado(s) em '{3}'.", fonte["TabelaEntrada"], leitura.Linhas.Rows.Count, gravados, fonte["TabelaSaida"]));
+                        Log("Tarefa suspensa: a extração para e continua desta tabela na próxima execução.");
+                        break;
                     }
-                    finally
+                    Log(string.Format("Lendo '{0}' da função '{1}'...", fonte["TabelaEntrada"], fonte["Funcao"]));
+                    Leitura leitura = LerSAP(fonte);
+                    pendentes += leitura.Pendentes;
+                    long gravados = Gravar(fonte, leitura.Linhas, destino);
+                    lock (_lock)
                     {
-                        if (paralelo)
-                            lock (_fontesEmExecucao)
-                                _fontesEmExecucao.Remove(execucao);
+                        ProcessedRecords += leitura.Linhas.Rows.Count;
+                        ImportedRecords += gravados;
+                        if (fonte.Table.Rows.IndexOf(fonte) == 0)
+                            RecordsProcessCapa = (RecordsProcessCapa ?? 0) + leitura.Linhas.Rows.Count;
+                        TablesProcessed.Add(chave);
                     }
+                    Log(string.Format("'{0}': {1} registro(s) lido(s), {2} gravado(s) em '{3}'.", fonte["TabelaEntrada"], leitura.Linhas.Rows.Count, gravados, fonte["TabelaSaida"]));
                 }
             }
             finally

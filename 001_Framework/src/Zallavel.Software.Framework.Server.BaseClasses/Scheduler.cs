@@ -277,7 +277,8 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
             try
             {
                 UpdateTask(job.Scd_TaskId, "SCD_TASKSTATUS", ((int)SchedulerJob.ScheduleStatus.InExecution).ToString());
-                UpdateTask(job.Scd_TaskId, "SCD_STARTDATE", DateTime.Now);
+                job.Scd_StartDate = DateTime.Now;
+                UpdateTask(job.Scd_TaskId, "SCD_STARTDATE", job.Scd_StartDate);
 
                 Type type = FindType(job.Scd_SystemName);
                 if (type == null)
