@@ -31,6 +31,14 @@ namespace Zallavel.Software.ETL.EXT.Tests
             while ((linha = Processo.StandardOutput.ReadLine()) != null && !linha.StartsWith("Agendador iniciado"))
             {
             }
+            // a tarefa agendada da configuração de exemplo roda assim que o servidor sobe: espera que termine
+            for (int i = 0; i < 120; i++)
+            {
+                SchedulerJob exemplo = Scheduler.Current.GetTaskById("E0000000-0000-0000-0000-000000000011");
+                if (exemplo == null || (int)exemplo.Scd_TaskStatus > 2)
+                    break;
+                Thread.Sleep(500);
+            }
         }
 
         public void Dispose()
