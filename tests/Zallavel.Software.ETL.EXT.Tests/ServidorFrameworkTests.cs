@@ -87,7 +87,13 @@ namespace Zallavel.Software.ETL.EXT.Tests
         {
             ServerDataAccess sda = new ServerDataAccess();
             DataUtils.OpenDatabaseConnection(DataUtils.LoadDatabaseConfiguration("zallavel"), sda);
-            try { return sda.ExecuteScalar(sql); }
+            try
+            {
+                object valor = sda.ExecuteScalar(sql);
+                if (sda.DataBaseException != null)
+                    throw sda.DataBaseException;
+                return valor;
+            }
             finally { sda.CloseConnection(); }
         }
 

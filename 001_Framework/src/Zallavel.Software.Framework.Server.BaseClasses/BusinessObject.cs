@@ -63,19 +63,13 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
         {
         }
 
-        private ServerDataAccess Connect()
-        {
-            ServerDataAccess sda = new ServerDataAccess();
-            DataUtils.OpenDatabaseConnection(DataUtils.LoadDatabaseConfiguration(EnvironmentInformation.FrameworkConnection), sda);
-            return sda;
-        }
 
         /// <summary>
         /// Linhas da tabela filtradas por ParameterList (só a estrutura com BusinessObjectInfo.MetadataOnly).
         /// </summary>
         public DataSet GetRecords()
         {
-            ServerDataAccess sda = Connect();
+            ServerDataAccess sda = DataUtils.OpenFrameworkDatabase();
             try
             {
                 bool metadata = BusinessObjectInfo != null && BusinessObjectInfo.MetadataOnly;
@@ -104,7 +98,7 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
                 foreach (DataRow row in table.Rows)
                     if (row.RowState == DataRowState.Added && row.IsNull(AutoIncField))
                         row[AutoIncField] = Utils.NewGuid();
-            ServerDataAccess sda = Connect();
+            ServerDataAccess sda = DataUtils.OpenFrameworkDatabase();
             try
             {
                 DataTable errors = sda.BatchUpdate(table);

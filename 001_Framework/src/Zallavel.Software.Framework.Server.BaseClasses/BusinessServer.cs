@@ -119,8 +119,7 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
         /// </summary>
         public string Logon(string userLogin)
         {
-            ServerDataAccess sda = new ServerDataAccess();
-            DataUtils.OpenDatabaseConnection(DataUtils.LoadDatabaseConfiguration(EnvironmentInformation.FrameworkConnection), sda);
+            ServerDataAccess sda = DataUtils.OpenFrameworkDatabase();
             try
             {
                 ParameterList p = new ParameterList();

@@ -136,6 +136,16 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
             return cs + info.Options;
         }
 
+        /// <summary>
+        /// Nova conexão aberta com o banco do framework (EnvironmentInformation.FrameworkConnection).
+        /// </summary>
+        internal static ServerDataAccess OpenFrameworkDatabase()
+        {
+            ServerDataAccess sda = new ServerDataAccess();
+            OpenDatabaseConnection(LoadDatabaseConfiguration(EnvironmentInformation.FrameworkConnection), sda);
+            return sda;
+        }
+
         public static void OpenDatabaseConnection(ConnectionInfo info, ServerDataAccess dataAccess)
         {
             OpenDatabaseConnection(info.DatabaseType, GetConnectionString(info), dataAccess);

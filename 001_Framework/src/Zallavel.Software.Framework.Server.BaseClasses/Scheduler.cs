@@ -20,12 +20,6 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
 
         public static Scheduler Current { get { return _current; } }
 
-        private static ServerDataAccess Connect()
-        {
-            ServerDataAccess sda = new ServerDataAccess();
-            DataUtils.OpenDatabaseConnection(DataUtils.LoadDatabaseConfiguration(EnvironmentInformation.FrameworkConnection), sda);
-            return sda;
-        }
 
         private static ParameterList Filter(string column, object value)
         {
@@ -52,7 +46,7 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
                 job.Scd_TaskId = Utils.NewGuid();
             job.Scd_Id = Utils.NewGuid();
             job.Scd_TaskStatus = SchedulerJob.ScheduleStatus.CreatedAndSubmited;
-            ServerDataAccess sda = Connect();
+            ServerDataAccess sda = DataUtils.OpenFrameworkDatabase();
             try
             {
                 DataTable t = sda.Select("PWF_SCHEDULER", "SELECT * FROM PWF_SCHEDULER WHERE 1=0");
@@ -89,7 +83,7 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
 
         public SchedulerJob GetTaskById(string taskId)
         {
-            ServerDataAccess sda = Connect();
+            ServerDataAccess sda = DataUtils.OpenFrameworkDatabase();
             try
             {
                 DataTable t = sda.Select("PWF_SCHEDULER", "SELECT * FROM PWF_SCHEDULER", Filter("SCD_TASKID", taskId));
@@ -128,7 +122,8 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
         /// </summary>
         public void UpdateTask(string taskId, string column, object value)
         {
-            ServerDataAccess sda = Connect();
+            ServerDataAccess sda = DataUtils.OpenFrameworkDatabase();
+            lock (_running)
             try
             {
                 DataTable t = sda.Select("PWF_SCHEDULER", "SELECT * FROM PWF_SCHEDULER", Filter("SCD_TASKID", taskId));
@@ -166,7 +161,7 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
         public JobParams LoadJobParams(string taskId)
         {
             JobParams parameters = new JobParams();
-            ServerDataAccess sda = Connect();
+            ServerDataAccess sda = DataUtils.OpenFrameworkDatabase();
             try
             {
                 DataTable t = sda.Select("PWF_SCHEDULER_JOB_PARAM",
@@ -192,7 +187,7 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
 
         public void SaveJobParams(string taskId, JobParams parameters)
         {
-            ServerDataAccess sda = Connect();
+            ServerDataAccess sda = DataUtils.OpenFrameworkDatabase();
             try
             {
                 object scjId = sda.ExecuteScalar("SELECT SCJ_ID FROM PWF_SCHEDULER_JOB", Filter("SCD_TASKID", taskId));
@@ -247,7 +242,7 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
         public void RunDueTasks()
         {
             List<SchedulerJob> jobs = new List<SchedulerJob>();
-            ServerDataAccess sda = Connect();
+            ServerDataAccess sda = DataUtils.OpenFrameworkDatabase();
             try
             {
                 ParameterList p = new ParameterList();

@@ -9,19 +9,13 @@ namespace Zallavel.Software.ETL.EXT.Common.SistemaRemotoParams
     /// </summary>
     public class SistemaRemotoParams : ISistemaRemotoParams
     {
-        private static ServerDataAccess Connect()
-        {
-            ServerDataAccess sda = new ServerDataAccess();
-            DataUtils.OpenDatabaseConnection(DataUtils.LoadDatabaseConfiguration(EnvironmentInformation.FrameworkConnection), sda);
-            return sda;
-        }
 
         /// <summary>
         /// Mapeamentos, sistemas remotos, parâmetros e tipos de conexão.
         /// </summary>
         public DataSet GetSysParams()
         {
-            ServerDataAccess sda = Connect();
+            ServerDataAccess sda = DataUtils.OpenFrameworkDatabase();
             try
             {
                 DataSet parametros = new DataSet("SistemaRemotoParams");
@@ -45,7 +39,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SistemaRemotoParams
         /// </summary>
         public bool ExisteParaetrizacao(string ersId)
         {
-            ServerDataAccess sda = Connect();
+            ServerDataAccess sda = DataUtils.OpenFrameworkDatabase();
             try
             {
                 return sda.Exists("ETL_REM_SYS_PARAM", new[] { "ERS_ID" }, new object[] { ersId });
