@@ -113,6 +113,7 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
         private readonly JobParams _jobParams;
         private readonly bool? _rfcConectorSAP;
         private readonly int _timeOutSap;
+        private readonly bool _escreveLogParam;
         private readonly object _lock = new object();
 
         public ETLExtraction(byte[] xmlMapping, JobParams jobParams, bool? rfcConectorSAP, bool escreveLogParam, int timeOutSap)
@@ -131,8 +132,6 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
             TablesProcessed = new List<string>();
             ConnectorCache = new Dictionary<string, IETLConnector>();
         }
-
-        private readonly bool _escreveLogParam;
 
         #region Eventos e Propriedades
         public event LogEventHandler LogMethod;
