@@ -242,11 +242,7 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
                             if (filtros.ContainsKey(p.Name))
                                 p.ParamValue = filtros[p.Name];
                         f.Execute();
-                        RFCTable t = f.Tables[tabela];
-                        string[] colunas = new string[t.Columns.Count];
-                        for (int i = 0; i < colunas.Length; i++)
-                            colunas[i] = t.Columns[i].Name;
-                        leitura.Linhas = t.ToADOTable(colunas);
+                        leitura.Linhas = f.Tables[tabela].ToADOTable();
                         foreach (RFCParameter p in f.Imports)
                             if (p.Name == "PENDENTES")
                                 leitura.Pendentes = Convert.ToInt64(p.ParamValue);

@@ -118,9 +118,9 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
         }
 
         /// <summary>
-        /// Altera uma coluna da tarefa em PWF_SCHEDULER.
+        /// Altera colunas da tarefa em PWF_SCHEDULER (pares coluna, valor).
         /// </summary>
-        public void UpdateTask(string taskId, string column, object value)
+        public void UpdateTask(string taskId, params object[] columnsValues)
         {
             ServerDataAccess sda = DataUtils.OpenFrameworkDatabase();
             lock (_running)
@@ -130,7 +130,8 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
                 Check(sda, null);
                 foreach (DataRow r in t.Rows)
                 {
-                    r[column] = value;
+                    for (int i = 0; i < columnsValues.Length; i += 2)
+                        r[(string)columnsValues[i]] = columnsValues[i + 1];
                     r["PWFCCID"] = Utils.NewGuid();
                 }
                 Check(sda, sda.BatchUpdate(t));
@@ -271,9 +272,8 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
             ServerJob serverJob = null;
             try
             {
-                UpdateTask(job.Scd_TaskId, "SCD_TASKSTATUS", ((int)SchedulerJob.ScheduleStatus.InExecution).ToString());
                 job.Scd_StartDate = DateTime.Now;
-                UpdateTask(job.Scd_TaskId, "SCD_STARTDATE", job.Scd_StartDate);
+                UpdateTask(job.Scd_TaskId, "SCD_TASKSTATUS", ((int)SchedulerJob.ScheduleStatus.InExecution).ToString(), "SCD_STARTDATE", job.Scd_StartDate);
 
                 Type type = FindType(job.Scd_SystemName);
                 if (type == null)
@@ -292,14 +292,15 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
             catch (Exception ex)
             {
                 Exception erro = ex is System.Reflection.TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
-                UpdateTask(job.Scd_TaskId, "SCD_TASKSTATUS", ((int)SchedulerJob.ScheduleStatus.FinishedWithError).ToString());
-                UpdateTask(job.Scd_TaskId, "SCD_INFORMATION", erro.Message.Length > 255 ? erro.Message.Substring(0, 255) : erro.Message);
+                UpdateTask(job.Scd_TaskId, "SCD_TASKSTATUS", ((int)SchedulerJob.ScheduleStatus.FinishedWithError).ToString(),
+                    "SCD_INFORMATION", erro.Message.Length > 255 ? erro.Message.Substring(0, 255) : erro.Message);
             }
             finally
             {
-                UpdateTask(job.Scd_TaskId, "SCD_ENDDATE", DateTime.Now);
                 if (serverJob != null)
-                    UpdateTask(job.Scd_TaskId, "SCD_LOG", serverJob.TraceText);
+                    UpdateTask(job.Scd_TaskId, "SCD_ENDDATE", DateTime.Now, "SCD_LOG", serverJob.TraceText);
+                else
+                    UpdateTask(job.Scd_TaskId, "SCD_ENDDATE", DateTime.Now);
                 lock (_running)
                     _running.Remove(job.Scd_TaskId);
             }

@@ -175,12 +175,7 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
                     if (p.Operation == Operator.OpenBrackets || p.Operation == Operator.CloseBrackets || p.Value == null || p.Value is DBNull)
                         continue;
                     foreach (object valor in DataUtils.Values(p.Value))
-                    {
-                        DbParameter parametro = command.CreateParameter();
-                        parametro.ParameterName = DataUtils.Marker(_databaseType, indice++).Replace("?", "p" + (indice - 1));
-                        parametro.Value = valor is char ? valor.ToString() : valor;
-                        command.Parameters.Add(parametro);
-                    }
+                        Bind(command, indice++, valor is char ? valor.ToString() : valor);
                 }
             }
             catch (Exception ex)
@@ -188,6 +183,19 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
                 _dataBaseException = ex;
             }
             return command;
+        }
+
+        /// <summary>
+        /// Acrescenta ao comando o parâmetro de número indice e devolve o seu marcador no SQL.
+        /// </summary>
+        private string Bind(DbCommand command, int indice, object valor)
+        {
+            string marcador = DataUtils.Marker(_databaseType, indice);
+            DbParameter parametro = command.CreateParameter();
+            parametro.ParameterName = marcador.Replace("?", "p" + indice);
+            parametro.Value = valor ?? DBNull.Value;
+            command.Parameters.Add(parametro);
+            return marcador;
         }
 
         private DbCommand Command(string sqlText, ParameterList param)
@@ -255,16 +263,9 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
 
         public DataTable Select(string tableName, string sqlText, ParameterList param, OrderFieldsList orderFields)
         {
-            if (param != null)
-                DataUtils.AddWhereClause(ref sqlText, DataUtils.ParametersListToSQL(_databaseType, param, false));
             if (orderFields != null && orderFields.Count > 0)
                 sqlText += " ORDER BY " + string.Join(", ", orderFields.ToArray());
-            return Run(() =>
-            {
-                DbCommand command = Command(sqlText, null);
-                if (param != null) AddParameter(command, param);
-                return Fill(tableName, command, null);
-            }, null);
+            return Select(tableName, sqlText, param);
         }
 
         public DataTable Select(string tableName, string sqlText, string sqlTextWithParameters, StringCollection keyFieldList, ParameterList parameterList)
@@ -352,14 +353,7 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
             DbCommand command = _connection.CreateCommand();
             StringBuilder sql = new StringBuilder();
             int indice = 0;
-            Func<object, string> marcador = valor =>
-            {
-                DbParameter p = command.CreateParameter();
-                p.ParameterName = DataUtils.Marker(_databaseType, indice).Replace("?", "p" + indice);
-                p.Value = valor ?? DBNull.Value;
-                command.Parameters.Add(p);
-                return DataUtils.Marker(_databaseType, indice++);
-            };
+            Func<object, string> marcador = valor => Bind(command, indice++, valor);
             if (state == DataRowState.Added)
             {
                 StringBuilder valores = new StringBuilder();
@@ -431,41 +425,43 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
 
         public DataTable BatchInsert(DataTable changeTable, bool continueOnError)
         {
-            DataTable added = changeTable.GetChanges(DataRowState.Added) ?? changeTable.Clone();
-            DataTable erros = Run(() => SaveRows(added, changeTable.TableName, false, continueOnError), null) ?? ErrorTable();
-            if (_dataBaseException != null)
-                erros.Rows.Add(0, _dataBaseException.Message, _dataBaseException.StackTrace);
-            return erros;
+            return Save(changeTable.GetChanges(DataRowState.Added) ?? changeTable.Clone(), changeTable.TableName, continueOnError);
         }
 
         public DataTable BatchUpdate(DataTable table)
         {
-            DataTable erros = Run(() => SaveRows(table, table.TableName, false, true), null) ?? ErrorTable();
+            return Save(table, table.TableName, true);
+        }
+
+        /// <summary>
+        /// Grava as alterações; uma falha de conexão também volta como linha da tabela de erros.
+        /// </summary>
+        private DataTable Save(DataTable table, string tableName, bool continueOnError)
+        {
+            DataTable erros = Run(() => SaveRows(table, tableName, false, continueOnError), null) ?? ErrorTable();
             if (_dataBaseException != null)
                 erros.Rows.Add(0, _dataBaseException.Message, _dataBaseException.StackTrace);
             return erros;
         }
 
+        /// <summary>
+        /// Insere todas as linhas; a primeira falha é lançada.
+        /// </summary>
+        private void InsertAll(DataTable table, string tableName)
+        {
+            DataTable erros = SaveRows(table, tableName, true, false);
+            if (erros.Rows.Count > 0)
+                throw new FrameworkDataBaseException((string)erros.Rows[0]["Message"], null);
+        }
+
         public bool Batch(DataTable table, string tableName, int batchSize)
         {
-            return Run(() =>
-            {
-                DataTable erros = SaveRows(table, tableName, true, false);
-                if (erros.Rows.Count > 0)
-                    throw new FrameworkDataBaseException((string)erros.Rows[0]["Message"], null);
-                return true;
-            }, false);
+            return Run(() => { InsertAll(table, tableName); return true; }, false);
         }
 
         public int BatchInsertOracle(DataTable changeTable)
         {
-            return Run(() =>
-            {
-                DataTable erros = SaveRows(changeTable, changeTable.TableName, true, false);
-                if (erros.Rows.Count > 0)
-                    throw new FrameworkDataBaseException((string)erros.Rows[0]["Message"], null);
-                return changeTable.Rows.Count;
-            }, 0);
+            return Run(() => { InsertAll(changeTable, changeTable.TableName); return changeTable.Rows.Count; }, 0);
         }
         #endregion
     }

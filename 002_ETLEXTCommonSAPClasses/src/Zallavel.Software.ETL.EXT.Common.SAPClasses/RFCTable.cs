@@ -106,6 +106,17 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 		}
 
 		/// <summary>
+		/// Todas as colunas da tabela numa DataTable.
+		/// </summary>
+		internal DataTable ToADOTable()
+		{
+			string[] columnNames = new string[_columns.Count];
+			for (int i = 0; i < columnNames.Length; i++)
+				columnNames[i] = _columns[i].Name;
+			return ToADOTable(columnNames);
+		}
+
+		/// <summary>
 		/// Cria a tabela interna (itab) da librfc32 com as linhas atuais.
 		/// </summary>
 		internal IntPtr Handle()

@@ -126,12 +126,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPConnector30
                 function.Execute();
                 DataSet result = new DataSet(_functionName);
                 foreach (RFCTable table in function.Tables)
-                {
-                    string[] columns = new string[table.Columns.Count];
-                    for (int i = 0; i < columns.Length; i++)
-                        columns[i] = table.Columns[i].Name;
-                    result.Tables.Add(table.ToADOTable(columns));
-                }
+                    result.Tables.Add(table.ToADOTable());
                 return result;
             }
         }
