@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using Xunit;
 using Zallavel.Software.ETL.EXT.Common.Connectors.WebService;
 using Zallavel.Software.ETL.EXT.Common.Extracao;
@@ -140,6 +141,24 @@ namespace Zallavel.Software.ETL.EXT.Tests
                 DataTable t = ds.Tables["ETL_PRIDENOR_CONNECTOR"];
                 Assert.Contains(t.Rows.Cast(), r => (string)r["ESC_TASKID"] == c.Task && Convert.ToInt32(r["ESC_STATUS"]) == 5);
                 Assert.ThrowsAny<Exception>(() => eo.GetMappingExtraction("NAO" + c.Id, sessao));
+            }
+        }
+
+        [Fact]
+        public void StatusDoPridenorConnectorGuardaODataSetDoCliente()
+        {
+            using (Configuracao c = new Configuracao(Parametros(true), "2", Mapa))
+            {
+                ExtracaoObject eo = Servidor.Extracao();
+                string sessao = Servidor.Sessao();
+                c.Insere("ETL_PRIDENOR_CONNECTOR", "ESC_ID", "X" + c.Id, "ESC_TASKID", c.Task, "ETM_ID", "M" + c.Id, "ESC_STATUS", 1);
+                DataSet ds = eo.GetPridenorConnector(sessao);
+                DataSet alteracao = ds.Clone();
+                alteracao.Tables["ETL_PRIDENOR_CONNECTOR"].ImportRow(ds.Tables["ETL_PRIDENOR_CONNECTOR"].Rows.Cast().First(r => (string)r["ESC_ID"] == "X" + c.Id));
+                alteracao.Tables["ETL_PRIDENOR_CONNECTOR"].Rows[0]["ESC_DATA_SET"] = "<DATA_SET/>";
+                eo.SetStatusPridenorConnector(alteracao, sessao);
+                DataRow gravada = eo.GetPridenorConnector(sessao).Tables["ETL_PRIDENOR_CONNECTOR"].Rows.Cast().First(r => (string)r["ESC_ID"] == "X" + c.Id);
+                Assert.Equal("<DATA_SET/>", gravada["ESC_DATA_SET"]);
             }
         }
 

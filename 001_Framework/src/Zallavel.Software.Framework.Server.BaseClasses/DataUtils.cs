@@ -29,6 +29,11 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
             : base(message, innerException)
         {
         }
+
+        protected FrameworkDataBaseException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            : base(info, context)
+        {
+        }
     }
 
     /// <summary>

@@ -17,5 +17,10 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
             : base(message, innerException)
         {
         }
+
+        protected ERPException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            : base(info, context)
+        {
+        }
     }
 }
