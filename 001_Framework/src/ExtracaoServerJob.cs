@@ -45,6 +45,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
         private Dictionary<string, List<string>> _msgDetail = new Dictionary<string, List<string>>();
         private List<ETLSchedulerErrosLog> _schedulerErros = new List<ETLSchedulerErrosLog>();
+        private int _mensagensPendentes;
 
         private delegate void AddLogDetailDelegate(string message);
         public ExtracaoServerJob(BusinessServer currServer, ApplicationParams logInfo, SchedulerJob jobObject) : base(currServer, logInfo, jobObject) { }
@@ -58,7 +59,8 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
         public void AddLogDetail(string message)
         {
             AddLogDetailDelegate add = new AddLogDetailDelegate(InternalAddLogDetail);
-            add.BeginInvoke(message, null, null);
+            Interlocked.Increment(ref _mensagensPendentes);
+            add.BeginInvoke(message, MensagemEntregue, null);
         }
 
         public void InternalAddLogDetail(string message)
@@ -152,7 +154,8 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
         public void AddSchedulerErro(string origem, string possicao, string erro, string dadoOrigem, SchedulerErroStatusEnum status, string pkPrincipal, string registroPrincipal)
         {
             AddSchedulerErroDelegate add = new AddSchedulerErroDelegate(InternalAddSchedulerErro);
-            add.BeginInvoke(origem, possicao, erro, dadoOrigem, status, null, null);
+            Interlocked.Increment(ref _mensagensPendentes);
+            add.BeginInvoke(origem, possicao, erro, dadoOrigem, status, MensagemEntregue, null);
 
         }
 
@@ -168,7 +171,22 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
             sc.DadoOrigem = dadoOrigem;
             sc.PreencheStatus(status);
 
-            _schedulerErros.Add(sc);
+            lock (_schedulerErros)
+                _schedulerErros.Add(sc);
+        }
+
+        private void MensagemEntregue(IAsyncResult resultado)
+        {
+            Interlocked.Decrement(ref _mensagensPendentes);
+        }
+
+        /// <summary>
+        /// Aguarda a entrega das mensagens de Log e de Erro enviadas por AddLogDetail e AddSchedulerErro.
+        /// </summary>
+        private void AguardaMensagensDeLog()
+        {
+            while (Volatile.Read(ref _mensagensPendentes) > 0)
+                Thread.Sleep(10);
         }
         private bool SaveSchedulerErroLog(bool execaoETLErrorLimit)
         {
@@ -862,6 +880,8 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
                         FinalizeRFC(CurrentJobParams.FindParam("RFCConnectionString"), CurrentJobParams.FindParam("RfcParalelAux"));
                     }
+
+                    AguardaMensagensDeLog();
 
                     if (Extracao != null)
                     {
@@ -3725,6 +3745,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                     if (ServerDataAccess != null) ServerDataAccess.CloseConnection();
 
                     //Verifica se possui algum log?
+                    AguardaMensagensDeLog();
                     if (_schedulerErros.Count > 0)
                     {
                         AddLog(string.Format("Foram encontrados outros erros que serão gravados: '{0}'.", _schedulerErros.Count));

@@ -177,6 +177,37 @@ namespace Zallavel.Software.ETL.EXT.Tests
         }
 
         [Fact]
+        public void TodosOsErrosGravadosEPainelFinalizado()
+        {
+            for (int execucao = 0; execucao < 3; execucao++)
+            {
+                JobParams parametros = Parametros();
+                Valor("INSERT INTO ETL_MATERIAL (MATNR) VALUES ('MAT-0001'), ('MAT-0002'), ('MAT-0003'), ('MAT-0004'), ('MAT-0005')");
+                Valor("INSERT INTO ETL_CENTRO (WERKS) VALUES ('1000'), ('2000')");
+                SchedulerJob tarefa = Executa(Extracao, parametros, true);
+                Assert.Equal("3", Painel(tarefa, "EPP_STATUS"));
+                Assert.Equal(8L, Convert.ToInt64(Valor(string.Format("SELECT COUNT(*) FROM ETL_SCHEDULER_ERROS_LOG WHERE SCD_TASKID = '{0}' AND ESE_STATUS = '0'", tarefa.Scd_TaskId))));
+            }
+        }
+
+        [Fact]
+        public void SenhaSAPErradaTerminaComOErroDoSAPGravado()
+        {
+            Common.Extracao.ETLParams p = new Common.Extracao.ETLParams();
+            JobParams conexao = new JobParams();
+            conexao.AddJobParam(new JobParam { Name = "RFCConnectionString", Value = R3ConnectionTests.Logon.Replace("segredo", "x") });
+            p.JobParameters.Add(conexao);
+            using (Configuracao c = new Configuracao(p, "0", Convert.ToString(Valor("SELECT ETM_XML FROM ETL_MAPPING WHERE ETM_ID = 'E0000000-0000-0000-0000-000000000002'"))))
+            {
+                JobParams parametros = new JobParams();
+                parametros.AddJobParam(new JobParam { Name = "ESP_ID", Value = "P" + c.Id });
+                SchedulerJob tarefa = Executa(Extracao, parametros, true);
+                Assert.Equal("4", Painel(tarefa, "EPP_STATUS"));
+                Assert.Contains("password is incorrect", Convert.ToString(Valor(string.Format("SELECT ESE_ERRO FROM ETL_SCHEDULER_ERROS_LOG WHERE SCD_TASKID = '{0}'", tarefa.Scd_TaskId))));
+            }
+        }
+
+        [Fact]
         public void ExtracaoSemParametrosTerminaComErro()
         {
             SchedulerJob tarefa = Executa(Extracao, new JobParams(), true);
