@@ -240,7 +240,8 @@ int RfcOpenEx(const char *conn_param, RFC_ERROR_INFO_EX *err)
 {
     char buf[2048], user[64] = "", pass[128] = "", client[16] = "", lang[8] = "", ashost[128] = "", mshost[128] = "", r3name[16] = "", group[64] = "", msg[256];
     snprintf(buf, sizeof buf, "%s", conn_param ? conn_param : "");
-    for (char *tok = strtok(buf, " "); tok; tok = strtok(NULL, " ")) {
+    char *resto = NULL;
+    for (char *tok = strtok_r(buf, " ", &resto); tok; tok = strtok_r(NULL, " ", &resto)) {
         char *eq = strchr(tok, '=');
         if (!eq) continue;
         *eq++ = 0;

@@ -7,8 +7,10 @@
  *                                                                    same name (pattern with '*')
  *   I <name> :<struct>                                               structured input
  *   E <name> <exid> <len> <dec> COUNT <table> | SUM <table> <field> | ECHO <input> | VALUE <text>
+ *                                | REST <data>                       rows of the data set still to hand out
  *   E <name> :<struct> ROW <data>                                    first row of a data set
  *   T <name> <struct> <data>     output table: the data set's rows, filtered
+ *   T <name> <struct> <data> TAKE   the same, but the rows handed out leave the data set (handed out once)
  *   T <name> <struct> > <data>   input table: its rows are appended to the data set
  *   X <name> EMPTY <table>       ABAP exception when the table comes back empty */
 #define _GNU_SOURCE
@@ -332,15 +334,23 @@ int sap_call(const char *fn, Call *c, int trfc)
     }
     for (int i = 0; i < f->np && !trfc; i++) {
         Param *p = &f->p[i];
-        Data *d = p->cls == 'T' && p->rule[0] != '>' ? sap_data(p->rule) : NULL;
+        char dname[64] = "", take[8] = "";
+        sscanf(p->rule, "%63s %7s", dname, take);
+        Data *d = p->cls == 'T' && p->rule[0] != '>' ? sap_data(dname) : NULL;
         Struct *st = sap_struct(p->type);
         if (!d || !st) continue;
         Tab *t = call_tab(c, p->name, 1); tab_clear(t);
-        for (int r = 0; r < d->t.nrows && (!limit || t->nrows < limit); r++) {
-            if (!keep_row(f, c, st, &d->t.rows[r])) continue;
-            Rec *n = tab_add(t);
-            for (int k = 0; k < d->t.rows[r].n; k++) rec_set(n, d->t.rows[r].k[k], d->t.rows[r].v[k]);
+        int w = 0;
+        for (int r = 0; r < d->t.nrows; r++) {
+            Rec *row = &d->t.rows[r];
+            if ((!limit || t->nrows < limit) && keep_row(f, c, st, row)) {
+                Rec *n = tab_add(t);
+                for (int k = 0; k < row->n; k++) rec_set(n, row->k[k], row->v[k]);
+                if (!strcmp(take, "TAKE")) { rec_free(row); continue; }
+            }
+            d->t.rows[w++] = *row;
         }
+        d->t.nrows = w;
     }
     rc = 0;
     for (int i = 0; i < f->np && !trfc; i++) {
@@ -365,6 +375,13 @@ int sap_call(const char *fn, Call *c, int trfc)
             }
             else if (!strcmp(op, "ECHO")) rec_set(&c->scal, p->name, rec_get(&c->scal, x) ? rec_get(&c->scal, x) : "");
             else if (!strcmp(op, "VALUE")) rec_set(&c->scal, p->name, p->rule + 6);
+            else if (!strcmp(op, "REST")) {
+                Data *d = sap_data(x);
+                Struct *st = d ? sap_struct(d->st) : NULL;
+                long n = 0;
+                for (int r = 0; st && r < d->t.nrows; r++) n += keep_row(f, c, st, &d->t.rows[r]);
+                set_int(&c->scal, p->name, n);
+            }
             else if (!strcmp(op, "ROW")) {
                 Data *d = sap_data(x);
                 Tab *o = call_tab(c, p->name, 1); tab_clear(o);

@@ -190,21 +190,76 @@ namespace Zallavel.Software.ETL.EXT.Tests
             }
         }
 
-        [Fact]
-        public void SenhaSAPErradaTerminaComOErroDoSAPGravado()
+        /// <summary>
+        /// Executa uma configuração própria (mapeamento e ETLParams em ETL_REM_SYS_PARAM) com a conexão SAP dada.
+        /// </summary>
+        private static SchedulerJob Executa(Common.Extracao.ETLParams p, string xml, string logon)
         {
-            Common.Extracao.ETLParams p = new Common.Extracao.ETLParams();
+            Valor("DELETE FROM ETL_MATERIAL");
+            Valor("DELETE FROM ETL_CENTRO");
             JobParams conexao = new JobParams();
-            conexao.AddJobParam(new JobParam { Name = "RFCConnectionString", Value = R3ConnectionTests.Logon.Replace("segredo", "x") });
+            conexao.AddJobParam(new JobParam { Name = "RFCConnectionString", Value = logon });
             p.JobParameters.Add(conexao);
-            using (Configuracao c = new Configuracao(p, "0", Convert.ToString(Valor("SELECT ETM_XML FROM ETL_MAPPING WHERE ETM_ID = 'E0000000-0000-0000-0000-000000000002'"))))
+            using (Configuracao c = new Configuracao(p, "0", xml))
             {
                 JobParams parametros = new JobParams();
                 parametros.AddJobParam(new JobParam { Name = "ESP_ID", Value = "P" + c.Id });
-                SchedulerJob tarefa = Executa(Extracao, parametros, true);
-                Assert.Equal("4", Painel(tarefa, "EPP_STATUS"));
-                Assert.Contains("password is incorrect", Convert.ToString(Valor(string.Format("SELECT ESE_ERRO FROM ETL_SCHEDULER_ERROS_LOG WHERE SCD_TASKID = '{0}'", tarefa.Scd_TaskId))));
+                return Executa(Extracao, parametros, true);
             }
+        }
+
+        private static string MapaExemplo()
+        {
+            return Convert.ToString(Valor("SELECT ETM_XML FROM ETL_MAPPING WHERE ETM_ID = 'E0000000-0000-0000-0000-000000000002'"));
+        }
+
+        private static string Log(SchedulerJob tarefa)
+        {
+            return Convert.ToString(Valor(string.Format("SELECT SCD_LOG FROM PWF_SCHEDULER WHERE SCD_TASKID = '{0}'", tarefa.Scd_TaskId)));
+        }
+
+        [Fact]
+        public void SenhaSAPErradaTerminaComOErroDoSAPGravado()
+        {
+            SchedulerJob tarefa = Executa(new Common.Extracao.ETLParams(), MapaExemplo(), R3ConnectionTests.Logon.Replace("segredo", "x"));
+            Assert.Equal("4", Painel(tarefa, "EPP_STATUS"));
+            Assert.Contains("password is incorrect", Convert.ToString(Valor(string.Format("SELECT ESE_ERRO FROM ETL_SCHEDULER_ERROS_LOG WHERE SCD_TASKID = '{0}'", tarefa.Scd_TaskId))));
+        }
+
+        [Fact]
+        public void FontesEmMultiplasThreads()
+        {
+            SchedulerJob tarefa = Executa(new Common.Extracao.ETLParams { MultipleThreads = true, NumThreads = 2 }, MapaExemplo(), R3ConnectionTests.Logon);
+            Assert.Equal(SchedulerJob.ScheduleStatus.SuccessfullyExecuted, tarefa.Scd_TaskStatus);
+            Assert.Contains("em até '2' threads simultâneas", Log(tarefa));
+            Assert.Equal(5L, Convert.ToInt64(Valor("SELECT COUNT(*) FROM ETL_MATERIAL")));
+            Assert.Equal(2L, Convert.ToInt64(Valor("SELECT COUNT(*) FROM ETL_CENTRO")));
+            Assert.Contains("Importados: '7'", Painel(tarefa, "EPP_LOG_RESUMO"));
+            Assert.Contains("Falhas: '1'", Painel(tarefa, "EPP_LOG_RESUMO"));
+        }
+
+        [Fact]
+        public void LotesDoSAPLidosEmLoopAteNaoHaverPendentes()
+        {
+            const string lotes = "<ExtracaoDataSet><FonteDeDados><Id>1</Id><Funcao>Z_ETL_MATERIAIS_LOTE</Funcao><TabelaEntrada>MATERIAIS</TabelaEntrada><TabelaSaida>ETL_MATERIAL</TabelaSaida></FonteDeDados>" +
+                "<Mapeamento><TabelaEntrada>MATERIAIS</TabelaEntrada><CampoEntrada>MATNR</CampoEntrada><TabelaSaida>ETL_MATERIAL</TabelaSaida><CampoSaida>MATNR</CampoSaida></Mapeamento>" +
+                "<Filtragem><Id>1</Id><tabelaFiltragemIdFK>1</tabelaFiltragemIdFK><SourceFilter>true</SourceFilter><TabelaEntrada>MATERIAIS</TabelaEntrada>" +
+                "<CampoEntrada>LOTE</CampoEntrada><DefaultOperator>=</DefaultOperator><DefaultValue>3</DefaultValue></Filtragem></ExtracaoDataSet>";
+            SchedulerJob tarefa = Executa(new Common.Extracao.ETLParams(), lotes, R3ConnectionTests.Logon);
+            Assert.Equal(SchedulerJob.ScheduleStatus.SuccessfullyExecuted, tarefa.Scd_TaskStatus);
+            Assert.Equal(7L, Convert.ToInt64(Valor("SELECT COUNT(*) FROM ETL_MATERIAL WHERE MATNR LIKE 'MAT-10%'")));
+            Assert.Contains("Executando Loop '1'", Log(tarefa));
+            Assert.Contains("Importados: '7'", Painel(tarefa, "EPP_LOG_RESUMO"));
+        }
+
+        [Fact]
+        public void SemContinuarAposErroContaSoOQueFoiGravado()
+        {
+            JobParams parametros = Parametros("ContinueOnError", false);
+            Valor("INSERT INTO ETL_MATERIAL (MATNR) VALUES ('MAT-0002')");
+            SchedulerJob tarefa = Executa(Extracao, parametros, true);
+            Assert.Equal(2L, Convert.ToInt64(Valor("SELECT COUNT(*) FROM ETL_MATERIAL")));
+            Assert.Contains("Importados: '3'", Painel(tarefa, "EPP_LOG_RESUMO"));
         }
 
         [Fact]

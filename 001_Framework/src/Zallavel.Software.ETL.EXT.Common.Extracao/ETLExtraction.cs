@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Text;
+using System.Threading.Tasks;
 using Zallavel.Software.ETL.EXT.Common.SAPClasses;
 using Zallavel.Software.ETL.EXT.Common.SAPConnector30;
 using Zallavel.Software.Framework.BaseClasses;
@@ -107,6 +110,9 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
         /// <summary>Fontes já pegas pelas threads de uma execução (as threads compartilham os parâmetros da tarefa).</summary>
         private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<JobParams, HashSet<string>> _fontesDaExecucao =
             new System.Runtime.CompilerServices.ConditionalWeakTable<JobParams, HashSet<string>>();
+        /// <summary>Leituras feitas pela contagem dos registros da origem, usadas pelo primeiro processamento de cada fonte.</summary>
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<JobParams, Dictionary<string, Leitura>> _leiturasDaContagem =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<JobParams, Dictionary<string, Leitura>>();
         private const string MensagemLimite = "O processo de extração ultrapassou o limite de erros e o processo será abortado";
 
         private readonly ExtracaoDataSet _mapa = new ExtracaoDataSet();
@@ -279,9 +285,12 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
             if (_rfcConectorSAP == null)
                 return null;
             long total = 0;
+            Dictionary<string, Leitura> leituras = _leiturasDaContagem.GetOrCreateValue(_jobParams);
             foreach (DataRow fonte in _mapa.Tables["FonteDeDados"].Rows)
             {
                 Leitura leitura = LerSAP(fonte);
+                lock (leituras)
+                    leituras[Chave(fonte)] = leitura;
                 total += leitura.Linhas.Rows.Count + leitura.Pendentes;
                 if (ContApenasCapa)
                     break;
@@ -326,37 +335,38 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
                     if (!(p.Value is byte[]))
                         LogDetail(string.Format("Parâmetro '{0}' = '{1}'", p.Name, p.Value));
             long pendentes = 0;
-            IETLServerDataAccess destino = DataAccess.CreateNewDataAccess(Convert.ToString(Param("ConnectionDest") ?? "zallavel"));
+            string conexaoDestino = Convert.ToString(Param("ConnectionDest") ?? "zallavel");
+            int simultaneas = paralelo || !Convert.ToBoolean(Param("MultipleThreads") ?? false) ? 1 : Convert.ToInt32(Param("MaxSimultaneousThreads") ?? 1);
+            if (simultaneas > 1)
+            {
+                Log(string.Format("Processando as fontes em até '{0}' threads simultâneas.", simultaneas));
+                try
+                {
+                    Parallel.ForEach(_mapa.Tables["FonteDeDados"].Rows.Cast<DataRow>(), new ParallelOptions { MaxDegreeOfParallelism = simultaneas }, (fonte, estado) =>
+                    {
+                        long? pendentesFonte = ProcessarFonte(fonte, false, null, conexaoDestino);
+                        if (pendentesFonte == null)
+                            estado.Stop();
+                        else
+                            lock (_lock)
+                                pendentes += (long)pendentesFonte;
+                    });
+                }
+                catch (AggregateException ex)
+                {
+                    ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                }
+                return pendentes;
+            }
+            IETLServerDataAccess destino = DataAccess.CreateNewDataAccess(conexaoDestino);
             try
             {
                 foreach (DataRow fonte in _mapa.Tables["FonteDeDados"].Rows)
                 {
-                    string chave = string.Format("{0}.{1}", fonte["Funcao"], fonte["TabelaEntrada"]);
-                    if (TablesProcessed.Contains(chave))
-                        continue;
-                    HashSet<string> pegas = _fontesDaExecucao.GetOrCreateValue(_jobParams);
-                    if (paralelo)
-                        lock (pegas)
-                            if (!pegas.Add(chave))
-                                continue;
-                    if (Suspensa())
-                    {
-                        Log("Tarefa suspensa: a extração para e continua desta tabela na próxima execução.");
+                    long? pendentesFonte = ProcessarFonte(fonte, paralelo, destino, conexaoDestino);
+                    if (pendentesFonte == null)
                         break;
-                    }
-                    Log(string.Format("Lendo '{0}' da função '{1}'...", fonte["TabelaEntrada"], fonte["Funcao"]));
-                    Leitura leitura = LerSAP(fonte);
-                    pendentes += leitura.Pendentes;
-                    long gravados = Gravar(fonte, leitura.Linhas, destino);
-                    lock (_lock)
-                    {
-                        ProcessedRecords += leitura.Linhas.Rows.Count;
-                        ImportedRecords += gravados;
-                        if (fonte.Table.Rows.IndexOf(fonte) == 0)
-                            RecordsProcessCapa = (RecordsProcessCapa ?? 0) + leitura.Linhas.Rows.Count;
-                        TablesProcessed.Add(chave);
-                    }
-                    Log(string.Format("'{0}': {1} registro(s) lido(s), {2} gravado(s) em '{3}'.", fonte["TabelaEntrada"], leitura.Linhas.Rows.Count, gravados, fonte["TabelaSaida"]));
+                    pendentes += (long)pendentesFonte;
                 }
             }
             finally
@@ -364,6 +374,67 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
                 destino.CloseConnection();
             }
             return pendentes;
+        }
+
+        private static string Chave(DataRow fonte)
+        {
+            return string.Format("{0}.{1}", fonte["Funcao"], fonte["TabelaEntrada"]);
+        }
+
+        /// <summary>
+        /// Lê uma fonte e grava suas linhas (com a conexão de destino dada, ou numa própria); devolve os registros que
+        /// ficaram pendentes no SAP, ou null quando a tarefa foi suspensa. A fonte só conta como processada quando não
+        /// ficou nada pendente: senão é lida de novo na próxima passagem.
+        /// </summary>
+        private long? ProcessarFonte(DataRow fonte, bool paralelo, IETLServerDataAccess destino, string conexaoDestino)
+        {
+            string chave = Chave(fonte);
+            lock (_lock)
+                if (TablesProcessed.Contains(chave))
+                    return 0;
+            HashSet<string> pegas = _fontesDaExecucao.GetOrCreateValue(_jobParams);
+            if (paralelo)
+                lock (pegas)
+                    if (!pegas.Add(chave))
+                        return 0;
+            if (Suspensa())
+            {
+                Log("Tarefa suspensa: a extração para e continua desta tabela na próxima execução.");
+                return null;
+            }
+            Log(string.Format("Lendo '{0}' da função '{1}'...", fonte["TabelaEntrada"], fonte["Funcao"]));
+            Leitura leitura;
+            Dictionary<string, Leitura> leituras = _leiturasDaContagem.GetOrCreateValue(_jobParams);
+            lock (leituras)
+                if (leituras.TryGetValue(chave, out leitura))
+                    leituras.Remove(chave);
+            if (leitura == null)
+                leitura = LerSAP(fonte);
+            IETLServerDataAccess conexao = destino ?? DataAccess.CreateNewDataAccess(conexaoDestino);
+            long gravados;
+            try
+            {
+                gravados = Gravar(fonte, leitura.Linhas, conexao);
+            }
+            finally
+            {
+                if (destino == null)
+                    conexao.CloseConnection();
+            }
+            lock (_lock)
+            {
+                ProcessedRecords += leitura.Linhas.Rows.Count;
+                ImportedRecords += gravados;
+                if (fonte.Table.Rows.IndexOf(fonte) == 0)
+                    RecordsProcessCapa = (RecordsProcessCapa ?? 0) + leitura.Linhas.Rows.Count;
+                if (leitura.Pendentes == 0)
+                    TablesProcessed.Add(chave);
+            }
+            if (paralelo && leitura.Pendentes > 0)
+                lock (pegas)
+                    pegas.Remove(chave);
+            Log(string.Format("'{0}': {1} registro(s) lido(s), {2} gravado(s) em '{3}'.", fonte["TabelaEntrada"], leitura.Linhas.Rows.Count, gravados, fonte["TabelaSaida"]));
+            return leitura.Pendentes;
         }
 
         /// <summary>
@@ -396,13 +467,16 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
                     ContaErro(string.Format("{0} linha {1}", entrada, i + 1), ex.Message, Texto(linha));
                 }
             }
-            DataTable erros = destino.BatchInsert(tabela, Convert.ToBoolean(Param("ContinueOnError") ?? true));
+            bool continuar = Convert.ToBoolean(Param("ContinueOnError") ?? true);
+            DataTable erros = destino.BatchInsert(tabela, continuar);
             foreach (DataRow erro in erros.Rows)
             {
                 int linha = Convert.ToInt32(erro["LineRegister"]);
                 ContaErro(string.Format("{0} gravação {1}", saida, linha + 1), (string)erro["Message"], linha < origem.Count ? Texto(origem[linha]) : string.Empty);
             }
-            return tabela.Rows.Count - erros.Rows.Count;
+            // sem ContinueOnError a gravação para na linha que falhou: as seguintes não chegam ao destino
+            int tentadas = continuar || erros.Rows.Count == 0 ? tabela.Rows.Count : Convert.ToInt32(erros.Rows[erros.Rows.Count - 1]["LineRegister"]) + 1;
+            return tentadas - erros.Rows.Count;
         }
 
         private void ContaErro(string possicao, string erro, string dado)
