@@ -54,7 +54,7 @@ namespace Zallavel.Software.ETL.EXT.Tests
             Assert.Equal(0, eo.SearchSAPRFC(Sap, "NADA").Rows.Count);
             Assert.True(eo.TestConnectionSAPRFC(Sap));
             Assert.Contains("incorrect", Assert.Throws<ERPException>(() => eo.TestConnectionSAPRFC(Sap.Replace("segredo", "x"))).Message);
-            Assert.Contains("not found", Assert.Throws<ERPException>(() => eo.GetVersionMapSAP(Sap, "Z_NAO_EXISTE")).Message);
+            Assert.Contains("FU_NOT_FOUND", Assert.Throws<ERPException>(() => eo.GetVersionMapSAP(Sap, "Z_NAO_EXISTE")).Message);
             Assert.True(eo.TestConnectionRFC("ASHOST=127.0.0.1 USER=ETL PASSWD=bcTS0KeqYPA= SYSNR=00 CLIENT=800 LANGUAGE=PT", false));
             Assert.Equal("2.1", eo.GetVersionMapSAP(Sap, "Z_ETL_MATERIAIS").Trim());
             Assert.Equal("1.0", eo.GetVersionMapSAP(Sap, "Z_ETL_ECO"));

@@ -37,9 +37,27 @@ namespace Zallavel.Software.ETL.EXT.Tests
             Assert.Equal(12, ado.Rows[0]["QTD"]);
             Assert.Equal("Z_OUTRA", ado.Rows[1]["FUNCNAME"]);
 
+            // edição cancelada numa linha antiga não apaga a última incluída
+            ((System.ComponentModel.IEditableObject)r).BeginEdit();
+            ((System.ComponentModel.IEditableObject)r).CancelEdit();
+            Assert.Equal(2, t.RowCount);
+
             Assert.Throws<Zallavel.Software.ETL.EXT.Common.Extracao.ERPException>(() => r["QTD"] = "doze");
             Assert.Throws<Exception>(() => t.Rows.Add(new RFCStructure(new RFCTableColumnCollection())));
             Assert.Throws<Exception>(() => { var x = t[0, "NAO_EXISTE"]; });
+        }
+
+        [Fact]
+        public void ColunaDeBytesPelaTabelaInternaDaLibrfc()
+        {
+            RFCTable t = new RFCTable("BYTES");
+            t.Columns.Add("ID", 2, RFCTYPE.BYTE);
+            t.AddRow()["ID"] = new byte[] { 1, 2 };
+            t.Handle();
+            Assert.Equal(1, t.GetItFill());
+            Assert.Equal(new byte[] { 1, 2 }, t.ToADOTable(new[] { "ID" }).Rows[0]["ID"]);
+            t.Handle();
+            t.Dispose();
         }
 
         [Fact]

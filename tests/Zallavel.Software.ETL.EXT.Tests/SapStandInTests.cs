@@ -31,6 +31,15 @@ namespace Zallavel.Software.ETL.EXT.Tests
                 Assert.Equal("800", con.Client);
                 Assert.Equal("P", con.Language);
                 Assert.True(con.Ping());
+                using (RFCFunction si = RFCStandardFunction.GetSystemInfoFunction(false))
+                {
+                    si.Connection = con;
+                    si.Execute();
+                    RFCStructure sistema = si.Imports["RFCSI_EXPORT"].ToStructure();
+                    Assert.Equal("standin", sistema["RFCHOST"]);
+                    Assert.Equal("ZAL", sistema["RFCSYSID"]);
+                    Assert.Equal("MARIADB", sistema["RFCDBSYS"]);
+                }
                 con.Close();
                 Assert.False(con.Ping());
             }
@@ -68,7 +77,7 @@ namespace Zallavel.Software.ETL.EXT.Tests
             using (R3Connection con = Abre())
             {
                 RFCFunction f = con.CreateFunction("Z_ETL_ECO");
-                f.Exports["I_TEXTO"].ParamValue = "Ação";
+                f.Exports["I_TEXTO"] = new RFCParameter("I_TEXTO", RFCTYPE.CHAR, 20, 0, "Ação");
                 f.Exports["I_NUMERO"].ParamValue = "42";
                 f.Exports["I_DATA"].ParamValue = "20261210";
                 f.Exports["I_INTEIRO"].ParamValue = -7;
@@ -89,6 +98,14 @@ namespace Zallavel.Software.ETL.EXT.Tests
                 Assert.Equal(0.01m, e["VALOR"]);
                 Assert.Equal(0.5, e["TAXA"]);
                 Assert.Equal("20260101", e["DATA"]);
+
+                // estrutura criada por nome e tipo, colunas lidas do dicionário
+                RFCFunction g = new RFCFunction(con, "Z_ETL_ECO", 1, "T1");
+                g.Exports.Add("I_TIPOS", RFCTYPE.STRUCTURE).RetrieveColumnsByStructure(con, "ZETL_TIPOS", false);
+                g.Imports.Add("E_TIPOS", RFCTYPE.STRUCTURE).RetrieveColumnsByStructure(con, "ZETL_TIPOS", false);
+                g.Exports["I_TIPOS"].ToStructure()["TEXTO"] = "por nome";
+                g.Execute();
+                Assert.Equal("por nome", g.Imports["E_TIPOS"].ToStructure()["TEXTO"]);
                 con.Close();
             }
         }
@@ -127,7 +144,7 @@ namespace Zallavel.Software.ETL.EXT.Tests
                 var ex = Assert.Throws<ERPException>(() => f.Execute());
                 Assert.Contains("NENHUM_MATERIAL", ex.Message);
 
-                ex = Assert.Throws<ERPException>(() => con.CreateFunction("Z_NAO_EXISTE").Execute());
+                ex = Assert.Throws<ERPException>(() => con.CreateFunction("Z_NAO_EXISTE"));
                 Assert.Contains("Z_NAO_EXISTE", ex.Message);
                 con.Close();
             }
@@ -179,6 +196,12 @@ namespace Zallavel.Software.ETL.EXT.Tests
                     Assert.Equal(2, f.Imports["TOTAL"].ParamValue);
                     Assert.Equal(16.5m, f.Imports["ESTOQUE"].ParamValue);
                     Assert.Equal(1890.5, f.Tables["MATERIAIS"][0, "PRECO"]);
+
+                    RFCFunction centros = con.CreateFunction("Z_ETL_CENTROS");
+                    centros.Tables["CENTROS"].AddRow()["WERKS"] = "9999";
+                    centros.Exports["WERKS"].ParamValue = "9999";
+                    centros.Execute();
+                    Assert.Equal(0, centros.Tables["CENTROS"].RowCount);
 
                     f.Exports["MTART"].ParamValue = "NADA";
                     var ex = Assert.Throws<ERPException>(() => f.Execute());

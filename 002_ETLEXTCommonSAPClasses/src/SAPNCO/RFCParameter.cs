@@ -225,6 +225,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 			ret.RetrieveColumnsByStructure( StructureName, Connection, debug );
             RFCStructure s = new RFCStructure(ret);
             _value = s;
+            _len = ret.FixedLength;
         }
 
         /// <summary>
@@ -351,7 +352,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                         _type.ToString());
 
                 _value = value;
-                _reference = IntPtr.Zero;
+                FreeReference();
             }
         }
 
@@ -505,6 +506,8 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
         {
             if (_reference != IntPtr.Zero)
             {
+                Marshal.FreeHGlobal(_reference);
+                _reference = IntPtr.Zero;
             }
         }
 
@@ -534,14 +537,14 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                 int z = InteropFunctions.lstrlen(y);
                 if (z == 0)
                 {
-                    ParamValue = "";
+                    _value = "";
                 }
                 else
                 {
                     byte[] _tmpbytes = new Byte[z];
 
                     Marshal.Copy(y, _tmpbytes, 0, z);
-                    ParamValue = Encoding.UTF8.GetString(_tmpbytes);
+                    _value = Encoding.UTF8.GetString(_tmpbytes);
                 }
             }
             // ITABs
@@ -550,7 +553,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                 IntPtr y = Marshal.ReadIntPtr(ptr1);
                 int z = InteropFunctions.lstrlen(y);
                 if (z == 0)
-                    ParamValue = "";
+                    ((RFCTable)ParamValue).EmptyMethod("");
                 else
                 {
                     byte[] _tmpbytes = new Byte[z];
@@ -724,7 +727,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                 {
                     if (this[i].Name == name)
                     {
-                        this[i].ParamValue = value;
+                        this[i].ParamValue = value.ParamValue;
                         return;
                     }
                 }

@@ -126,17 +126,18 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
             request.Method = "POST";
 
             // Create a request stream
-            Stream requestStream = request.GetRequestStream();
-
-            // Write the request XML to the output stream (avoiding the extra copy)
-            this.WriteRequestToStream(requestStream);
-            if (_connection.Logging)
+            using (Stream requestStream = request.GetRequestStream())
             {
-                this.SaveLastRequest();
-            }
+                // Write the request XML to the output stream (avoiding the extra copy)
+                this.WriteRequestToStream(requestStream);
+                if (_connection.Logging)
+                {
+                    this.SaveLastRequest();
+                }
 
-            // Important: close the stream
-            requestStream.Close();
+                // Important: close the stream
+                requestStream.Close();
+            }
 
             try
             {
@@ -162,11 +163,11 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
             }
 
             // Create a reader
-            StreamReader responseStreamReader = new StreamReader(response.GetResponseStream());
             XmlDocument XmlDoc = new XmlDocument();
             XmlDoc.XmlResolver = null;
-            _LastResponse = responseStreamReader.ReadToEnd();
-            response.Close();
+            using (response)
+            using (StreamReader responseStreamReader = new StreamReader(response.GetResponseStream()))
+                _LastResponse = responseStreamReader.ReadToEnd();
 
             if (_connection.Logging)
                 this.SaveLastResponse();
@@ -323,6 +324,13 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                         }
                     }
                 }
+            }
+            else
+            {
+                // Empty table returned
+                foreach (RFCTable tb in _function.Tables)
+                    if (tb.Name == node.Name)
+                        tb.Rows.Clear();
             }
         }
 

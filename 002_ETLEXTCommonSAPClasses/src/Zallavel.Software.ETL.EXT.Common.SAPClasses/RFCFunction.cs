@@ -534,7 +534,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                                             EstruturaTabelasPath = EstruturaTabelasPath.Replace("/PWSATI/", "");
                                         EstruturaTabelasPath = string.Format("EstruturaTabelasRFC_{0} ({1}).xml", EstruturaTabelasPath.Replace("/", "-").ToString(), DateTime.Now.ToString("ddMMyyyy-HHmmss_") + Thread.CurrentThread.ManagedThreadId);
 
-                                        ETLUtils.GetTempFileName(EstruturaTabelasPath);
+                                        EstruturaTabelasPath = ETLUtils.GetTempFileName(EstruturaTabelasPath);
                                         if (File.Exists(EstruturaTabelasPath))
                                         {
                                             File.Delete(EstruturaTabelasPath);
@@ -698,7 +698,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
             string result = string.Empty;
             string pathErro = string.Empty;
 
-            if (_timeOutSap < 0)
+            if (_timeOutSap <= 0)
                 timeOutExecute = 180000;
             else
                 timeOutExecute = _timeOutSap * 60000;
@@ -779,6 +779,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 				{
 					if (Connection.MultithreadingEnvironment)
 					{
+						Monitor.Enter(Connection);
 						while (Connection.IsBusy)
 						{
 							Thread.Sleep(new TimeSpan(100));
@@ -842,6 +843,8 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                 finally
 				{
 					Connection._isBusy=false;
+					if (Connection.MultithreadingEnvironment)
+						Monitor.Exit(Connection);
 				}
 			}
 			else

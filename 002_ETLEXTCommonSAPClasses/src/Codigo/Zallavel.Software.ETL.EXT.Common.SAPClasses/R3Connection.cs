@@ -96,7 +96,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
                         nomearquivoTemp = string.Format("EstruturasTabelasFunc_{0} ({1}).xml", nomearquivoTemp.ToString(),
                               DateTime.Now.ToString("ddMMyyyy-HHmmss_") + Thread.CurrentThread.ManagedThreadId);
-                        ETLUtils.GetTempFileName(nomearquivoTemp);
+                        nomearquivoTemp = ETLUtils.GetTempFileName(nomearquivoTemp);
                         if (File.Exists(nomearquivoTemp))
                         {
                             File.Delete(nomearquivoTemp);
@@ -208,6 +208,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
             catch (Exception ex)
             {
                 messagemArquivoLog.AppendLine("Error: " + ex.Message);
+                throw;
             }
             finally
             {
@@ -277,7 +278,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
             nomearquivoTemp = "RFC_CONNECTION_ATRIBUT";
             nomearquivoTemp = string.Format("{0} ({1}).xml", nomearquivoTemp.ToString(),
                 DateTime.Now.ToString("ddMMyyyy-HHmmss_") + Thread.CurrentThread.ManagedThreadId);
-            ETLUtils.GetTempFileName(nomearquivoTemp);
+            nomearquivoTemp = ETLUtils.GetTempFileName(nomearquivoTemp);
             if (File.Exists(nomearquivoTemp))
             {
                 File.Delete(nomearquivoTemp);
@@ -285,36 +286,36 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
             if (!string.IsNullOrEmpty(nomearquivoTemp))
             {
-                messagemArquivoLog.AppendLine(string.Format("<dest>{0}<dest>", _attributes.dest));
+                messagemArquivoLog.AppendLine(string.Format("<dest>{0}</dest>", _attributes.dest));
 
-                messagemArquivoLog.AppendLine(string.Format("<own_host>{0}<own_host>", _attributes.own_host));
+                messagemArquivoLog.AppendLine(string.Format("<own_host>{0}</own_host>", _attributes.own_host));
 
-                messagemArquivoLog.AppendLine(string.Format("<partner_host>{0}<partner_host>", _attributes.partner_host));
+                messagemArquivoLog.AppendLine(string.Format("<partner_host>{0}</partner_host>", _attributes.partner_host));
 
-                messagemArquivoLog.AppendLine(string.Format("<systnr>{0}<systnr>", _attributes.systnr));
+                messagemArquivoLog.AppendLine(string.Format("<systnr>{0}</systnr>", _attributes.systnr));
 
-                messagemArquivoLog.AppendLine(string.Format("<sysid>{0}<sysid>", _attributes.sysid));
+                messagemArquivoLog.AppendLine(string.Format("<sysid>{0}</sysid>", _attributes.sysid));
 
-                messagemArquivoLog.AppendLine(string.Format("<client>{0}<client>", _attributes.client));
-                messagemArquivoLog.AppendLine(string.Format("<user>{0}<user>", _attributes.user));
-                messagemArquivoLog.AppendLine(string.Format("<language>{0}<language>", _attributes.language));
-                messagemArquivoLog.AppendLine(string.Format("<trace>{0}<trace>", _attributes.trace));
-                messagemArquivoLog.AppendLine(string.Format("<ISO_language>{0}<ISO_language>", _attributes.ISO_language));
-                messagemArquivoLog.AppendLine(string.Format("<own_codepage>{0}<own_codepage>", _attributes.own_codepage));
-                messagemArquivoLog.AppendLine(string.Format("<partner_codepage>{0}<partner_codepage>", _attributes.partner_codepage));
-                messagemArquivoLog.AppendLine(string.Format("<rfc_role>{0}<rfc_role>", _attributes.rfc_role));
-                messagemArquivoLog.AppendLine(string.Format("<own_type>{0}<own_type>", _attributes.own_type));
-                messagemArquivoLog.AppendLine(string.Format("<own_rel>{0}<own_rel>", _attributes.own_rel));
-                messagemArquivoLog.AppendLine(string.Format("<partner_type>{0}<partner_type>", _attributes.partner_type));
-                messagemArquivoLog.AppendLine(string.Format("<partner_rel>{0}<partner_rel>", _attributes.partner_rel));
-                messagemArquivoLog.AppendLine(string.Format("<kernel_rel>{0}<kernel_rel>", _attributes.kernel_rel));
-                messagemArquivoLog.AppendLine(string.Format("<CPIC_convid>{0}<CPIC_convid>", _attributes.CPIC_convid));
-                messagemArquivoLog.AppendLine(string.Format("<password_sate>{0}<password_sate>", _attributes.password_sate));
-                messagemArquivoLog.AppendLine(string.Format("<own_codepage_pcs>{0}<own_codepage_pcs>", _attributes.own_codepage_pcs));
-                messagemArquivoLog.AppendLine(string.Format("<pcs>{0}<pcs>", _attributes.pcs));
-                messagemArquivoLog.AppendLine(string.Format("<real_partner_codepage>{0}<real_partner_codepage>", _attributes.real_partner_codepage));
-                messagemArquivoLog.AppendLine(string.Format("<progname>{0}<progname>", _attributes.progname));
-                messagemArquivoLog.AppendLine(string.Format("<reserved>{0}<reserved>", _attributes.reserved));
+                messagemArquivoLog.AppendLine(string.Format("<client>{0}</client>", _attributes.client));
+                messagemArquivoLog.AppendLine(string.Format("<user>{0}</user>", _attributes.user));
+                messagemArquivoLog.AppendLine(string.Format("<language>{0}</language>", _attributes.language));
+                messagemArquivoLog.AppendLine(string.Format("<trace>{0}</trace>", _attributes.trace));
+                messagemArquivoLog.AppendLine(string.Format("<ISO_language>{0}</ISO_language>", _attributes.ISO_language));
+                messagemArquivoLog.AppendLine(string.Format("<own_codepage>{0}</own_codepage>", _attributes.own_codepage));
+                messagemArquivoLog.AppendLine(string.Format("<partner_codepage>{0}</partner_codepage>", _attributes.partner_codepage));
+                messagemArquivoLog.AppendLine(string.Format("<rfc_role>{0}</rfc_role>", _attributes.rfc_role));
+                messagemArquivoLog.AppendLine(string.Format("<own_type>{0}</own_type>", _attributes.own_type));
+                messagemArquivoLog.AppendLine(string.Format("<own_rel>{0}</own_rel>", _attributes.own_rel));
+                messagemArquivoLog.AppendLine(string.Format("<partner_type>{0}</partner_type>", _attributes.partner_type));
+                messagemArquivoLog.AppendLine(string.Format("<partner_rel>{0}</partner_rel>", _attributes.partner_rel));
+                messagemArquivoLog.AppendLine(string.Format("<kernel_rel>{0}</kernel_rel>", _attributes.kernel_rel));
+                messagemArquivoLog.AppendLine(string.Format("<CPIC_convid>{0}</CPIC_convid>", _attributes.CPIC_convid));
+                messagemArquivoLog.AppendLine(string.Format("<password_sate>{0}</password_sate>", _attributes.password_sate));
+                messagemArquivoLog.AppendLine(string.Format("<own_codepage_pcs>{0}</own_codepage_pcs>", _attributes.own_codepage_pcs));
+                messagemArquivoLog.AppendLine(string.Format("<pcs>{0}</pcs>", _attributes.pcs));
+                messagemArquivoLog.AppendLine(string.Format("<real_partner_codepage>{0}</real_partner_codepage>", _attributes.real_partner_codepage));
+                messagemArquivoLog.AppendLine(string.Format("<progname>{0}</progname>", _attributes.progname));
+                messagemArquivoLog.AppendLine(string.Format("<reserved>{0}</reserved>", _attributes.reserved));
             }
 
             try
@@ -647,6 +648,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                         if (_connectionPooling)
                         {
                             // confirm no other connection object for this handle 
+                            lock (_connections)
                             for (int i = 0; i < _connections.Count; i++)
                             {
                                 R3Connection cidx = (R3Connection)_connections[i];
@@ -903,6 +905,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
 			if (_connectionPooling)
 			{
+				lock (_connections)
 				for (int i = 0; i < _connections.Count; i++)
 				{
 					R3Connection cidx = (R3Connection)_connections[i];
@@ -924,7 +927,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 					throw new Zallavel.Software.ETL.EXT.Common.Extracao.ERPException(_errorInfo.message.ToString());
 				}
 
-				if (ConnectionString.IndexOf("GETSSO2") > 0)
+				if (ConnectionString.IndexOf("GETSSO2") >= 0)
 				{
 					return;
 				}
@@ -978,7 +981,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 			if (!_connections.Contains(this))
 			{
 				this.ConnectionString = ConnectionString;
-				if (_connectionPooling) _connections.Add(this);
+				if (_connectionPooling) lock (_connections) _connections.Add(this);
 			}
 		}
 

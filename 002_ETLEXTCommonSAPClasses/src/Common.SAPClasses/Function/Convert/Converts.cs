@@ -228,6 +228,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
                 if (status != 0)
                 {
+                    DestroyPointer(pStorage);
                     throw new ERPException("RfcConvertCharToBcd returned " + status.ToString() + " Source: " + valor);
                 }
 
@@ -283,7 +284,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                     }
                     catch (System.Exception)
                     {
-                        return new IntPtr(10);
+                        throw;
                     }
                 }
             }
@@ -312,7 +313,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                 campo, Offset, Length, Decimals, dados);
 
             Int32 ret;
-            IntPtr pStorage;
+            IntPtr pStorage = IntPtr.Zero;
             StringBuilder stBuilder;
 
             try
@@ -328,7 +329,12 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                     string.Format("Falha na Conversão  InteropFunctions.RfcConvertBcdToChar dos dados: ({0}) - Erro: '{1}' - StackTrace: '{2}'", Teste, e.Message, e.StackTrace) +
                        CultureInfoText()
                     , EventLogEntryType.Error);
-                return 0;
+                throw;
+            }
+            finally
+            {
+                if (pStorage != IntPtr.Zero)
+                    DestroyPointer(pStorage);
             }
 
             if (ret != 0)
@@ -722,15 +728,15 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         public static extern int GetLocaleInfo(int Locale, int LCType,
-          [In, MarshalAs(UnmanagedType.LPWStr)] String lpLCData, int cchData);
+          [Out] StringBuilder lpLCData, int cchData);
 
         private static string GetWinCountryRegionName(CultureInfo ci)
         {
             int Sz = GetLocaleInfo(ci.LCID, LOCALE_SENGCOUNTRY, null, 0);
-            string Result = new string(' ', Sz);
+            StringBuilder Result = new StringBuilder(Sz);
             int Done = GetLocaleInfo(ci.LCID, LOCALE_SENGCOUNTRY, Result, Sz);
             if (Done != 0)
-                return Result;
+                return Result.ToString();
             else
                 return String.Empty;
         }

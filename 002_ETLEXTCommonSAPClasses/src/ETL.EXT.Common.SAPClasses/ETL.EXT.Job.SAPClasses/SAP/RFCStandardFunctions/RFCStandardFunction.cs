@@ -15,9 +15,8 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
             STRUCT.Add("RFCCHARTYP",isUnicode == true ? 8 : 4, 0, RFCTYPE.CHAR);
             STRUCT.Add("RFCINTTYP", isUnicode == true ? 6 : 3, 0, RFCTYPE.CHAR);
             STRUCT.Add("RFCFLOTYP", isUnicode == true ? 6 : 3, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCDEST",   isUnicode == true ? 6 : 3, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCHOST",   isUnicode == true ? 64 : 32, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCDATABS", isUnicode == true ? 16 : 8, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCDEST",   isUnicode == true ? 64 : 32, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCHOST",   isUnicode == true ? 16 : 8, 0, RFCTYPE.CHAR);
             STRUCT.Add("RFCSYSID",  isUnicode == true ? 16 : 8, 0, RFCTYPE.CHAR);
             STRUCT.Add("RFCDATABS", isUnicode == true ? 16 : 8, 0, RFCTYPE.CHAR);
             STRUCT.Add("RFCDBHOST", isUnicode == true ? 64 : 32, 0, RFCTYPE.CHAR);

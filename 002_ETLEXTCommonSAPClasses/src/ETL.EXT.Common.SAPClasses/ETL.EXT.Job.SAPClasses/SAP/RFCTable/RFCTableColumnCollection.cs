@@ -81,7 +81,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                                                 filename.Replace("/", "-").ToString(),
                                                 DateTime.Now.ToString("ddMMyyyy-HHmmss_") + Thread.CurrentThread.ManagedThreadId);
 
-				ETLUtils.GetTempFileName(filename);
+				filename = ETLUtils.GetTempFileName(filename);
 
 				//Check if File Exists
 				if (File.Exists(filename))

@@ -79,6 +79,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 				for (int i = 0; i < Columns.Count; i++)
 				{
 					RFCTableColumn column = Columns[i];
+					columnName = column.Name;
 					if (column.Offset > 0)
 						offset = column.Offset;
 
@@ -142,7 +143,9 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 					}
 					else if (column.Type == RFCTYPE.BYTE)
 					{
-						_vallist.Add(Converts.RawBytesToString(bufferValues, offset, column.Length, column.Type));
+						byte[] bytes = new byte[column.Length];
+						Converts.CopyBytes(bufferValues, ref bytes, offset, 0, column.Length);
+						_vallist.Add(bytes);
 					}
 					else if (column.Type == RFCTYPE.BCD)
 					{
