@@ -26,7 +26,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
         private long? _registrosCapa = null;
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         public static extern int GetLocaleInfo(int Locale, int LCType,
-           [In, MarshalAs(UnmanagedType.LPWStr)] string lpLCData, int cchData);
+           [Out] StringBuilder lpLCData, int cchData);
 
         private string _idMapping;
         private int? _timeOutSap = null;
@@ -45,6 +45,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
         private Dictionary<string, List<string>> _msgDetail = new Dictionary<string, List<string>>();
         private List<ETLSchedulerErrosLog> _schedulerErros = new List<ETLSchedulerErrosLog>();
+        private readonly object _lockErros = new object();
         private int _mensagensPendentes;
 
         private delegate void AddLogDetailDelegate(string message);
@@ -171,7 +172,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
             sc.DadoOrigem = dadoOrigem;
             sc.PreencheStatus(status);
 
-            lock (_schedulerErros)
+            lock (_lockErros)
                 _schedulerErros.Add(sc);
         }
 
@@ -194,8 +195,12 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
             if (_schedulerErros != null && _schedulerErros.Count > 0)
             {
-                List<ETLSchedulerErrosLog> schedulerErrosAux = _schedulerErros;
-                _schedulerErros = new List<ETLSchedulerErrosLog>();
+                List<ETLSchedulerErrosLog> schedulerErrosAux;
+                lock (_lockErros)
+                {
+                    schedulerErrosAux = _schedulerErros;
+                    _schedulerErros = new List<ETLSchedulerErrosLog>();
+                }
 
                 erroGravacao = InternalSaveSchedulerErroLog(schedulerErrosAux);
 
@@ -205,9 +210,11 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                         AddLog("Exitem outros Erros que não seram gravados no Banco, pois ultrapassaram o Limite configurado.");
                     else
                     {
-                        schedulerErrosAux = _schedulerErros;
-
-                        _schedulerErros = new List<ETLSchedulerErrosLog>();
+                        lock (_lockErros)
+                        {
+                            schedulerErrosAux = _schedulerErros;
+                            _schedulerErros = new List<ETLSchedulerErrosLog>();
+                        }
 
                         if (InternalSaveSchedulerErroLog(schedulerErrosAux))
                             erroGravacao = true;
@@ -215,7 +222,8 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                 }
 
                 schedulerErrosAux.Clear();
-                _schedulerErros.Clear();
+                lock (_lockErros)
+                    _schedulerErros.Clear();
             }
             else
                 AddLog("Nenhuma informação de Erro foi enviada para ser gravada no Banco.");
@@ -518,9 +526,9 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
         private static string GetWinCountryRegionName(CultureInfo ci)
         {
             int size = GetLocaleInfo(ci.LCID, LOCALE_SENGCOUNTRY, null, 0);
-            var regionName = new string(' ', size);
+            var regionName = new StringBuilder(size);
             int result = GetLocaleInfo(ci.LCID, LOCALE_SENGCOUNTRY, regionName, size);
-            if (result != 0) return regionName;
+            if (result != 0) return regionName.ToString();
             else return string.Empty;
         }
         #endregion .: Private Methods :.
@@ -1316,7 +1324,8 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                 parameters.AddParameter("SCD_TASKSTATUS", Operator.Different, "2", Condition.None);
 
                 DataTable schedulerTable = Scheduler.Select("PWF_SCHEDULER", "SELECT SCD_TASKID FROM PWF_SCHEDULER ", parameters);
-                if (schedulerTable != null && schedulerTable.Rows != null && schedulerTable.Rows.Count > 0)
+                if ((schedulerTable != null && schedulerTable.Rows != null && schedulerTable.Rows.Count > 0)
+                    || !Scheduler.Exists("PWF_SCHEDULER", new[] { "SCD_TASKID" }, new object[] { taskId }))
                 {
                     parameters = new ParameterList();
                     parameters.AddParameter("ITG_PAINEL_PROCESSO.TASK_ID", Operator.Equal, taskId, Condition.None);
@@ -1910,11 +1919,10 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
                         if (string.IsNullOrEmpty(execErrorMessage))
                         {
-                            if (processado < registrosSAP)
-                                registrosSAP = processado;
-
                             lock (Extracao)
                             {
+                                if (processado < registrosSAP)
+                                    registrosSAP = processado;
                                 Extracao.ImportedRecords = ExtracaoAux.ImportedRecords + Extracao.ImportedRecords;
                                 Extracao.ProcessedRecords = ExtracaoAux.ProcessedRecords + Extracao.ProcessedRecords;
                                 Extracao.AddRecordsProcessCapa(Extracao.RecordsProcessCapa, ExtracaoAux.RecordsProcessCapa);
@@ -1923,7 +1931,8 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                         else
                         {
                             AddLog(execErrorMessage);
-                            exceptionList.Add(execErrorMessage);
+                            lock (exceptionList)
+                                exceptionList.Add(execErrorMessage);
                         }
                     });
 
@@ -2118,6 +2127,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                                 {
                                     Trace("Está tarefa não será executa o Agrupamento foi Supenso.");
                                     ltaskParamOk = false;
+                                    throw new Exception("Agrupamento Supenso.");
                                 }
 
                                 DateTime dtScheduleDate;
@@ -2157,7 +2167,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                                         }
                                     }
                                 }
-                                else if (dtScheduleDate > dtScheduleExtr.Add(CurrentSchedulerJob.Scd_ScheduleTime.TimeOfDay))
+                                else if (dtScheduleDate > dtScheduleExtr)
                                 {
                                     string msg = string.Format("Este Agrupamento foi Finalizado antes do inicio desta tarefa aguardando a proxima execução: '{0}'.", dtScheduleExtr.ToString());
                                     AddLog(msg);
@@ -2268,7 +2278,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                                         throw new Exception("Agrupamento Supenso.");
                                     }
                                 }
-                                else if (dtScheduleDate > dtScheduleExtr.Add(CurrentSchedulerJob.Scd_ScheduleTime.TimeOfDay))
+                                else if (dtScheduleDate > dtScheduleExtr)
                                 {
                                     string msg = string.Format("Este Agrupamento foi Finalizado antes do inicio desta tarefa aguardando a proxima execução: '{0}'.", dtScheduleExtr.ToString());
                                     AddLog(msg);
@@ -2296,8 +2306,9 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                     throw new Exception("A Extração não será processada. Não foi possível Validar se as Tarefa do Agrupamento pode ser processada.");
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Trace("Falha na validação da Tarefa do Agrupamento - Erro: " + ex.Message);
                 ltaskParamOk = false;
             }
 
@@ -3245,9 +3256,11 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
                 #region Controle Flags Resumo
                 bool possuiWarning = false;
-                bool limiteErrosUltrapassado = false;
+                bool limiteErrosUltrapassado = execaoETLErrorLimit;
                 bool possuiLogDetalhe = false;
-                List<ETLSchedulerErrosLog> errosExtracao = new List<ETLSchedulerErrosLog>(_schedulerErros);
+                List<ETLSchedulerErrosLog> errosExtracao;
+                lock (_lockErros)
+                    errosExtracao = new List<ETLSchedulerErrosLog>(_schedulerErros);
                 #endregion Controle Flags Resumo
 
                 try

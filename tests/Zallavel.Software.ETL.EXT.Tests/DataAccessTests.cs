@@ -42,6 +42,9 @@ namespace Zallavel.Software.ETL.EXT.Tests
             string sql = "SELECT COUNT(*) FROM T GROUP BY A ORDER BY A;";
             DataUtils.AddWhereClause(ref sql, "A = @p0");
             Assert.Equal("SELECT COUNT(*) FROM T WHERE A = @p0 GROUP BY A ORDER BY A", sql);
+            sql = "SELECT * FROM T WHERE A = 1 OR B = 2 ORDER BY A";
+            DataUtils.AddWhereClause(ref sql, "C = @p0");
+            Assert.Equal("SELECT * FROM T WHERE (A = 1 OR B = 2) AND (C = @p0) ORDER BY A", sql);
         }
 
         [Fact]
@@ -81,10 +84,15 @@ namespace Zallavel.Software.ETL.EXT.Tests
             DataTable erros = sda.BatchInsert(repetida);
             Assert.Equal(1, erros.Rows.Count);
             Assert.Contains("Duplicate", (string)erros.Rows[0]["Message"]);
+            // o que já foi gravado não é gravado de novo: só a linha repetida continua pendente
+            Assert.Equal(1, sda.BatchUpdate(repetida).Rows.Count);
+            repetida.Rows.Add(id + "8", "Outro");
+            Assert.Equal(1, sda.BatchUpdate(repetida).Rows.Count);
+            Assert.Equal(1, sda.BatchUpdate(repetida).Rows.Count);
 
             sda.CloseConnection();
             Assert.Equal("Dois alterado", Framework().ExecuteScalar("SELECT ERS_DESC FROM ETL_REMOTE_SYSTEM", p));
-            Assert.Equal(3L, Convert.ToInt64(sda.ExecuteScalar("SELECT COUNT(*) FROM ETL_REMOTE_SYSTEM WHERE ERS_ID LIKE '" + id + "%'")));
+            Assert.Equal(4L, Convert.ToInt64(sda.ExecuteScalar("SELECT COUNT(*) FROM ETL_REMOTE_SYSTEM WHERE ERS_ID LIKE '" + id + "%'")));
             sda.Execute("DELETE FROM ETL_REMOTE_SYSTEM WHERE ERS_ID LIKE '" + id + "%'");
         }
 

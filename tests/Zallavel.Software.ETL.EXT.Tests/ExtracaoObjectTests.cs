@@ -97,10 +97,13 @@ namespace Zallavel.Software.ETL.EXT.Tests
             string cs = Zallavel.Software.Framework.Server.BaseClasses.DataUtils.GetConnectionString(
                 Zallavel.Software.Framework.Server.BaseClasses.DataUtils.LoadDatabaseConfiguration("zallavel"));
             Assert.Equal(1, eo.Select(ETLDatabaseType.MySql, cs, "SELECT 1 AS UM").Rows.Count);
+            long conexoes = Convert.ToInt64(eo.Select("zallavel", "SELECT COUNT(*) AS N FROM information_schema.PROCESSLIST").Rows[0]["N"]);
             Assert.Contains(eo.GetDatabaseSchema("zallavel", "").Rows.Cast(), r => (string)r["TABLE_NAME"] == "ETL_MAPPING");
             DataTable colunas = eo.GetTableSchema("zallavel", "ETL_REMOTE_SYSTEM", "");
             Assert.Equal(new object[] { "ERS_DESC", "ERS_ID" }, new[] { colunas.Rows[0]["COLUMN_NAME"], colunas.Rows[1]["COLUMN_NAME"] });
             Assert.True(eo.GetTableStructure("ETL_MAPPING").Columns.Contains("ETM_XML"));
+            // cada consulta de esquema devolve a sua conexão: nenhuma fica aberta
+            Assert.Equal(conexoes, Convert.ToInt64(eo.Select("zallavel", "SELECT COUNT(*) AS N FROM information_schema.PROCESSLIST").Rows[0]["N"]));
             Assert.True(eo.IsATable("ETL_MAPPING"));
             Assert.False(eo.IsATable("NAO_EXISTE"));
             Assert.False(eo.IsATable("X; DROP TABLE Y"));

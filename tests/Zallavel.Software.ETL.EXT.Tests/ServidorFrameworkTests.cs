@@ -263,6 +263,24 @@ namespace Zallavel.Software.ETL.EXT.Tests
         }
 
         [Fact]
+        public void TarefaDeAgrupamentoSuspensoNaoFicaAguardando()
+        {
+            SchedulerJob grupo = new SchedulerJob
+            {
+                Scd_TaskName = "Agrupamento de teste", Scd_TaskOwner = "ADMIN", Scd_SystemName = "Agrupamento",
+                Usr_Id = "00000000-0000-0000-0000-000000000001", Scd_ScheduleDate = DateTime.Now.AddDays(1)
+            };
+            Scheduler.Current.CreateBasicJob(grupo, new JobParams(), false, null);
+            Scheduler.Current.UpdateTask(grupo.Scd_TaskId, "SCD_TASKSTATUS", ((int)SchedulerJob.ScheduleStatus.Suspended).ToString(), "SCD_SCHEDULEDATE", DateTime.Now.AddMinutes(-1));
+            string grjId = Utils.NewGuid();
+            Valor(string.Format("INSERT INTO ITG_PAINEL_GROUP_JOB (GPP_ID, GPP_TASKID, GRJ_ID) VALUES ('{0}', '{1}', '{2}')", Utils.NewGuid(), grupo.Scd_TaskId, grjId));
+
+            SchedulerJob tarefa = Executa(Extracao, Parametros("GRJ_NOME", "Agrupamento de teste", "GRJ_ID", grjId), true);
+            Assert.Equal("4", Painel(tarefa, "EPP_STATUS"));
+            Assert.Equal(0L, Convert.ToInt64(Valor("SELECT COUNT(*) FROM ETL_MATERIAL")));
+        }
+
+        [Fact]
         public void ExtracaoSemParametrosTerminaComErro()
         {
             SchedulerJob tarefa = Executa(Extracao, new JobParams(), true);

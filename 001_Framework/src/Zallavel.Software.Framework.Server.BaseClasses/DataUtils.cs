@@ -189,7 +189,7 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
                     StringBuilder lista = new StringBuilder();
                     foreach (object valor in Values(p.Value))
                         lista.Append(lista.Length > 0 ? ", " : "").Append(Marker(databaseType, indice++));
-                    sql.Append(p.Name).Append(" IN (").Append(lista).Append(")");
+                    sql.Append(p.Name).Append(" IN (").Append(lista.Length > 0 ? lista.ToString() : "NULL").Append(")");
                 }
                 else
                     sql.Append(p.Name).Append(" ").Append(OperatorText(p.Operation)).Append(" ").Append(Marker(databaseType, indice++));
@@ -243,6 +243,7 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
             string sql = sqlText.TrimEnd().TrimEnd(';').TrimEnd();
             int fim = sql.Length;
             bool temWhere = false;
+            int onde = 0;
             int nivel = 0;
             bool aspas = false;
             for (int i = 0; i < sql.Length; i++)
@@ -254,13 +255,16 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
                 else if (c == ')') nivel--;
                 else if (nivel == 0 && (i == 0 || !char.IsLetterOrDigit(sql[i - 1]) && sql[i - 1] != '_'))
                 {
-                    if (Keyword(sql, i, "WHERE")) temWhere = true;
+                    if (fim == sql.Length && Keyword(sql, i, "WHERE")) { temWhere = true; onde = i + 5; }
                     else if (fim == sql.Length && (Keyword(sql, i, "GROUP") || Keyword(sql, i, "HAVING") || Keyword(sql, i, "ORDER") || Keyword(sql, i, "UNION")))
                         fim = i;
                 }
             }
             string inserir = temWhere ? string.Format(" AND ({0}) ", condition) : string.Format(" WHERE {0} ", condition);
-            sqlText = (sql.Substring(0, fim).TrimEnd() + inserir + sql.Substring(fim)).TrimEnd();
+            string antes = sql.Substring(0, fim).TrimEnd();
+            if (temWhere) // a condição existente entre parênteses: um OR nela não escapa do novo filtro
+                antes = antes.Substring(0, onde) + " (" + antes.Substring(onde).Trim() + ")";
+            sqlText = (antes + inserir + sql.Substring(fim)).TrimEnd();
         }
 
         private static bool Keyword(string sql, int i, string palavra)

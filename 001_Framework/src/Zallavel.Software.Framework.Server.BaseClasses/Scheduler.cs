@@ -297,10 +297,17 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
             }
             finally
             {
-                if (serverJob != null)
-                    UpdateTask(job.Scd_TaskId, "SCD_ENDDATE", DateTime.Now, "SCD_LOG", serverJob.TraceText);
-                else
-                    UpdateTask(job.Scd_TaskId, "SCD_ENDDATE", DateTime.Now);
+                try
+                {
+                    if (serverJob != null)
+                        UpdateTask(job.Scd_TaskId, "SCD_ENDDATE", DateTime.Now, "SCD_LOG", serverJob.TraceText);
+                    else
+                        UpdateTask(job.Scd_TaskId, "SCD_ENDDATE", DateTime.Now);
+                }
+                catch (Exception ex)
+                {
+                    TraceServer.Trace(null, Utils.TraceLevels.Error, "Scheduler", string.Format("Falha ao gravar o fim da tarefa '{0}'.", job.Scd_TaskId), ex.Message);
+                }
                 lock (_running)
                     _running.Remove(job.Scd_TaskId);
             }

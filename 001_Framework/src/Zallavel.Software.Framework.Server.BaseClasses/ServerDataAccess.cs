@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data;
 using System.Data.Common;
@@ -206,6 +207,8 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
             command.CommandText = sqlText;
             if (param != null)
                 AddParameter(command, param);
+            if (_dataBaseException != null)
+                throw _dataBaseException;
             return command;
         }
 
@@ -395,6 +398,7 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
         private DataTable SaveRows(DataTable table, string tableName, bool allRows, bool continueOnError)
         {
             DataTable erros = ErrorTable();
+            List<DataRow> gravadas = new List<DataRow>();
             for (int i = 0; i < table.Rows.Count; i++)
             {
                 DataRow row = table.Rows[i];
@@ -405,6 +409,7 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
                 {
                     using (DbCommand command = RowCommand(row, tableName, state))
                         command.ExecuteNonQuery();
+                    gravadas.Add(row);
                 }
                 catch (Exception ex)
                 {
@@ -413,8 +418,10 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
                         break;
                 }
             }
-            if (erros.Rows.Count == 0 && !allRows)
-                table.AcceptChanges();
+            // cada comando já foi gravado (auto-commit): as linhas gravadas deixam de estar pendentes mesmo com erro em outras
+            if (!allRows)
+                foreach (DataRow row in gravadas)
+                    row.AcceptChanges();
             return erros;
         }
 
@@ -425,7 +432,17 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
 
         public DataTable BatchInsert(DataTable changeTable, bool continueOnError)
         {
-            return Save(changeTable.GetChanges(DataRowState.Added) ?? changeTable.Clone(), changeTable.TableName, continueOnError);
+            DataTable novas = changeTable.GetChanges(DataRowState.Added) ?? changeTable.Clone();
+            List<DataRow> originais = new List<DataRow>();
+            foreach (DataRow row in changeTable.Rows)
+                if (row.RowState == DataRowState.Added)
+                    originais.Add(row);
+            DataTable erros = Save(novas, changeTable.TableName, continueOnError);
+            // as linhas gravadas (aceitas na cópia) também deixam de estar pendentes na tabela original
+            for (int i = 0; i < originais.Count; i++)
+                if (novas.Rows[i].RowState == DataRowState.Unchanged)
+                    originais[i].AcceptChanges();
+            return erros;
         }
 
         public DataTable BatchUpdate(DataTable table)

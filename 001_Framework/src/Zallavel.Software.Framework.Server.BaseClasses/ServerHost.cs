@@ -21,7 +21,7 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
         {
             System.Net.ServicePointManager.DefaultConnectionLimit = 100;
             BinaryServerFormatterSinkProvider server = new BinaryServerFormatterSinkProvider();
-            server.TypeFilterLevel = TypeFilterLevel.Full;
+            server.TypeFilterLevel = TypeFilterLevel.Low;
             IDictionary properties = new Hashtable();
             properties["port"] = port;
             properties["name"] = "ZallavelFramework";

@@ -304,7 +304,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
             string sqlText = command.CommandText;
             DataUtils.AddWhereClause(ref sqlText, parameterListAsSQL);
             command.CommandText = sqlText;
-            _dataAccess.AddParameter(command, paramList);
+            AddParameter(command, paramList);
         }
 
         public int ExecuteNonQuery(string sqlText, ParameterList paramList)
@@ -737,6 +737,9 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
         {
             try
             {
+                if (!_dataAccess.Connected)
+                    InternalOpenConnection(0);
+
                 DataTable result = _dataAccess.Exists(tableName, fieldsName, fieldsValue);
                 if (_dataAccess.DataBaseException != null)
                 {
@@ -987,7 +990,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
             dataAccess.ConnectionString = _dataAccess.ConnectionString;
             dataAccess.DatabaseType = _dataAccess.DatabaseType;
 
-            return new ETLServerDataAccess(dataAccess, TaskId);
+            return new ETLServerDataAccess(dataAccess, TaskId) { tableOwner = this.tableOwner };
         }
 
         public long GetNextValTable(string tableName, string coluns)

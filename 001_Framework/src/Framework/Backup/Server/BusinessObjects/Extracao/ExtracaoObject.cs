@@ -421,6 +421,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                     }
                 } catch { }
             }
+            sda.CloseConnection();
 
             allSchemasTable.DefaultView.Sort = "TABLE_NAME";
             return allSchemasTable.DefaultView.ToTable();
@@ -438,7 +439,11 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
             ConnectionInfo connectionInfo = DataUtils.LoadDatabaseConfiguration(EnvironmentInformation.FrameworkConnection);
             DataUtils.OpenDatabaseConnection(connectionInfo, sda);
-            return sda.GetTableStructure(tableName);
+            try {
+                return sda.GetTableStructure(tableName);
+            } finally {
+                sda.CloseConnection();
+            }
         }
         /// <summary>
         ///  Recupera dados de uma determinada tabela
@@ -473,6 +478,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             }
 
             DataTable allSchemsTable = sda.Connection.GetSchema("Columns", filters);
+            sda.CloseConnection();
 
             //if necessário para remoção desnecessária da coluna REMARKS gera conflito ao momento do mapeamento do campo em tela, a mesma aparece como nova opção.
 
@@ -499,6 +505,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
             DataUtils.OpenDatabaseConnection(connectionInfo, sda);
             DataTable allSchemasTable = sda.Connection.GetSchema("Users");
+            sda.CloseConnection();
             return allSchemasTable;
         }
 
@@ -825,11 +832,11 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                 }
             } catch (UnauthorizedAccessException ex) {
                 ETLUtils.ETLWriteEventLog("PW.ETL", ex.Message, EventLogEntryType.Error);
-                if (!dirServer.FullName.EndsWith(@"\")) throw new ApplicationException(string.Format("Acesso negado ao diretório selecionado." + Environment.NewLine + "Servidor: {0}", host), ex);
+                if (dirServer == null || !dirServer.FullName.EndsWith(@"\")) throw new ApplicationException(string.Format("Acesso negado ao diretório selecionado." + Environment.NewLine + "Servidor: {0}", host), ex);
             } catch (Exception ex) {
                 ETLUtils.ETLWriteEventLog("PW.ETL", ex.Message, EventLogEntryType.Error);
                 //caso o diretório o parametro informado pelo usuário, não lança erro e retorna os discos físicos. 
-                if (!dirServer.FullName.EndsWith(@"\")) throw new ApplicationException(string.Format("Ocorreu um problema ao tentar acessar este diretório no servidor: {0}", host), ex);
+                if (dirServer == null || !dirServer.FullName.EndsWith(@"\")) throw new ApplicationException(string.Format("Ocorreu um problema ao tentar acessar este diretório no servidor: {0}", host), ex);
 
             }
             return allFolders;
@@ -979,6 +986,8 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
                     return arquivosTemporarios;
                 } catch (Exception) {
+                    if (sw != null)
+                        sw.Dispose();
                     if (arquivosTemporarios.Count > 0) {
                         foreach (var file in arquivosTemporarios) {
                             try {
@@ -1588,10 +1597,10 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             if (wsConnectorData.UseCertificate)
                 myHttpWebRequest.ClientCertificates.Add(WebServiceUtils.ExistsCertificate(wsConnectorData.Certificate));
 
-            Stream myStream = myHttpWebRequest.GetResponse().GetResponseStream();
-
             ServiceDescription serviceDescription = null;
-            serviceDescription = ServiceDescription.Read(myStream);
+            using (WebResponse myResponse = myHttpWebRequest.GetResponse())
+            using (Stream myStream = myResponse.GetResponseStream())
+                serviceDescription = ServiceDescription.Read(myStream);
          
             return serviceDescription != null;
         }
@@ -2139,7 +2148,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             ConnectionInfo connectionInfo = DataUtils.LoadDatabaseConfiguration(EnvironmentInformation.FrameworkConnection);           
             DataUtils.OpenDatabaseConnection(connectionInfo, sda);
 
-            if (intId != "A20F5F0C-5FA8-4492-9853-71296A4F14CA" && intId != "{069171d4-ab8a-4a54-bc4a-dd86c9c1f3ed}") return false;
+            if (intId != "A20F5F0C-5FA8-4492-9853-71296A4F14CA" && intId != "{069171d4-ab8a-4a54-bc4a-dd86c9c1f3ed}") { sda.CloseConnection(); return false; }
 
             try {
 
@@ -2639,6 +2648,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             boExt.ParameterList = filters;
 
             DataSet rsExt = boExt.GetRecords();
+            this.CloseDatabaseConnection();
 
             if (rsExt.Tables.Count == 0 || (rsExt.Tables.Count > 0 && rsExt.Tables[0].Rows.Count == 0)) return false;
 
