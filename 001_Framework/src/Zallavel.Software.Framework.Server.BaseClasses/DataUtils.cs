@@ -242,8 +242,7 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
                 return;
             string sql = sqlText.TrimEnd().TrimEnd(';').TrimEnd();
             int fim = sql.Length;
-            bool temWhere = false;
-            int onde = 0;
+            int onde = 0; // posição logo após o WHERE existente (0: não há)
             int nivel = 0;
             bool aspas = false;
             for (int i = 0; i < sql.Length; i++)
@@ -255,14 +254,14 @@ namespace Zallavel.Software.Framework.Server.BaseClasses
                 else if (c == ')') nivel--;
                 else if (nivel == 0 && (i == 0 || !char.IsLetterOrDigit(sql[i - 1]) && sql[i - 1] != '_'))
                 {
-                    if (fim == sql.Length && Keyword(sql, i, "WHERE")) { temWhere = true; onde = i + 5; }
+                    if (fim == sql.Length && Keyword(sql, i, "WHERE")) onde = i + 5;
                     else if (fim == sql.Length && (Keyword(sql, i, "GROUP") || Keyword(sql, i, "HAVING") || Keyword(sql, i, "ORDER") || Keyword(sql, i, "UNION")))
                         fim = i;
                 }
             }
-            string inserir = temWhere ? string.Format(" AND ({0}) ", condition) : string.Format(" WHERE {0} ", condition);
+            string inserir = onde > 0 ? string.Format(" AND ({0}) ", condition) : string.Format(" WHERE {0} ", condition);
             string antes = sql.Substring(0, fim).TrimEnd();
-            if (temWhere) // a condição existente entre parênteses: um OR nela não escapa do novo filtro
+            if (onde > 0) // a condição existente entre parênteses: um OR nela não escapa do novo filtro
                 antes = antes.Substring(0, onde) + " (" + antes.Substring(onde).Trim() + ")";
             sqlText = (antes + inserir + sql.Substring(fim)).TrimEnd();
         }

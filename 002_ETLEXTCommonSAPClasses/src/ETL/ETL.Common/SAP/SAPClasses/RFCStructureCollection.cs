@@ -48,9 +48,9 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
     private void NewParameter_ItemCancelEdit(RFCStructure Sender)
     {
-      if (LastRowAddedIndex == Count-1 && List.IndexOf(Sender) == LastRowAddedIndex)
+      if (LastRowAddedIndex == Count-1)
       {
-        if (LastRowAddedIndex >= 0)
+        if (List.IndexOf(Sender) == LastRowAddedIndex)
           List.RemoveAt(LastRowAddedIndex);
       }
 
