@@ -733,7 +733,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
                         session.StartSession();
                         //busca os parametros da função
-                        dtFunctions = cmd.GetParansFunction();
+                        dtFunctions = cmd.GetParamsFunction();
 
                         DataSet rsFunctions = cmd.ExecuteDataSet();
                         session.EndSession();
@@ -1613,7 +1613,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                     //monta o objeto de conexão com os parâmetros da string
                     SAPConnectionStringBuilderLoadBalance cnnSAPBuilder = new SAPConnectionStringBuilderLoadBalance(rfcConnectionString);
 
-                    Dictionary<string, string> myparam = SapConnection.GeraDicsapConfigParameters(cnnSAPBuilder.ConnectionString);
+                    Dictionary<string, string> myparam = SapConnection.GeraDicSapConfigParameters(cnnSAPBuilder.ConnectionString);
                     using (SapConnection cnnRfc = new SapConnection(myparam)) {
                         cnnRfc.Open(string.Empty);
                         connection = true;

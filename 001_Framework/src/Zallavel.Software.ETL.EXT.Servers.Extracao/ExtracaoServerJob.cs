@@ -3516,7 +3516,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                 finally
                 {
                     TimeSpan ts = new TimeSpan(DateTime.Now.Ticks - StartTimeTicks);
-                    AddLog(string.Format("Tempo total do Processo: {0}", ETLUtils.GetTimeSpamDescription(ts)));
+                    AddLog(string.Format("Tempo total do Processo: {0}", ETLUtils.GetTimeSpanDescription(ts)));
                     qtTotal = Extracao.ProcessedRecords;
 
                     if (Extracao.TotalRegistrosOrigem != null && Extracao.TotalRegistrosOrigem > Extracao.ProcessedRecords)

@@ -87,7 +87,7 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
         /// <summary>
         /// Duração por extenso: "1 hora(s), 2 minuto(s) e 3 segundo(s)".
         /// </summary>
-        public static string GetTimeSpamDescription(TimeSpan ts)
+        public static string GetTimeSpanDescription(TimeSpan ts)
         {
             return string.Format("{0} hora(s), {1} minuto(s) e {2} segundo(s)", (int)ts.TotalHours, ts.Minutes, ts.Seconds);
         }

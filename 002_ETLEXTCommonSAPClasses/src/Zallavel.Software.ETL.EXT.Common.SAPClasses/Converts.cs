@@ -21,48 +21,43 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
         private static Dictionary<string, int> dictCodepage = null;
 
-        internal static string ConvertCodepage(string text1)
+        internal static string ConvertCodepage(string codepage)
         {
-            string text = text1;
-
-            if (text != null)
+            if (codepage != null)
             {
-                if ((string.IsInterned(text) != null))
+                if (codepage == "0120")
                 {
-                    if (text == "0120")
+                    return "1100";
+                }
+                else
+                {
+                    if (codepage == "0410")
                     {
-                        return "1100";
+                        return "1404";
                     }
                     else
                     {
-                        if (text == "0410")
+                        if (codepage == "0500")
                         {
-                            return "1404";
+                            return "1504";
                         }
                         else
                         {
-                            if (text == "0500")
+                            if (codepage == "0610")
                             {
-                                return "1504";
+                                return "1614";
                             }
                             else
                             {
-                                if (text == "0610")
+                                if (codepage == "0700")
                                 {
-                                    return "1614";
+                                    return "1704";
                                 }
                                 else
                                 {
-                                    if (text == "0700")
+                                    if (codepage == "0800")
                                     {
-                                        return "1704";
-                                    }
-                                    else
-                                    {
-                                        if (text == "0800")
-                                        {
-                                            return "1804";
-                                        }
+                                        return "1804";
                                     }
                                 }
                             }
@@ -74,9 +69,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
         }
         internal static int GetCodepage(string codepage)
         {
-            string mtext = codepage;
-
-            if (mtext != null)
+            if (codepage != null)
             {
                 if (dictCodepage == null)
                 {
@@ -114,7 +107,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                 }
 
                 int value;
-                if (dictCodepage.TryGetValue(mtext, out value))
+                if (dictCodepage.TryGetValue(codepage, out value))
                 {
                     switch (value >= 4 ? value + 2 : value)
                     {
@@ -205,7 +198,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
                     if (!(str.Length > Decimals))
                     {
-                        str = str.PadLeft(Length, "0".ToCharArray()[0]);
+                        str = str.PadLeft(Length, '0');
                         valor = "0." + str.Substring(str.Length - Decimals, Decimals);
                     }
                     else
@@ -220,13 +213,13 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                 else
                     valor += " ";
 
-                valor = valor.PadLeft(Length * 2, " ".ToCharArray()[0]);
+                valor = valor.PadLeft(Length * 2, ' ');
 
                 IntPtr pStorage = GetNewPointer(Length);
 
                 int status = InteropFunctions.RfcConvertCharToBcd(valor, valor.Length, ref Decimals, pStorage, Length);
 
-                if (status != 0)
+                if (status != (int)RFC_RC.RFC_OK)
                 {
                     DestroyPointer(pStorage);
                     throw new ERPException("RfcConvertCharToBcd returned " + status.ToString() + " Source: " + valor);
@@ -337,7 +330,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                     DestroyPointer(pStorage);
             }
 
-            if (ret != 0)
+            if (ret != (int)RFC_RC.RFC_OK)
             {
                 ETLUtils.ETLWriteEventLog("PW.ETL", string.Format("Falha na Conversão RawBCDBytesToDecimal dos dados: ({0})", Teste) + CultureInfoText(), EventLogEntryType.Error);
                 throw new ERPException(string.Format("Falha na Conversão do Campo: '{0}' RawBCDBytesToDecimal: Erro InteropFunctions.RfcConvertBcdToChar retornou: '{1}'",
@@ -415,7 +408,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                 string sNum, sDec;
                 if (Decimals > 0)
                 {
-                    string[] temp = (stBuilder.ToString().Split(".".ToCharArray()[0]));
+                    string[] temp = (stBuilder.ToString().Split('.'));
 
                     if (temp.GetLength(0) < 2)
                     {
@@ -506,21 +499,21 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
             return strbld.ToString();
         }
 
-        private static string DecimalStringFromCharArray(char[] charArrey)
+        private static string DecimalStringFromCharArray(char[] charArray)
         {
             string newString = string.Empty;
-            for (int i = 0; i < charArrey.Length; i++)
+            for (int i = 0; i < charArray.Length; i++)
             {
                 int temp;
-                if (int.TryParse(charArrey[i].ToString(), out temp))
+                if (int.TryParse(charArray[i].ToString(), out temp))
                     newString += temp.ToString();
                 else
                 {
-                    if (((charArrey[i].ToString() == "." || charArrey[i].ToString() == ",")) && !newString.Contains(",") && !string.IsNullOrEmpty(newString))
+                    if (((charArray[i].ToString() == "." || charArray[i].ToString() == ",")) && !newString.Contains(",") && !string.IsNullOrEmpty(newString))
                         newString += ",";
                     else
                     {
-                        if (charArrey[i].ToString() == "-")
+                        if (charArray[i].ToString() == "-")
                         {
                             if (string.IsNullOrEmpty(newString))
                                 newString = "-";
@@ -533,7 +526,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                         }
                         else
                         {
-                            if (charArrey[i].ToString() == " " || string.IsNullOrEmpty(charArrey[i].ToString()))
+                            if (charArray[i].ToString() == " " || string.IsNullOrEmpty(charArray[i].ToString()))
                             {
                                 continue;
                             }
@@ -571,14 +564,14 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
             SecurityIdentifier usuarios = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
             NTAccount usuariosConta = usuarios.Translate(typeof(NTAccount)) as NTAccount;
 
-            DirectorySecurity codigoDateiSecurity = new DirectorySecurity();
-            codigoDateiSecurity.AddAccessRule(new FileSystemAccessRule(
-                (IdentityReference)usuariosConta,
+            DirectorySecurity directorySecurity = new DirectorySecurity();
+            directorySecurity.AddAccessRule(new FileSystemAccessRule(
+                usuariosConta,
                 FileSystemRights.FullControl,
                 InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
                 PropagationFlags.InheritOnly,
                 AccessControlType.Allow));
-            Directory.SetAccessControl(path, codigoDateiSecurity);
+            Directory.SetAccessControl(path, directorySecurity);
         }
 
         //04/09/2015: Teste Conversão BCD
@@ -632,7 +625,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
             CultureInfo ci = CultureInfo.CurrentCulture;
 
             long numInt = 12345;
-            decimal numDecJust = (Decimal)numInt + new Decimal(6789, 0, 0, false, 4);
+            decimal numDecJust = numInt + new Decimal(6789, 0, 0, false, 4);
 
             StringBuilder strAux = new StringBuilder();
             strAux.AppendLine("CurrentCulture ----------------");
@@ -858,18 +851,16 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
 		public static byte[] StringToRawBytes(string src, int Length, RFCTYPE type)
 		{
-			string dest = new string(" ".ToCharArray()[0], Length);
-
-			dest = src;
+			string dest = src;
 			if (type==RFCTYPE.CHAR || type==RFCTYPE.BYTE  || type==RFCTYPE.STRING)
 				dest = dest.PadRight(Length);
 			else if (!(type==RFCTYPE.DATE || type==RFCTYPE.TIME || type==RFCTYPE.NUM))
 				throw new Exception("Type "+type.ToString()+" is not allowed in Converts.StringToRawBytes");
 			else
 				if (IsUnicode)
-					dest = dest.PadLeft(Length / 2, "0".ToCharArray()[0]);  //Unicode gambizado
+					dest = dest.PadLeft(Length / 2, '0');  //Unicode gambizado
 				else
-					dest = dest.PadLeft(Length, "0".ToCharArray()[0]);  //Unicode gambizado
+					dest = dest.PadLeft(Length, '0');  //Unicode gambizado
 
 			if (type == RFCTYPE.STRING)
 			{

@@ -19,7 +19,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
         internal static extern Int32 RfcGetAttributes(Int32 handle, ref RFC_ATTRIBUTES rfc_attributes);
         [DllImport("librfc32.dll", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         [SuppressUnmanagedCodeSecurity]
-        internal static extern Int32 RfcCallReceiveExt(Int32 p1, Int32 p2, String p3, StringBuilder p4);
+        internal static extern Int32 RfcCallReceiveExt(Int32 handle, Int32 paramSpace, String function, StringBuilder exception);
         [DllImport("librfc32.dll", EntryPoint = "RfcSetCodePage", CharSet = CharSet.Ansi)]
         [SuppressUnmanagedCodeSecurity]
         internal extern static Int32 RfcSetCodePage(Int32 handle, String codepage);
@@ -61,7 +61,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
         internal static extern Int32 ItFill(IntPtr itab);
         [DllImport("librfc32.dll", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         [SuppressUnmanagedCodeSecurity]
-        internal static extern Int32 RfcFreeParamSpace(Int32 p1);
+        internal static extern Int32 RfcFreeParamSpace(Int32 paramSpace);
         [DllImport("librfc32.dll", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         [SuppressUnmanagedCodeSecurity]
         internal static extern IntPtr RfcAllocString(Int32 len);

@@ -94,7 +94,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                         if (nomearquivoTemp.Contains("/"))
                             nomearquivoTemp = nomearquivoTemp.Replace("/", "_");
 
-                        nomearquivoTemp = string.Format("EstruturasTabelasFunc_{0} ({1}).xml", nomearquivoTemp.ToString(),
+                        nomearquivoTemp = string.Format("EstruturasTabelasFunc_{0} ({1}).xml", nomearquivoTemp,
                               DateTime.Now.ToString("ddMMyyyy-HHmmss_") + Thread.CurrentThread.ManagedThreadId);
                         nomearquivoTemp = ETLUtils.GetTempFileName(nomearquivoTemp);
                         if (File.Exists(nomearquivoTemp))
@@ -276,7 +276,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
             string nomearquivoTemp = string.Empty;
 
             nomearquivoTemp = "RFC_CONNECTION_ATRIBUT";
-            nomearquivoTemp = string.Format("{0} ({1}).xml", nomearquivoTemp.ToString(),
+            nomearquivoTemp = string.Format("{0} ({1}).xml", nomearquivoTemp,
                 DateTime.Now.ToString("ddMMyyyy-HHmmss_") + Thread.CurrentThread.ManagedThreadId);
             nomearquivoTemp = ETLUtils.GetTempFileName(nomearquivoTemp);
             if (File.Exists(nomearquivoTemp))
@@ -310,7 +310,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                 messagemArquivoLog.AppendLine(string.Format("<partner_rel>{0}</partner_rel>", _attributes.partner_rel));
                 messagemArquivoLog.AppendLine(string.Format("<kernel_rel>{0}</kernel_rel>", _attributes.kernel_rel));
                 messagemArquivoLog.AppendLine(string.Format("<CPIC_convid>{0}</CPIC_convid>", _attributes.CPIC_convid));
-                messagemArquivoLog.AppendLine(string.Format("<password_sate>{0}</password_sate>", _attributes.password_sate));
+                messagemArquivoLog.AppendLine(string.Format("<password_state>{0}</password_state>", _attributes.password_state));
                 messagemArquivoLog.AppendLine(string.Format("<own_codepage_pcs>{0}</own_codepage_pcs>", _attributes.own_codepage_pcs));
                 messagemArquivoLog.AppendLine(string.Format("<pcs>{0}</pcs>", _attributes.pcs));
                 messagemArquivoLog.AppendLine(string.Format("<real_partner_codepage>{0}</real_partner_codepage>", _attributes.real_partner_codepage));
@@ -924,7 +924,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 				RFCHandle = InteropFunctions.RfcOpenEx(ConnectionString, ref _errorInfo);
 				if (RFCHandle == 0)
 				{
-					throw new Zallavel.Software.ETL.EXT.Common.Extracao.ERPException(_errorInfo.message.ToString());
+					throw new Zallavel.Software.ETL.EXT.Common.Extracao.ERPException(_errorInfo.message);
 				}
 
 				if (ConnectionString.IndexOf("GETSSO2") >= 0)
@@ -1010,7 +1010,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 					int result = InteropFunctions.RfcCallReceiveExt(RFCHandle, tHandle, "RFC_PING", error);
 					InteropFunctions.RfcFreeParamSpace(tHandle);
 					_isBusy = false;
-					return result == 0;
+					return result == (int)RFC_RC.RFC_OK;
 
 				}
 				catch

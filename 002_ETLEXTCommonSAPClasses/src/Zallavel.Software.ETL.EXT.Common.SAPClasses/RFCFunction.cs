@@ -215,7 +215,6 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 		public void SaveToXML(string Filename)
 		{
 			XmlDocument xdoc=CreateXmlDocument();
-			XmlElement elem=xdoc.DocumentElement;
 			xdoc.Save(Filename);
 		}
 		
@@ -454,8 +453,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                                 }
                                 
                                 IntPtr hTable = Tables[i].Handle();
-                                int ih = 0;
-                                tables[i] = new RFC_TABLE(Tables[i].Name, ih, Tables[i].RowLength(), hTable);
+                                tables[i] = new RFC_TABLE(Tables[i].Name, 0, Tables[i].RowLength(), hTable);
                             }
 
                             IntPtr errorInfo = System.IntPtr.Zero;
@@ -532,7 +530,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                                         EstruturaTabelasPath = nomefuncao;
                                         if (EstruturaTabelasPath.Contains("/PWSATI/"))
                                             EstruturaTabelasPath = EstruturaTabelasPath.Replace("/PWSATI/", "");
-                                        EstruturaTabelasPath = string.Format("EstruturaTabelasRFC_{0} ({1}).xml", EstruturaTabelasPath.Replace("/", "-").ToString(), DateTime.Now.ToString("ddMMyyyy-HHmmss_") + Thread.CurrentThread.ManagedThreadId);
+                                        EstruturaTabelasPath = string.Format("EstruturaTabelasRFC_{0} ({1}).xml", EstruturaTabelasPath.Replace("/", "-"), DateTime.Now.ToString("ddMMyyyy-HHmmss_") + Thread.CurrentThread.ManagedThreadId);
 
                                         EstruturaTabelasPath = ETLUtils.GetTempFileName(EstruturaTabelasPath);
                                         if (File.Exists(EstruturaTabelasPath))
@@ -571,10 +569,8 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                                     
                                     for (i = 0; i < Tables.Count; i++)
                                     {
-                                        int tablelines = Tables[i].GetItFill();
-                                        {
-                                            Tables[i].FreeTable();
-                                        }
+                                        Tables[i].GetItFill();
+                                        Tables[i].FreeTable();
                                     }
                                 }
 

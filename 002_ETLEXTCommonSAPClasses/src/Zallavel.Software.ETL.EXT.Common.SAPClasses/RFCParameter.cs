@@ -7,7 +7,7 @@ using Zallavel.Software.ETL.EXT.Common.Extracao;
 namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 {
     //CLASS: RFCParameter
-	//DESCRIPITION: Class to represent a specific parameter to be used in RFC functions
+	//DESCRIPTION: Class to represent a specific parameter to be used in RFC functions
     public class RFCParameter : IDisposable
     {
         IntPtr _reference = IntPtr.Zero;
@@ -19,7 +19,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
         public RFCParameter(string Name, RFCTableColumnCollection Columns)
         {
-            _name = ""; _len = 0; _dec = 0; _type = RFCTYPE.CHAR; _value = "".ToString();
+            _name = ""; _len = 0; _dec = 0; _type = RFCTYPE.CHAR; _value = "";
 
             if (Columns.RowLength == 0)
                 throw new ERPException("Can't initializes a structure with zero lentgh. Please check RFCTableColumnCollection object");
@@ -44,7 +44,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 			RFCTYPE Type
 			)
         {
-            _name = ""; _len = 0; _dec = 0; _type = RFCTYPE.CHAR; _value = "".ToString();
+            _name = ""; _len = 0; _dec = 0; _type = RFCTYPE.CHAR; _value = "";
             ConstructWithoutValue(Name, Type, 0, 0);
         }
 
@@ -61,7 +61,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 			int Length
 			)
         {
-            _name = ""; _len = 0; _dec = 0; _type = RFCTYPE.CHAR; _value = "".ToString();
+            _name = ""; _len = 0; _dec = 0; _type = RFCTYPE.CHAR; _value = "";
             ConstructWithoutValue(Name, Type, Length, 0);
         }
 
@@ -80,7 +80,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 			int Decimals
 			)
         {
-            _name = ""; _len = 0; _dec = 0; _type = RFCTYPE.CHAR; _value = "".ToString();
+            _name = ""; _len = 0; _dec = 0; _type = RFCTYPE.CHAR; _value = "";
             ConstructWithoutValue(Name, Type, Length, Decimals);
         }
 
@@ -101,7 +101,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                         object ParamValue
                         )
         {
-            _name = ""; _len = 0; _dec = 0; _type = RFCTYPE.CHAR; _value = "".ToString();
+            _name = ""; _len = 0; _dec = 0; _type = RFCTYPE.CHAR; _value = "";
             ConstructWithValue(Name, Type, Length, Decimals, ParamValue);
         }
 
@@ -415,7 +415,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                 // ITABs
                 if (Type == RFCTYPE.ITAB)
                 {
-                    String itab = ((RFCTable)ParamValue).StringEmpty();
+                    String itab = ((RFCTable)ParamValue).ToItabString();
 
                     // Aloca memória para o resultado da string e inicializa 'em branco'
                     int c = Encoding.UTF8.GetByteCount(itab);
@@ -514,8 +514,8 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
         /// <summary>
         /// SetReference
         /// </summary>
-        /// <param name="ptr1">pointer</param>
-        internal void SetReference(IntPtr ptr1)
+        /// <param name="pointer">pointer</param>
+        internal void SetReference(IntPtr pointer)
         {
             // Total size of the input area must be set
             if (Length == 0)
@@ -527,75 +527,75 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                 (Type == RFCTYPE.DATE) || (Type == RFCTYPE.TIME))
             {
                 icbytes = new byte[Length];
-                Marshal.Copy(ptr1, icbytes, 0, Length);
+                Marshal.Copy(pointer, icbytes, 0, Length);
                 ParamValue = Converts.RawBytesToString(icbytes, 0, Length, Type);
             }
             // Strings
             else if (Type == RFCTYPE.STRING)
             {
-                IntPtr y = Marshal.ReadIntPtr(ptr1);
-                int z = InteropFunctions.lstrlen(y);
-                if (z == 0)
+                IntPtr stringPointer = Marshal.ReadIntPtr(pointer);
+                int length = InteropFunctions.lstrlen(stringPointer);
+                if (length == 0)
                 {
                     _value = "";
                 }
                 else
                 {
-                    byte[] _tmpbytes = new Byte[z];
+                    byte[] _tmpbytes = new Byte[length];
 
-                    Marshal.Copy(y, _tmpbytes, 0, z);
+                    Marshal.Copy(stringPointer, _tmpbytes, 0, length);
                     _value = Encoding.UTF8.GetString(_tmpbytes);
                 }
             }
             // ITABs
             else if (Type == RFCTYPE.ITAB)
             {
-                IntPtr y = Marshal.ReadIntPtr(ptr1);
-                int z = InteropFunctions.lstrlen(y);
-                if (z == 0)
-                    ((RFCTable)ParamValue).EmptyMethod("");
+                IntPtr stringPointer = Marshal.ReadIntPtr(pointer);
+                int length = InteropFunctions.lstrlen(stringPointer);
+                if (length == 0)
+                    ((RFCTable)ParamValue).LoadItabString("");
                 else
                 {
-                    byte[] _tmpbytes = new Byte[z];
+                    byte[] _tmpbytes = new Byte[length];
 
-                    Marshal.Copy(y, _tmpbytes, 0, z);
+                    Marshal.Copy(stringPointer, _tmpbytes, 0, length);
                     string itab = Encoding.UTF8.GetString(_tmpbytes);
-                    ((RFCTable)ParamValue).EmptyMethod(itab);
+                    ((RFCTable)ParamValue).LoadItabString(itab);
                 }
             }
             // Byte Array
             else if (Type == RFCTYPE.BYTE)
             {
                 icbytes = new byte[Length];
-                Marshal.Copy(ptr1, icbytes, 0, Length);
+                Marshal.Copy(pointer, icbytes, 0, Length);
                 ParamValue = icbytes;
             }
             // Inteiros ...
             else if ((Type == RFCTYPE.INT) || (Type == RFCTYPE.INT1) || (Type == RFCTYPE.INT2))
             {
                 icbytes = new byte[Length];
-                Marshal.Copy(ptr1, icbytes, 0, Length);
+                Marshal.Copy(pointer, icbytes, 0, Length);
                 ParamValue = Converts.RawBytesToInt32(icbytes, 0, Length, 1);
             }
             // Decimais ...
             else if (Type == RFCTYPE.BCD)
             {
                 icbytes = new byte[Length];
-                Marshal.Copy(ptr1, icbytes, 0, Length);
+                Marshal.Copy(pointer, icbytes, 0, Length);
                 ParamValue = Converts.RawBCDBytesToDecimal("RFCParameter.Name: '" + Name + "'", icbytes, 0, Length, Decimals);
             }
             // Floats ...
             else if (Type == RFCTYPE.FLOAT)
             {
                 icbytes = new byte[Length];
-                Marshal.Copy(ptr1, icbytes, 0, Length);
+                Marshal.Copy(pointer, icbytes, 0, Length);
                 ParamValue = Converts.RawBytesToDouble(icbytes, 0, Length, 1);
             }
             // Estruturas
             else if (Type == RFCTYPE.STRUCTURE)
             {
                 icbytes = new byte[Length];
-                Marshal.Copy(ptr1, icbytes, 0, Length);
+                Marshal.Copy(pointer, icbytes, 0, Length);
                 ToStructure().RetrieveValues(icbytes);
             }
             else

@@ -209,14 +209,13 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
         /// </summary>
         private string GetRequestXML()
         {
-            StringBuilder bouffer = new StringBuilder("");
+            StringBuilder buffer = new StringBuilder();
 
-            bouffer.Append("");
-            bouffer.Append("<SOAP-ENV:Envelope xmlns:SOAP-ENC=\"http://schemas.xmlsoap.org/soap/encoding/\" xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
-            bouffer.Append("<SOAP-ENV:Body xmlns=\"urn:sap-com:document:sap:rfc:functions\">");
+            buffer.Append("<SOAP-ENV:Envelope xmlns:SOAP-ENC=\"http://schemas.xmlsoap.org/soap/encoding/\" xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
+            buffer.Append("<SOAP-ENV:Body xmlns=\"urn:sap-com:document:sap:rfc:functions\">");
 
             // Fuction Module
-            bouffer.Append("<" + FunctionModuleName + ">");
+            buffer.Append("<" + FunctionModuleName + ">");
 
             foreach (RFCParameter par1 in _function.Exports)
             {
@@ -225,53 +224,53 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
                 if (!par1.IsStructure())
                 {
                     string to = Converts.NETToSoap(par1.ParamValue, par1.Type);
-                    bouffer.Append("<" + par1.Name + ">" + to + "</" + par1.Name + ">");
+                    buffer.Append("<" + par1.Name + ">" + to + "</" + par1.Name + ">");
                 }
                 else
                 {
-                    bouffer.Append("<" + par1.Name + ">");
+                    buffer.Append("<" + par1.Name + ">");
                     RFCStructure rfcStruct = par1.ToStructure();
                     for (int i = 0; i < rfcStruct.Columns.Count; i++)
                     {
                         string to = Converts.NETToSoap(rfcStruct[i], rfcStruct.Columns[i].Type);
-                        bouffer.Append("<" + rfcStruct.Columns[i].Name + ">" + to + "</" + rfcStruct.Columns[i].Name + ">");
+                        buffer.Append("<" + rfcStruct.Columns[i].Name + ">" + to + "</" + rfcStruct.Columns[i].Name + ">");
                     }
-                    bouffer.Append("</" + par1.Name + ">");
+                    buffer.Append("</" + par1.Name + ">");
                 }
 
             }
             foreach (RFCTable par in _function.Tables)
             {
-                bouffer.Append("<" + par.Name + ">");
+                buffer.Append("<" + par.Name + ">");
 
                 if (par.RowCount != 0)
                 {
                     foreach (RFCStructure row in par.Rows)
                     {
-                        bouffer.Append("<item>");
+                        buffer.Append("<item>");
                         for (int i = 0; i < row.Columns.Count; i++)
                         {
                             string to = Converts.NETToSoap(row[i], row.Columns[i].Type);
-                            bouffer.Append("<" + row.Columns[i].Name + ">" + to + "</" + row.Columns[i].Name + ">");
+                            buffer.Append("<" + row.Columns[i].Name + ">" + to + "</" + row.Columns[i].Name + ">");
                         }
-                        bouffer.Append("</item>");
+                        buffer.Append("</item>");
                     }
                 }
-                bouffer.Append("</" + par.Name + ">");
+                buffer.Append("</" + par.Name + ">");
 
 
             }
-            bouffer.Append("</" + FunctionModuleName + ">");
+            buffer.Append("</" + FunctionModuleName + ">");
             if (_function.SendHttpCommitWork)
             {
-                bouffer.Append("<BAPI_TRANSACTION_COMMIT>");
-                bouffer.Append("<WAIT>X</WAIT>");
-                bouffer.Append("</BAPI_TRANSACTION_COMMIT>");
+                buffer.Append("<BAPI_TRANSACTION_COMMIT>");
+                buffer.Append("<WAIT>X</WAIT>");
+                buffer.Append("</BAPI_TRANSACTION_COMMIT>");
             }
-            bouffer.Append("</SOAP-ENV:Body>");
-            bouffer.Append("</SOAP-ENV:Envelope>");
+            buffer.Append("</SOAP-ENV:Body>");
+            buffer.Append("</SOAP-ENV:Envelope>");
 
-            return bouffer.ToString();
+            return buffer.ToString();
 
         }
 
@@ -419,10 +418,10 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
             this._LastRequest = GetRequestXML();
 
             // Get the UTF-8 bytes of the request
-            byte[] bUftBuffer = System.Text.Encoding.UTF8.GetBytes(this._LastRequest);
+            byte[] utf8Buffer = System.Text.Encoding.UTF8.GetBytes(this._LastRequest);
 
             // Write it to the output stream
-            stm.Write(bUftBuffer, 0, bUftBuffer.Length);
+            stm.Write(utf8Buffer, 0, utf8Buffer.Length);
         }
 
         #endregion

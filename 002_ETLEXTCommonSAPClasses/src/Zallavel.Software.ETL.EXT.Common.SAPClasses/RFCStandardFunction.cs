@@ -4,7 +4,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
     {
         public static RFCFunction GetSystemInfoFunction(bool isUnicode)
         {
-            //Create Function to run with Size 5%
+            //Create Function with a timeout of 5 minutes
             RFCFunction function = new RFCFunction("RFC_SYSTEM_INFO",5,string.Empty);
 
             //Create RFCStructure

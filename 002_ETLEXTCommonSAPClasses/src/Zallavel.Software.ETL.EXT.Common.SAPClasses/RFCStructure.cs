@@ -139,7 +139,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
 					if (column.Type == RFCTYPE.CHAR || column.Type == RFCTYPE.NUM || column.Type == RFCTYPE.DATE || column.Type == RFCTYPE.TIME)
 					{
-						_vallist.Add(Converts.RawBytesToString(bufferValues, offset, column.Length, column.Type).TrimEnd(" ".ToCharArray()));
+						_vallist.Add(Converts.RawBytesToString(bufferValues, offset, column.Length, column.Type).TrimEnd(' '));
 					}
 					else if (column.Type == RFCTYPE.BYTE)
 					{

@@ -27,26 +27,26 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
     public virtual RFCStructure Add()
     {
-      RFCStructure NewParameter = new RFCStructure(_columns);
-      Add(NewParameter);
-      return NewParameter;
+      RFCStructure NewRow = new RFCStructure(_columns);
+      Add(NewRow);
+      return NewRow;
     }
 
-    public virtual void Add(RFCStructure NewParameter)
+    public virtual void Add(RFCStructure NewRow)
 		{
-			if (NewParameter.Columns != _columns)
+			if (NewRow.Columns != _columns)
 			{
         throw new Exception("Can't add this structure because the columns have to be the same");
 			}
-			int i = List.Add(NewParameter);
-			if (NewRowAdded != null) NewRowAdded(this, NewParameter, i);
+			int i = List.Add(NewRow);
+			if (NewRowAdded != null) NewRowAdded(this, NewRow, i);
 
-      NewParameter.ItemCancelEdit += new RFCStructure.OnItemCancelEdit(NewParameter_ItemCancelEdit);
-      NewParameter.StructureElementChanged += new RFCStructure.OnStructureElementChanged(NewParameter_StructureElementChanged);
+      NewRow.ItemCancelEdit += new RFCStructure.OnItemCancelEdit(NewRow_ItemCancelEdit);
+      NewRow.StructureElementChanged += new RFCStructure.OnStructureElementChanged(NewRow_StructureElementChanged);
 			LastRowAddedIndex= i;
 		}
 
-    private void NewParameter_ItemCancelEdit(RFCStructure Sender)
+    private void NewRow_ItemCancelEdit(RFCStructure Sender)
     {
       if (LastRowAddedIndex == Count-1)
       {
@@ -56,7 +56,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
     }
 
-    private void NewParameter_StructureElementChanged(RFCStructure Sender, int ElementIndex, object OldValue, object NewValue)
+    private void NewRow_StructureElementChanged(RFCStructure Sender, int ElementIndex, object OldValue, object NewValue)
     {
       if (StructureElementChanged != null) StructureElementChanged(this, Sender, List.IndexOf(Sender), ElementIndex, OldValue, NewValue);
     }
@@ -78,11 +78,11 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
     internal delegate void OnStructureElementChanged(RFCStructureCollection Sender, RFCStructure Struc, int RowIndex, int ElementIndex, object OldValue, object NewValue);
     internal event OnStructureElementChanged StructureElementChanged;
 
-    internal virtual void AddRFCStructure(byte[] buffer1)
+    internal virtual void AddRFCStructure(byte[] buffer)
     {
       if (_columns.Count == 0)
         throw new Exception("No columns defined");
-      Add( new RFCStructure(_columns, buffer1));
+      Add( new RFCStructure(_columns, buffer));
     }
 		#endregion
 		#endregion

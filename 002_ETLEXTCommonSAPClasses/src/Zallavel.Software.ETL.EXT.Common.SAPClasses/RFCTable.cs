@@ -164,12 +164,12 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 		/// <summary>
 		/// Tabela como texto (parâmetro ITAB); tipo não suportado pelos parâmetros.
 		/// </summary>
-		internal string StringEmpty()
+		internal string ToItabString()
 		{
 			return string.Empty;
 		}
 
-		internal void EmptyMethod(string itab)
+		internal void LoadItabString(string itab)
 		{
 		}
 

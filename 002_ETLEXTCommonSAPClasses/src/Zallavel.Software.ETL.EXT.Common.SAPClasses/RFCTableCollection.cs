@@ -14,17 +14,17 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
 		#region Public
     
-    public virtual void Add(RFCTable NewParameter)
+    public virtual void Add(RFCTable NewTable)
     {
-      List.Add(NewParameter);
+      List.Add(NewTable);
     }
 
 
     public virtual RFCTable Add(string Name)
     {
-      RFCTable NewParameter = new RFCTable(Name);
-      List.Add(NewParameter);
-      return NewParameter;
+      RFCTable NewTable = new RFCTable(Name);
+      List.Add(NewTable);
+      return NewTable;
     }
 
 

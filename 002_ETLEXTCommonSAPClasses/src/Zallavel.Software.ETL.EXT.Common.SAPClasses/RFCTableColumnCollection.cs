@@ -14,9 +14,9 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 		private string abapStructureName;
 		private int fixedLength = 0;
 
-		public virtual void Add(RFCTableColumn NewParameter)
+		public virtual void Add(RFCTableColumn NewColumn)
 		{
-			this.List.Add(NewParameter);
+			this.List.Add(NewColumn);
  		}
 
 		public virtual void Add(string Name, int Length, RFCTYPE Type)
@@ -78,7 +78,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 				if (filename.Contains("/")) filename = filename.Replace("/","_");
 
 				filename = string.Format("EstruturasTabela_{0} ({1}).xml",
-                                                filename.Replace("/", "-").ToString(),
+                                                filename.Replace("/", "-"),
                                                 DateTime.Now.ToString("ddMMyyyy-HHmmss_") + Thread.CurrentThread.ManagedThreadId);
 
 				filename = ETLUtils.GetTempFileName(filename);

@@ -23,7 +23,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst=4+1)]		internal string partner_rel;
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst=4+1)]		internal string kernel_rel;
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst=8+1)]		internal string CPIC_convid;
-		[MarshalAs(UnmanagedType.ByValTStr, SizeConst=0+1)]		internal string password_sate;	
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst=0+1)]		internal string password_state;	
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst=4+1)]		internal string own_codepage_pcs;
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst=1+1)]		internal string pcs;
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst=4+1)]		internal string real_partner_codepage;

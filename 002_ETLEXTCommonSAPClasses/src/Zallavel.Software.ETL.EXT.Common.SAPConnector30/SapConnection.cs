@@ -15,7 +15,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPConnector30
         private R3Connection _connection;
 
         public SapConnection(string connectionString)
-            : this(GeraDicsapConfigParameters(new SAPConnectionStringBuilderLoadBalance(connectionString).ConnectionString))
+            : this(GeraDicSapConfigParameters(new SAPConnectionStringBuilderLoadBalance(connectionString).ConnectionString))
         {
         }
 
@@ -27,7 +27,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPConnector30
         /// <summary>
         /// Parâmetros de logon (USER, PASSWD, LANG, CLIENT, MSHOST, R3NAME, GROUP...) de um texto "CHAVE=valor ...".
         /// </summary>
-        public static Dictionary<string, string> GeraDicsapConfigParameters(string connectionString)
+        public static Dictionary<string, string> GeraDicSapConfigParameters(string connectionString)
         {
             Dictionary<string, string> parameters = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (string token in connectionString.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
@@ -134,7 +134,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPConnector30
         /// <summary>
         /// Parâmetros de entrada da função, no formato de ETLDataUtils.GetConnectorFieldsTable().
         /// </summary>
-        public DataTable GetParansFunction()
+        public DataTable GetParamsFunction()
         {
             DataTable fields = Zallavel.Software.ETL.EXT.Common.Extracao.ETLDataUtils.GetConnectorFieldsTable();
             using (RFCFunction function = _connection.Connection.CreateFunction(_functionName))
@@ -154,7 +154,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPConnector30
 
         public SAPConnectionStringBuilderLoadBalance(string connectionString)
         {
-            _parameters = SapConnection.GeraDicsapConfigParameters(connectionString);
+            _parameters = SapConnection.GeraDicSapConfigParameters(connectionString);
         }
 
         public string ConnectionString
