@@ -280,7 +280,7 @@ namespace Zallavel.Software.ETL.EXT.Common.Extracao
         /// <summary>
         /// Registros na origem: soma das linhas lidas de cada fonte (só a primeira com ContApenasCapa).
         /// </summary>
-        public long? VeficaTotalRegistrosOrigem()
+        public long? VerificaTotalRegistrosOrigem()
         {
             if (_rfcConectorSAP == null)
                 return null;

@@ -31,9 +31,9 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
         #region Métodos
 
-        public void ConnectToDatabase(ETLDatabaseType etlDdatabaseType, string connectionString)
+        public void ConnectToDatabase(ETLDatabaseType etlDatabaseType, string connectionString)
         {
-            InternalConnectToDatabase(etlDdatabaseType, connectionString, null, 0);
+            InternalConnectToDatabase(etlDatabaseType, connectionString, null, 0);
         }
 
         public void ConnectToDatabase(string connectionFile)
@@ -43,10 +43,10 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
         public IETLServerDataAccess CreateNewDataAccess(string connectionFile)
         {
-            return internalCreateNewDataAccess(connectionFile, 0);
+            return InternalCreateNewDataAccess(connectionFile, 0);
         }
 
-        private IETLServerDataAccess internalCreateNewDataAccess(string connectionFile, int reOpen)
+        private IETLServerDataAccess InternalCreateNewDataAccess(string connectionFile, int reOpen)
         {
             try
             {
@@ -74,12 +74,12 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                         System.Threading.Thread.Sleep(2000);
 
                     ClearPool(TaskId);
-                    return internalCreateNewDataAccess(connectionFile, reOpen);
+                    return InternalCreateNewDataAccess(connectionFile, reOpen);
                 }
             }
         }
 
-        private void InternalConnectToDatabase(object etlDdatabaseType, string connectionString, string connectionFile, int reOpen)
+        private void InternalConnectToDatabase(object etlDatabaseType, string connectionString, string connectionFile, int reOpen)
         {
             try
             {
@@ -107,7 +107,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                     if (_dataAccess.Connection == null || (!_dataAccess.Connected))
                     {
 
-                        DatabaseType dataBaseType = (DatabaseType)Convert.ToInt32(etlDdatabaseType);
+                        DatabaseType dataBaseType = (DatabaseType)Convert.ToInt32(etlDatabaseType);
 
                         DataUtils.OpenDatabaseConnection(dataBaseType, connectionString, _dataAccess);
                     }
@@ -131,7 +131,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                         System.Threading.Thread.Sleep(2000);
 
                     ClearPool(TaskId);
-                    InternalConnectToDatabase(etlDdatabaseType, connectionString, connectionFile, reOpen);
+                    InternalConnectToDatabase(etlDatabaseType, connectionString, connectionFile, reOpen);
                 }
                 
             }
@@ -687,8 +687,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
                 result = _dataAccess.Select(tableName, sqlText, param, OrderFieldList);
                 if (_dataAccess.DataBaseException != null)
-                    if (_dataAccess.DataBaseException != null)
-                        exceptionFramework = _dataAccess.DataBaseException;
+                    exceptionFramework = _dataAccess.DataBaseException;
             }
             catch (Exception ex)
             {

@@ -55,7 +55,6 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
             try {
                 ParameterList ListParam = new ParameterList();
-                ETLConnectorInfoList FollowersConnectorList = new ETLConnectorInfoList();
                 //Carrega os parametros adicionais da extração.
                 ListParam.AddParameter("ESP_PARAMNAME", Operator.Equal, "ETL_SAP_TIMEOUT");
 
@@ -138,7 +137,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             DataUtils.OpenDatabaseConnection(connectionInfo, sda);
 
             try {
-                ETLConnectorInfoList FollowersConnectorList = new ETLConnectorInfoList();
+                ETLConnectorInfoList connectorList = new ETLConnectorInfoList();
                 //Monta o nome dos conectores a serem consultados e seus respectivos assemblys
                 string connFilter = "Zallavel.Software.ETL.EXT.Common.Connectors.%";
 
@@ -163,14 +162,14 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
                                 //Passo obrigatorio para capturar a decrição do conector, que está na classe base(BUG, faz), com o objeto criado a descrição deixa de ser nula
                                 object Instance_ETLConnector = asm.CreateInstance(eType.FullName);
-                                FollowersConnectorList.AddConnectorInfo(eType.Assembly.FullName, eType.FullName, (Instance_ETLConnector as IETLConnector).GetConnectorDescription());
+                                connectorList.AddConnectorInfo(eType.Assembly.FullName, eType.FullName, (Instance_ETLConnector as IETLConnector).GetConnectorDescription());
                             }
                         }
                     } catch (Exception e) {
                         TraceServer.Trace(ApplicationParams, Zallavel.Software.Framework.BaseClasses.Utils.TraceLevels.Logon, "PW.ETL", string.Format("Erro ao carregar assembly ({0}): {1}", row["ACM_FILENAME"], e.Message), e.StackTrace);
                     }
                 }
-                return FollowersConnectorList;
+                return connectorList;
 
             }finally {
                 sda.CloseConnection();
@@ -477,16 +476,16 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
             }
 
-            DataTable allSchemsTable = sda.Connection.GetSchema("Columns", filters);
+            DataTable allSchemasTable = sda.Connection.GetSchema("Columns", filters);
             sda.CloseConnection();
 
             //if necessário para remoção desnecessária da coluna REMARKS gera conflito ao momento do mapeamento do campo em tela, a mesma aparece como nova opção.
 
-            if (allSchemsTable.Columns.Contains("REMARKS")) allSchemsTable.Columns.Remove("REMARKS");
+            if (allSchemasTable.Columns.Contains("REMARKS")) allSchemasTable.Columns.Remove("REMARKS");
 
-            allSchemsTable.DefaultView.Sort = "TABLE_NAME, COLUMN_NAME";
+            allSchemasTable.DefaultView.Sort = "TABLE_NAME, COLUMN_NAME";
 
-            return allSchemsTable.DefaultView.ToTable();
+            return allSchemasTable.DefaultView.ToTable();
 
         }
 
@@ -654,7 +653,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
         /// <param name="sessionID">Sessão do server atual</param>
         /// <returns>Dataset contendo informações de log das etapas realizaas</returns>
         public ETLLogDetailDataSet GetLoadDetail(string SCD_TASKID, string sessionID) {
-            InitSession((string)sessionID);
+            InitSession(sessionID);
 
             ETLLogDetailDataSet loadDetailDataSet = new ETLLogDetailDataSet();
 
@@ -673,7 +672,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
         /// <param name="sessionID">Sessão do server atual</param>
         /// <returns>Dataset contendo informações de erro/observações</returns>
         public ETLLogErrosDataSet GetLoadErros(string SCD_TASKID, string sessionID) {
-            InitSession((string)sessionID);
+            InitSession(sessionID);
 
             ETLLogErrosDataSet loadErrosDataSet = new ETLLogErrosDataSet();
 
@@ -870,7 +869,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                     //Adiciona os arquivos .1, na lista de retorno
                     foreach (string arquivo1 in arquivos1) arquivos.Add(arquivo1);
                     //Adiciona os arquivos .bad, na lista de retorno
-                    foreach (string arquivoBados in arquivosBad) arquivos.Add(arquivoBados);
+                    foreach (string arquivoBad in arquivosBad) arquivos.Add(arquivoBad);
                     //Adiciona ao log de animação, quantos arquivos foram encontrados no diretório.
                     aux.Add("Arquivos encontrados no Server: " + arquivos.Count);
                     //Adiciona ao log de animação, mensagem de "Lista de Arquivos: "
@@ -1450,7 +1449,6 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             DataTable myDataTable = new DataTable();
 
             try {
-                ParameterList myParameterList = new ParameterList();
                 string innerQuery = @"SELECT COUNT(*) AS ERROS , SCD_ID                          
                                 FROM ETL_SCHEDULER_ERROS_LOG 
                                 WHERE SCD_TASKID = '{0}' GROUP BY SCD_ID";
@@ -1727,17 +1725,17 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             connectionInfo = DataUtils.LoadDatabaseConfiguration(EnvironmentInformation.FrameworkConnection);
             DataUtils.OpenDatabaseConnection(connectionInfo, sda);
 
-            DataTable dsPridenorConnector = new DataTable();
+            DataTable dtPridenorConnector = new DataTable();
             DataSet dsRetorno = new DataSet("DATA_SET");
 
             try {
                 
-                string sqlText = string.Format("SELECT * FROM ETL_PRIDENOR_CONNECTOR WHERE ESC_STATUS != 0");
+                string sqlText = "SELECT * FROM ETL_PRIDENOR_CONNECTOR WHERE ESC_STATUS != 0";
 
-                dsPridenorConnector = sda.Select("ETL_PRIDENOR_CONNECTOR", sqlText);
+                dtPridenorConnector = sda.Select("ETL_PRIDENOR_CONNECTOR", sqlText);
 
-                if (dsPridenorConnector.Rows.Count > 0)
-                    dsRetorno.Tables.Add(dsPridenorConnector);
+                if (dtPridenorConnector.Rows.Count > 0)
+                    dsRetorno.Tables.Add(dtPridenorConnector);
                 else
                     dsRetorno.Tables.Add(sda.GetTableStructure("ETL_PRIDENOR_CONNECTOR"));
 
@@ -1766,7 +1764,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             connectionInfo = DataUtils.LoadDatabaseConfiguration(EnvironmentInformation.FrameworkConnection);
             DataUtils.OpenDatabaseConnection(connectionInfo, sda);
 
-            DataTable dsErros = new DataTable("ERROS_JOB_ETL");
+            DataTable dtErros = new DataTable("ERROS_JOB_ETL");
 
             try {
                 string sqlText = string.Format("SELECT ESE_ORIGEM AS ORIGEM,  \r\n" +
@@ -1776,7 +1774,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                                             "FROM ETL_SCHEDULER_ERROS_LOG \r\n" +
                                             "WHERE SCD_TASKID = '{0}'", EscapeSqlValue(task_id));
 
-                dsErros = sda.Select("ERROS_JOB_ETL", sqlText);
+                dtErros = sda.Select("ERROS_JOB_ETL", sqlText);
 
 
             } catch (Exception ex) {
@@ -1790,7 +1788,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                 sda.CloseConnection();
             }
 
-            return dsErros;
+            return dtErros;
         }
 
         public DataSet GetDataSetSisRem(string sessionID) {
@@ -1811,22 +1809,22 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             DataSet myDataSet = new DataSet();
 
             try {
-                string sqlText = string.Format("SELECT * FROM ETL_MAPPING");
+                string sqlText = "SELECT * FROM ETL_MAPPING";
                 myDataTableMapping = sda.Select("ETL_MAPPING", sqlText);
 
                 myDataSet.Tables.Add(myDataTableMapping);
 
-                sqlText = string.Format("SELECT * FROM ETL_REMOTE_SYSTEM");
+                sqlText = "SELECT * FROM ETL_REMOTE_SYSTEM";
                 myDataTableRemSys = sda.Select("ETL_REMOTE_SYSTEM", sqlText);
 
                 myDataSet.Tables.Add(myDataTableRemSys);
 
-                sqlText = string.Format("SELECT * FROM ETL_REM_SYS_PARAM");
+                sqlText = "SELECT * FROM ETL_REM_SYS_PARAM";
                 myDataTableRemSysParam = sda.Select("ETL_REM_SYS_PARAM", sqlText);
 
                 myDataSet.Tables.Add(myDataTableRemSysParam);
 
-                sqlText = string.Format("SELECT * FROM ETL_TYPE_CONNECTION");
+                sqlText = "SELECT * FROM ETL_TYPE_CONNECTION";
                 myDataTableTypeConn = sda.Select("ETL_TYPE_CONNECTION", sqlText);
 
                 myDataSet.Tables.Add(myDataTableTypeConn);
@@ -1876,14 +1874,13 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             return myDataTable;
         }
 
-        public void ETLWriteEventLogTaskTela(string evento, string msg, EventLogEntryType typo, string taskId, string sessionID) {
+        public void ETLWriteEventLogTaskTela(string evento, string msg, EventLogEntryType tipo, string taskId, string sessionID) {
             InitSession(sessionID);
 
             ConnectionInfo connectionInfo = DataUtils.LoadDatabaseConfiguration(EnvironmentInformation.FrameworkConnection);
-            DataTable myDataTable = new DataTable();
 
             try {
-                ETLUtils.ETLWriteEventLogTaskTela(evento, msg, typo, taskId, connectionInfo);
+                ETLUtils.ETLWriteEventLogTaskTela(evento, msg, tipo, taskId, connectionInfo);
             } catch (Exception ex) {
                 string exMessage = ex.InnerException == null ? ex.Message : string.Format("{0}.{1}{2}.", ex.Message, Environment.NewLine, ex.InnerException.Message);
                 string msgError = string.Format("Falha ao escrever eventos do PW.ETL: '{3}' .{2} - Detalhes: {0}{2}Trace: {1}", exMessage, ex.StackTrace, Environment.NewLine, msg);
@@ -2092,39 +2089,39 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                 this.CloseDatabaseConnection();
             }
         }
-        private bool CompareVersionExtractions(string versionETL, string VersionSAP, string intId, out string msgDetailComparision){
-            msgDetailComparision = string.Empty;
+        private bool CompareVersionExtractions(string versionETL, string VersionSAP, string intId, out string msgDetailComparison){
+            msgDetailComparison = string.Empty;
 
             try {
 
                 //Retira os pontos da versão para fazer a comparação, pois como enviado como string, não tem como comparar a versão.
-                int versionSapParse = RemoveFinalPoints(VersionSAP);
+                int versionSapParse = GetMainVersionNumber(VersionSAP);
 
                 //Retira os pontos da versão para fazer a comparação, pois como enviado como string, não tem como comparar a versão.
-                int versionMapParse = RemoveFinalPoints(versionETL);
+                int versionMapParse = GetMainVersionNumber(versionETL);
 
                 if (versionSapParse != versionMapParse) {
-                    string manyVersion = string.Empty;
-                    string atualVersion = string.Empty;
+                    string ambienteDesatualizado = string.Empty;
+                    string versaoAtual = string.Empty;
 
                     if (versionSapParse > versionMapParse){
-                        manyVersion = "ETL";
-                        atualVersion = VersionSAP;
+                        ambienteDesatualizado = "ETL";
+                        versaoAtual = VersionSAP;
                     }else {
-                        manyVersion = "SAP";
-                        atualVersion = versionETL;
+                        ambienteDesatualizado = "SAP";
+                        versaoAtual = versionETL;
                     }
 
                     string[] arrayVersionETL = versionETL.Split('.');
                     string[] arrayVersionSAP = VersionSAP.Split('.');
 
                    
-                    msgDetailComparision = string.Format("A versão do extrator no ambiente SAP '{0}' é diferente do ETL '{1}'. Para corrigir o problema, atualize o extrator no ambiente {2} para a versão '{3}'.", VersionSAP, versionETL, manyVersion, atualVersion);
+                    msgDetailComparison = string.Format("A versão do extrator no ambiente SAP '{0}' é diferente do ETL '{1}'. Para corrigir o problema, atualize o extrator no ambiente {2} para a versão '{3}'.", VersionSAP, versionETL, ambienteDesatualizado, versaoAtual);
 
                   
                   
                     if (ExtracaoIndiretosPub(intId) && arrayVersionETL[0] == arrayVersionSAP[0]) {
-                        ETLUtils.ETLWriteEventLog("PW.ETL", msgDetailComparision, EventLogEntryType.Error);                      
+                        ETLUtils.ETLWriteEventLog("PW.ETL", msgDetailComparison, EventLogEntryType.Error);                      
                     }
                    
                 }
@@ -2133,7 +2130,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                 throw new Exception(ex.Message, ex.InnerException);
             }
 
-            return string.IsNullOrEmpty(msgDetailComparision) ? true : false;
+            return string.IsNullOrEmpty(msgDetailComparison);
 
         }
         /// <summary>
@@ -2174,7 +2171,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             } 
         
         }
-        private int RemoveFinalPoints(string versionMap) {
+        private int GetMainVersionNumber(string versionMap) {
 
             //Divide a string e pega apenas o número principal da versão
             int num = 0;
@@ -2295,7 +2292,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
             Dictionary<long, byte[]> dicRetorno = new Dictionary<long, byte[]>();
             long recRemaining = -1;
-            bool errorUpdateStatus = false;
+            bool updateSuccess = false;
 
             this.InitSession(sessionID);
             this.ConnectToDatabase();
@@ -2335,9 +2332,9 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                 if (dtPridenorConnector.Rows.Count > 0) {
                     rsExt.Merge(dtPridenorConnector);
 
-                    boExt.ApplyChanges(rsExt, ref errorUpdateStatus);
+                    boExt.ApplyChanges(rsExt, ref updateSuccess);
 
-                    if (!errorUpdateStatus) {
+                    if (!updateSuccess) {
 
                         string errMessage = string.Empty;
                         if (rsExt.Tables["TableError"] != null && rsExt.Tables["TableError"].Rows.Count > 0) {
@@ -2495,7 +2492,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
         }
 
         public DataSet GetRecordsSuccessReturnPridenorConnector(string taskID, string sessionID) {
-            bool errorUpdateStatus = false;
+            bool updateSuccess = false;
             DataSet dataSetRetorno = new DataSet();
 
             this.InitSession(sessionID);
@@ -2533,9 +2530,9 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
                 if (dtPridenorConnector.GetChanges() != null) {
                     rsExt.Merge(dtPridenorConnector);
-                    boExt.ApplyChanges(rsExt, ref errorUpdateStatus);
+                    boExt.ApplyChanges(rsExt, ref updateSuccess);
 
-                    if (!errorUpdateStatus) {
+                    if (!updateSuccess) {
 
                         //Monta as mensagens de error para a exceção.
                         string errMessage = string.Empty;
@@ -2568,7 +2565,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
         }
 
         public bool UpdateSuccessReturnPridenorConnector(string taskID, string sessionID){
-            bool errorUpdateStatus = false;
+            bool updateSuccess = false;
             DataTable dtPridenorConnector = new DataTable();
 
             this.InitSession(sessionID);
@@ -2598,9 +2595,9 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                 if (dtPridenorConnector.GetChanges() != null) {
                     rsExt.Merge(dtPridenorConnector);
 
-                    boExt.ApplyChanges(rsExt, ref errorUpdateStatus);
+                    boExt.ApplyChanges(rsExt, ref updateSuccess);
 
-                    if (!errorUpdateStatus) {
+                    if (!updateSuccess) {
 
                         //Monta as mensagens de error para a exceção.
                         string errMessage = string.Empty;
@@ -2660,7 +2657,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
         public void FinalizePreviousPridenorConnector(string taskID, string sessionID) {
             this.InitSession(sessionID);
             this.ConnectToDatabase();
-            bool errorUpdateStatus = false;
+            bool updateSuccess = false;
 
 
             ParameterList filters = new ParameterList();
@@ -2683,7 +2680,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
                     row["ESC_STATUS"] = 5;
 
                 if (dtPridenorConnector.GetChanges() != null) 
-                    boExt.ApplyChanges(rsExt, ref errorUpdateStatus);
+                    boExt.ApplyChanges(rsExt, ref updateSuccess);
 
             }  catch (Exception ex) {
 
@@ -2842,7 +2839,6 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
 
             if (!IsValidSqlIdentifier(tableName)) return false;
 
-            Exception exceptionError = null;
             DataTable myDataTable = null;
 
             string sqlText = "SELECT * FROM " + tableName + " WHERE 0 = 1";
@@ -2852,8 +2848,6 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao {
             try {
                 DataUtils.OpenDatabaseConnection(DataUtils.LoadDatabaseConfiguration(EnvironmentInformation.FrameworkConnection), sda);
                 myDataTable = sda.Select(tableName, sqlText);
-
-                if (sda.DataBaseException != null) exceptionError = sda.DataBaseException;
             }catch (Exception) {
                 //Caso exista uma exceção, retorna False, pois a tabela não é válida.
                 return false;

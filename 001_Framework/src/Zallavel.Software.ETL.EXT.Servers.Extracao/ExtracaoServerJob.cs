@@ -444,8 +444,8 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
             CultureInfo ci = CultureInfo.CurrentCulture;
 
-            long nco = 12345;
-            decimal ndo = nco + (decimal)6789 / 10000;
+            long numInt = 12345;
+            decimal numDecJust = numInt + (decimal)6789 / 10000;
 
 
             StringBuilder sb = new StringBuilder();
@@ -469,13 +469,13 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
             sb.AppendLine(String.Format("DecimalSeparator: '{0}'", ci.NumberFormat.NumberDecimalSeparator));
             sb.AppendLine(String.Format("DecimalDigits: '{0}'", ci.NumberFormat.NumberDecimalDigits));
             sb.AppendLine(String.Format("GroupSeparator: '{0}'", ci.NumberFormat.NumberGroupSeparator));
-            sb.AppendLine(String.Format("GroupSizes: '{0}'", nco.ToString("N", ci.NumberFormat)));
+            sb.AppendLine(String.Format("GroupSizes: '{0}'", numInt.ToString("N", ci.NumberFormat)));
             sb.AppendLine(String.Format("NegativeSign: '{0}'", ci.NumberFormat.NegativeSign));
-            sb.AppendLine(String.Format("Ex.NegativeSign: '{0}'", (-nco).ToString("N", ci)));
-            sb.AppendLine(String.Format("Zeros a Esquerda: '{0}'", ndo.ToString("N", ci)));
+            sb.AppendLine(String.Format("Ex.NegativeSign: '{0}'", (-numInt).ToString("N", ci)));
+            sb.AppendLine(String.Format("Zeros a Esquerda: '{0}'", numDecJust.ToString("N", ci)));
             sb.AppendLine(String.Format("CurrencySymbol: '{0}'", ci.NumberFormat.CurrencySymbol));
-            sb.AppendLine(String.Format("Ex.Positivo: '{0}'", ndo.ToString("N", ci)));
-            sb.AppendLine(String.Format("Ex.Negativo: '{0}'", (-ndo).ToString("N", ci)));
+            sb.AppendLine(String.Format("Ex.Positivo: '{0}'", numDecJust.ToString("N", ci)));
+            sb.AppendLine(String.Format("Ex.Negativo: '{0}'", (-numDecJust).ToString("N", ci)));
 
             ci = Thread.CurrentThread.CurrentCulture;
             sb.AppendLine("----------------Thread.CurrentThread ----------------");
@@ -499,13 +499,13 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
             sb.AppendLine(String.Format("DecimalSeparator: '{0}'", ci.NumberFormat.NumberDecimalSeparator));
             sb.AppendLine(String.Format("DecimalDigits: '{0}'", ci.NumberFormat.NumberDecimalDigits));
             sb.AppendLine(String.Format("GroupSeparator: '{0}'", ci.NumberFormat.NumberGroupSeparator));
-            sb.AppendLine(String.Format("GroupSizes: '{0}'", nco.ToString("N", ci.NumberFormat)));
+            sb.AppendLine(String.Format("GroupSizes: '{0}'", numInt.ToString("N", ci.NumberFormat)));
             sb.AppendLine(String.Format("NegativeSign: '{0}'", ci.NumberFormat.NegativeSign));
-            sb.AppendLine(String.Format("Ex.NegativeSign: '{0}'", (-nco).ToString("N", ci)));
-            sb.AppendLine(String.Format("Zeros a Esquerda: '{0}'", ndo.ToString("N", ci)));
+            sb.AppendLine(String.Format("Ex.NegativeSign: '{0}'", (-numInt).ToString("N", ci)));
+            sb.AppendLine(String.Format("Zeros a Esquerda: '{0}'", numDecJust.ToString("N", ci)));
             sb.AppendLine(String.Format("CurrencySymbol: '{0}'", ci.NumberFormat.CurrencySymbol));
-            sb.AppendLine(String.Format("Ex.Positivo: '{0}'", ndo.ToString("N", ci)));
-            sb.AppendLine(String.Format("Ex.Negativo: '{0}'", (-ndo).ToString("N", ci)));
+            sb.AppendLine(String.Format("Ex.Positivo: '{0}'", numDecJust.ToString("N", ci)));
+            sb.AppendLine(String.Format("Ex.Negativo: '{0}'", (-numDecJust).ToString("N", ci)));
 
             AddLog(sb.ToString());
         }
@@ -584,7 +584,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
                 AddLog(String.Format("Servidor da Execução: '{0}'", CurrentSchedulerJob.Scd_TaskOwner));
 
-                if (ETLUtils.ClearPoolParam == true)
+                if (ETLUtils.ClearPoolParam)
                     AddLog("Este Processo executa a limpeza do Pool de Conexões!");
                 else
                     AddLog("Este Processo não executa a limpeza do Pool de Conexões!");
@@ -712,7 +712,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                             if (lSondaConnector && !lTipoXMLMap.Contains("SondaConnector"))
                                 lTipoXMLMap = string.Format("{0} (SondaConnector)", lTipoXMLMap);
 
-                            Trace(string.Format("ATENÇÃO!!! Não será validando o Número de Registros na Origem do Dados, pois o Conector '{0}' não suporta esta funcionalidade: '{0}'", lTipoXMLMap.ToString()), TraceMessageLevel.Alert);
+                            Trace(string.Format("ATENÇÃO!!! Não será validando o Número de Registros na Origem do Dados, pois o Conector '{0}' não suporta esta funcionalidade: '{0}'", lTipoXMLMap), TraceMessageLevel.Alert);
                             lValidDadosOrigem = false;
 
                             UpdateLogResumoTotalRegistros(taskId, "Não Identificado", null);
@@ -725,7 +725,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                             try
                             {
                                 //Atualiza a Barra de progresso
-                                registrosSAP = Extracao.VeficaTotalRegistrosOrigem();
+                                registrosSAP = Extracao.VerificaTotalRegistrosOrigem();
 
                                 if (registrosSAP != null)
                                 {
@@ -893,7 +893,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
                     if (Extracao != null)
                     {
-                        // Verica se ainda existe logs com estatisticas e log detalhado para ser criado
+                        // Verifica se ainda existe logs com estatisticas e log detalhado para ser criado
                         // Antes de criar o resumo final 
                         while (Extracao.ExistLogProcess && CurrentTaskStatus != SchedulerJob.ScheduleStatus.Suspended)
                         {
@@ -1311,9 +1311,9 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
         public void RemoveLogInterface(string taskId)
         {
-            ServerDataAccess Scheduler = new ServerDataAccess();
+            ServerDataAccess serverDataAccess = new ServerDataAccess();
             ConnectionInfo info = DataUtils.LoadDatabaseConfiguration(EnvironmentInformation.FrameworkConnection);
-            DataUtils.OpenDatabaseConnection(info, Scheduler);
+            DataUtils.OpenDatabaseConnection(info, serverDataAccess);
             try
             {
                 ParameterList parameters = new ParameterList();
@@ -1323,20 +1323,20 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                 parameters.AddParameter("SCD_TASKSTATUS", Operator.Different, "0", Condition.And);
                 parameters.AddParameter("SCD_TASKSTATUS", Operator.Different, "2", Condition.None);
 
-                DataTable schedulerTable = Scheduler.Select("PWF_SCHEDULER", "SELECT SCD_TASKID FROM PWF_SCHEDULER ", parameters);
+                DataTable schedulerTable = serverDataAccess.Select("PWF_SCHEDULER", "SELECT SCD_TASKID FROM PWF_SCHEDULER ", parameters);
                 if ((schedulerTable != null && schedulerTable.Rows != null && schedulerTable.Rows.Count > 0)
-                    || !Scheduler.Exists("PWF_SCHEDULER", new[] { "SCD_TASKID" }, new object[] { taskId }))
+                    || !serverDataAccess.Exists("PWF_SCHEDULER", new[] { "SCD_TASKID" }, new object[] { taskId }))
                 {
                     parameters = new ParameterList();
                     parameters.AddParameter("ITG_PAINEL_PROCESSO.TASK_ID", Operator.Equal, taskId, Condition.None);
 
-                    Scheduler.Execute("DELETE FROM ITG_PAINEL_PROCESSO", parameters);
+                    serverDataAccess.Execute("DELETE FROM ITG_PAINEL_PROCESSO", parameters);
                 }
             }
             finally
             {
-                if (Scheduler != null)
-                    Scheduler.CloseConnection();
+                if (serverDataAccess != null)
+                    serverDataAccess.CloseConnection();
             }
         }
 
@@ -1578,7 +1578,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                     parametros = string.Format("registrosEncontrados = '{0}'", registrosEncontrados);
 
                 if (registrosProcessados != null)
-                    parametros = string.Format("registrosProcessados = '{0}'", registrosProcessados.ToString());
+                    parametros = string.Format("registrosProcessados = '{0}'", registrosProcessados);
 
                 string msg = string.Format("Falha ao atualizar os dados Resumo Total Registros Dados: {0}! ", parametros);
 
@@ -1736,7 +1736,6 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
             DataUtils.OpenDatabaseConnection(info, sda);
             try
             {
-                ETLConnectorInfoList _connectors = new ETLConnectorInfoList();
                 ParameterList mainFilter = new ParameterList();
                 mainFilter.AddParameter("ESP_PARAMNAME", Operator.Equal, "ETL_SAP_TIMEOUT", Condition.None);
 
@@ -1859,29 +1858,29 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
         private long ExtracaoProcessExtraction(ETLExtraction Extracao, long? registrosSAP)
         {
             //Execução utilizando Thread
-            long Threading = 1;
+            long numThreads = 1;
 
             if (CurrentJobParams.FindParam("RfcParalelNumThreads") != null)
-                Threading = Convert.ToInt64(CurrentJobParams.FindParam("RfcParalelNumThreads").Value);
+                numThreads = Convert.ToInt64(CurrentJobParams.FindParam("RfcParalelNumThreads").Value);
 
-            if (Threading > 1)
+            if (numThreads > 1)
             {
                 if (registrosSAP != null && registrosSAP > 0 && Extracao.RecordsFilterLoteSAP != null)
                 {
                     if (registrosSAP < Convert.ToInt64(Extracao.RecordsFilterLoteSAP))
-                        Threading = 1;
+                        numThreads = 1;
                     else
                     {
                         long threadingAux = Convert.ToInt64(registrosSAP) / Convert.ToInt64(Extracao.RecordsFilterLoteSAP);
 
-                        if (threadingAux < Threading)
+                        if (threadingAux < numThreads)
                         {
-                            while (threadingAux < Threading && !((threadingAux * Extracao.RecordsFilterLoteSAP) > registrosSAP))
+                            while (threadingAux < numThreads && !((threadingAux * Extracao.RecordsFilterLoteSAP) > registrosSAP))
                             {
                                 threadingAux++;
                             }
 
-                            Threading = threadingAux;
+                            numThreads = threadingAux;
                         }
                     }
                 }
@@ -1889,7 +1888,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                 if (registrosSAP == null || registrosSAP > 0)
                 {
                     List<string> exceptionList = new List<string>();
-                    Parallel.For(0, Threading, (long loopParallel) =>
+                    Parallel.For(0, numThreads, (long loopParallel) =>
                     {
                         Random rnd = new Random();
                         int next = rnd.Next(1, 3);
@@ -1963,9 +1962,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                 }
             }
 
-            long retorno = Convert.ToInt64(registrosSAP);
-
-            return retorno;
+            return Convert.ToInt64(registrosSAP);
         }
 
         /// <summary>
@@ -1982,18 +1979,18 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                 connectionsInfo.ConnectionString = SAPConnectionString.Value.ToString();
 
                 //abrir a connection
-                using (R3Connection R3Connection = new R3Connection(connectionsInfo.ConnectionString, TimeOutSap, CurrentSchedulerJob.Scd_TaskId))
+                using (R3Connection r3Connection = new R3Connection(connectionsInfo.ConnectionString, TimeOutSap, CurrentSchedulerJob.Scd_TaskId))
                 {
-                    R3Connection.Open();
+                    r3Connection.Open();
                     try
                     {
-                        using (Zallavel.Software.ETL.EXT.Common.SAPClasses.RFCFunction function = R3Connection.CreateFunction(functionName.Value.ToString()))
+                        using (Zallavel.Software.ETL.EXT.Common.SAPClasses.RFCFunction function = r3Connection.CreateFunction(functionName.Value.ToString()))
                         {
-                            foreach (Zallavel.Software.ETL.EXT.Common.SAPClasses.RFCParameter paraml in function.Exports)
+                            foreach (Zallavel.Software.ETL.EXT.Common.SAPClasses.RFCParameter paramE in function.Exports)
                             {
-                                if (paraml.Name == "FLAG" || paraml.Name == "MODO")
+                                if (paramE.Name == "FLAG" || paramE.Name == "MODO")
                                 {
-                                    paraml.ParamValue = "F";
+                                    paramE.ParamValue = "F";
                                     AddLog("Ajustando parâmetro 'FLAG'/'MODO' = 'F'");
                                 }
                             }
@@ -2030,7 +2027,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                     }
                     finally
                     {
-                        R3Connection.Close();
+                        r3Connection.Close();
                     }
                 }
             }
@@ -2254,7 +2251,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                                 else
                                     dtScheduleDate = job.Scd_ScheduleDate;
 
-                                DateTime dtAggrSchedulE = dtScheduleDate;
+                                DateTime dtAggrSchedule = dtScheduleDate;
                                 DateTime dtScheduleExtr;
                                 if (!CurrentSchedulerJob.Scd_ScheduleType.ToString().Equals("SingleTime"))
                                 {
@@ -2264,7 +2261,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                                 else
                                     dtScheduleExtr = CurrentSchedulerJob.Scd_ScheduleDate;
 
-                                if (dtAggrSchedulE <= DateTime.Now)
+                                if (dtAggrSchedule <= DateTime.Now)
                                 {
                                     if (SchedulerJob.ScheduleStatus.FinishedWithError == job.Scd_TaskStatus) // Tarefa do Grupo foi finalizado com Erro!
                                     {
@@ -2343,7 +2340,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
         /// <returns>Retorna ARRAY para alimentar os DataRows das Tarefas em execução</returns>
         private List<string> ListaTarefasAguardandoExecucao(DataRow[] drsAux)
         {
-            List<string> dr = new List<string>();
+            List<string> tarefas = new List<string>();
 
             foreach (DataRow drAux in drsAux)
             {
@@ -2365,12 +2362,12 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                         && job.Scd_TaskStatus != SchedulerJob.ScheduleStatus.InExecution)
                         continue;
 
-                    if (!dr.Contains(drAux["GRA_TITLE"].ToString()))
-                        dr.Add(drAux["GRA_TITLE"].ToString());
+                    if (!tarefas.Contains(drAux["GRA_TITLE"].ToString()))
+                        tarefas.Add(drAux["GRA_TITLE"].ToString());
                 }
             }
 
-            return dr;
+            return tarefas;
         }
         #endregion
 
@@ -2446,7 +2443,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
 
                         string usuarioInterface = string.Empty;
                         string usuarioOutraExecucao = string.Empty;
-                        string usuarioLimpeza = VericaExistenciaExecucaoLimpeza(table.Rows[0]["INT_ID"].ToString());
+                        string usuarioLimpeza = VerificaExistenciaExecucaoLimpeza(table.Rows[0]["INT_ID"].ToString());
 
                         if (!string.IsNullOrEmpty(usuarioLimpeza))
                         {
@@ -2458,7 +2455,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                             throw new ApplicationException("Não é possivel processar esta Extração, pois está em conflito com uma Limpeza! Usuário responsável pela criação da tarefa anterior: " + usuarioLimpeza);
                         }
 
-                        usuarioOutraExecucao = VericaExistenciaOutraExecucao(CurrentSchedulerJob.Scd_TaskId, table.Rows[0]["INT_ID"].ToString(), table.Rows[0]["ETM_ID"].ToString(), table.Rows[0]["ESP_ID"].ToString());
+                        usuarioOutraExecucao = VerificaExistenciaOutraExecucao(CurrentSchedulerJob.Scd_TaskId, table.Rows[0]["INT_ID"].ToString(), table.Rows[0]["ETM_ID"].ToString(), table.Rows[0]["ESP_ID"].ToString());
 
                         if (!string.IsNullOrEmpty(usuarioOutraExecucao))
                         {
@@ -2470,7 +2467,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                             throw new ApplicationException("Não é possivel processar esta Extração, pois está em conflito com outra Execução! Usuário responsável pela criação da tarefa anterior: " + usuarioOutraExecucao);
                         }
 
-                        usuarioInterface = VericaExistenciaInterfaExecucao(table.Rows[0]["INT_ID"].ToString());
+                        usuarioInterface = VerificaExistenciaInterfaceExecucao(table.Rows[0]["INT_ID"].ToString());
 
                         if (!string.IsNullOrEmpty(usuarioInterface))
                         {
@@ -2588,10 +2585,10 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                     lDatabaseConnectionSource = lDatabaseConnectionTarget = false;
 
                     // defini conexão corrente para os casos que não tem conexão especifica
-                    string currentConection = EnvironmentInformation.FrameworkConnection;
+                    string currentConnection = EnvironmentInformation.FrameworkConnection;
 
-                    if (currentConection.ToUpper().Contains(".XML"))
-                        currentConection = currentConection.Remove(currentConection.Length - 4);
+                    if (currentConnection.ToUpper().Contains(".XML"))
+                        currentConnection = currentConnection.Remove(currentConnection.Length - 4);
 
                     JobParamList listJobP = extractionAux.JobParameters;
                     foreach (JobParams jobPByConn in listJobP)
@@ -2603,7 +2600,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                                 if (jobP.Value == null || (jobP.Value != null && string.IsNullOrEmpty(jobP.Value.ToString())))
                                 {
                                     AddLog("Valor encontrado para 'Conexão de Origem' não é validado, será utilizada a conexão corrente.");
-                                    jobP.Value = currentConection;
+                                    jobP.Value = currentConnection;
                                 }
 
                                 CreateJobParam("ConnectionSource", jobP.Value, "Conexão de Origem");
@@ -2613,7 +2610,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                                 if (jobP.Value == null || (jobP.Value != null && string.IsNullOrEmpty(jobP.Value.ToString())))
                                 {
                                     AddLog("Valor encontrado para 'Conexão de Destino' não é validado, será utilizada a conexão corrente.");
-                                    jobP.Value = currentConection;
+                                    jobP.Value = currentConnection;
                                 }
 
                                 CreateJobParam("ConnectionDest", jobP.Value, "Conexão de Destino");
@@ -2756,16 +2753,16 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
             return false;
         }
 
-        private string VericaExistenciaOutraExecucao(string TaskId, string intId, string mapId, string espId)
+        private string VerificaExistenciaOutraExecucao(string TaskId, string intId, string mapId, string espId)
         {
             try
             {
-                string query = string.Format(@"SELECT USR_LOGIN, PA.ESP_ID  FROM ETL_PAINEL_PROCESSO PR                                    
+                string query = @"SELECT USR_LOGIN, PA.ESP_ID  FROM ETL_PAINEL_PROCESSO PR                                    
                                     INNER JOIN ETL_REM_SYS_PARAM PA ON PA.ESP_ID = PR.ESP_ID
                                     INNER JOIN ETL_REMOTE_SYSTEM SY ON SY.ERS_ID = PA.ERS_ID
                                     INNER JOIN ETL_MAPPING MP ON MP.ETM_ID = PA.ETM_ID                                 
                                     INNER JOIN PWF_SCHEDULER SC ON SC.SCD_TASKID = PR.TASK_ID
-                                    INNER JOIN PWF_USER U ON U.USR_ID = SC.USR_ID ");
+                                    INNER JOIN PWF_USER U ON U.USR_ID = SC.USR_ID ";
 
                 ParameterList peParameter = new ParameterList();
                 peParameter.AddParameter(null, Operator.OpenBrackets, null, Condition.None);
@@ -2862,7 +2859,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
             }
         }
 
-        private string VericaExistenciaExecucaoLimpeza(string idInterface)
+        private string VerificaExistenciaExecucaoLimpeza(string idInterface)
         {
             try
             {
@@ -2889,7 +2886,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                         {
                             string value = Utils.DeSerializeObject((byte[])drExecution["SJP_PARAMVALUE"]).ToString();
 
-                            if (ValidaInderface(idInterface, value))
+                            if (ValidaInterface(idInterface, value))
                             {
                                 //Execução concorrente de limpeza das integrações!
                                 try
@@ -2928,7 +2925,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
             }
         }
 
-        private bool ValidaInderface(string idInterface, string value)
+        private bool ValidaInterface(string idInterface, string value)
         {
             // Validar se existe execução de Limpeza concorrente
             if (idInterface != "A20F5F0C-5FA8-4492-9853-71296A4F14CA"
@@ -2942,7 +2939,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
             return false;
         }
 
-        private string VericaExistenciaInterfaExecucao(string intId)
+        private string VerificaExistenciaInterfaceExecucao(string intId)
         {
             try
             {
@@ -3074,8 +3071,6 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                 System.IO.Stream stream = new System.IO.MemoryStream(XmlFile);
 
                 tabelasMDB.ReadXml(stream);
-
-                DataView dv1 = new DataView(tabelasMDB.Tables["FonteDeDados"]);
 
                 DataView fonteDeDados = new DataView(tabelasMDB.Tables["Filtragem"]);
 
@@ -3211,9 +3206,9 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
             if (param == null)
                 throw new ApplicationException("Arquivo XML não informado nos parâmetros");
 
-            byte[] o = (byte[])param.Value;
+            byte[] xmlFile = (byte[])param.Value;
 
-            ETLExtraction Extracao = new ETLExtraction(o, CurrentJobParams, rfcConectorSAP, escrevelogParam, TimeOutSap);
+            ETLExtraction Extracao = new ETLExtraction(xmlFile, CurrentJobParams, rfcConectorSAP, escrevelogParam, TimeOutSap);
             Extracao.SessionId = CurrentBusinessServer.SessionID;
             Extracao.LogMethod += new LogEventHandler(AddLog);
             Extracao.LogDetailMethod += new LogDetailEventHandler(AddLogDetail);
@@ -3568,7 +3563,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                             Scheduler.SetJobValue("Color", CurrentSchedulerJob.Scd_TaskId, Color.Yellow);
 
                             AddLog("************* RESUMO DO PROCESSO *************");
-                            AddLog(string.Format("Não foi possível carregar os dados - Verifique as Observações no Log."));
+                            AddLog("Não foi possível carregar os dados - Verifique as Observações no Log.");
                             AddLog("**********************************************");
                         }
                         // Executou e não encontrou erros
@@ -3579,7 +3574,7 @@ namespace Zallavel.Software.ETL.EXT.Servers.Extracao
                                 "Não existem dados a serem carregados.", CurrentSchedulerJob.Scd_StartDate.ToString(), DateTime.Now.ToString());
 
                             AddLog("************* RESUMO DO PROCESSO *************");
-                            AddLog(string.Format("Não existem dados a serem carregados."));
+                            AddLog("Não existem dados a serem carregados.");
                             AddLog("**********************************************");
                         }
                     }
