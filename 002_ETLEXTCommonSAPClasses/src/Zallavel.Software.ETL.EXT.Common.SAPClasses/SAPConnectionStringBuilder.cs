@@ -78,23 +78,23 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
             {
                 if (value.Contains("LOADBALANCE"))
                 {
-                    _serverName = sa.GetValue(1).ToString().Split(new char[] { '=' })[1].Trim();
-                    _userName = sa.GetValue(2).ToString().Split(new char[] { '=' })[1].Trim();
-                    _password = Zallavel.Software.Framework.BaseClasses.Utils.Decrypt(sa.GetValue(3).ToString().Remove(0, 7).Trim());
-                    _system = Convert.ToInt32(sa.GetValue(4).ToString().Split(new char[] { '=' })[1]);
-                    _client = Convert.ToInt32(sa.GetValue(5).ToString().Split(new char[] { '=' })[1]);
-                    _language = sa.GetValue(6).ToString().Split(new char[] { '=' })[1].Trim();
+                    _serverName = sa[1].Split(new char[] { '=' })[1].Trim();
+                    _userName = sa[2].Split(new char[] { '=' })[1].Trim();
+                    _password = Zallavel.Software.Framework.BaseClasses.Utils.Decrypt(sa[3].Remove(0, 7).Trim());
+                    _system = Convert.ToInt32(sa[4].Split(new char[] { '=' })[1]);
+                    _client = Convert.ToInt32(sa[5].Split(new char[] { '=' })[1]);
+                    _language = sa[6].Split(new char[] { '=' })[1].Trim();
                 }
                 else
                 {
                     if (sa.Length > 5)
                     {
-                        _serverName = sa.GetValue(0).ToString().Split(new char[] { '=' })[1].Trim();
-                        _userName = sa.GetValue(1).ToString().Split(new char[] { '=' })[1].Trim();
-                        _password = Zallavel.Software.Framework.BaseClasses.Utils.Decrypt(sa.GetValue(2).ToString().Remove(0, 7));
-                        _system = Convert.ToInt32(sa.GetValue(3).ToString().Split(new char[] { '=' })[1]);
-                        _client = Convert.ToInt32(sa.GetValue(4).ToString().Split(new char[] { '=' })[1]);
-                        _language = sa.GetValue(5).ToString().Split(new char[] { '=' })[1];
+                        _serverName = sa[0].Split(new char[] { '=' })[1].Trim();
+                        _userName = sa[1].Split(new char[] { '=' })[1].Trim();
+                        _password = Zallavel.Software.Framework.BaseClasses.Utils.Decrypt(sa[2].Remove(0, 7));
+                        _system = Convert.ToInt32(sa[3].Split(new char[] { '=' })[1]);
+                        _client = Convert.ToInt32(sa[4].Split(new char[] { '=' })[1]);
+                        _language = sa[5].Split(new char[] { '=' })[1];
                     }
 
                 }
