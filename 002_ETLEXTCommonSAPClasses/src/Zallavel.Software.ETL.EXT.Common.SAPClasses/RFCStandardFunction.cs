@@ -11,25 +11,25 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
             RFCTableColumnCollection STRUCT = new RFCTableColumnCollection();
             
             //Add fields to structure
-            STRUCT.Add("RFCPROTO",  isUnicode == true ? 6 : 3, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCCHARTYP",isUnicode == true ? 8 : 4, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCINTTYP", isUnicode == true ? 6 : 3, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCFLOTYP", isUnicode == true ? 6 : 3, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCDEST",   isUnicode == true ? 64 : 32, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCHOST",   isUnicode == true ? 16 : 8, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCSYSID",  isUnicode == true ? 16 : 8, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCDATABS", isUnicode == true ? 16 : 8, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCDBHOST", isUnicode == true ? 64 : 32, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCDBSYS",  isUnicode == true ? 20 : 10, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCSAPRL",  isUnicode == true ? 8 : 4, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCMACH",   isUnicode == true ? 10 : 5, 0, RFCTYPE.CHAR);			
-            STRUCT.Add("RFCOPSYS",  isUnicode == true ? 20 : 10, 0, RFCTYPE.CHAR);			
-            STRUCT.Add("RFCTZONE",  isUnicode == true ? 12 : 6, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCDAYST",  isUnicode == true ? 2 : 1, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCIPADDR", isUnicode == true ? 30 : 15, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCKERNRL", isUnicode == true ? 8 : 4, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCHOST2",  isUnicode == true ? 64 : 32, 0, RFCTYPE.CHAR);
-            STRUCT.Add("RFCSI_RESV",isUnicode == true ? 24 : 12, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCPROTO",  isUnicode ? 6 : 3, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCCHARTYP",isUnicode ? 8 : 4, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCINTTYP", isUnicode ? 6 : 3, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCFLOTYP", isUnicode ? 6 : 3, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCDEST",   isUnicode ? 64 : 32, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCHOST",   isUnicode ? 16 : 8, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCSYSID",  isUnicode ? 16 : 8, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCDATABS", isUnicode ? 16 : 8, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCDBHOST", isUnicode ? 64 : 32, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCDBSYS",  isUnicode ? 20 : 10, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCSAPRL",  isUnicode ? 8 : 4, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCMACH",   isUnicode ? 10 : 5, 0, RFCTYPE.CHAR);			
+            STRUCT.Add("RFCOPSYS",  isUnicode ? 20 : 10, 0, RFCTYPE.CHAR);			
+            STRUCT.Add("RFCTZONE",  isUnicode ? 12 : 6, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCDAYST",  isUnicode ? 2 : 1, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCIPADDR", isUnicode ? 30 : 15, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCKERNRL", isUnicode ? 8 : 4, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCHOST2",  isUnicode ? 64 : 32, 0, RFCTYPE.CHAR);
+            STRUCT.Add("RFCSI_RESV",isUnicode ? 24 : 12, 0, RFCTYPE.CHAR);
 
 
             //AddParamters

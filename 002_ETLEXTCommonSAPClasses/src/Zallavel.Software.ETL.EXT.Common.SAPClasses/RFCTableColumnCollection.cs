@@ -47,19 +47,19 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 			RFCFunction Funcao = new RFCFunction(connection,"RFC_GET_STRUCTURE_DEFINITION",5,string.Empty);
 
 			//Create Import Parameters
-			Funcao.Exports.Add("TABNAME",RFCTYPE.CHAR,(connection.IsUnicode == true?60:30),0,structureName);
+			Funcao.Exports.Add("TABNAME",RFCTYPE.CHAR,(connection.IsUnicode?60:30),0,structureName);
 			Funcao.Imports.Add("TABLENGTH",RFCTYPE.INT);
 			
 			//Create Export Table of Columns
 			RFCTable tableDefinition = new RFCTable("FIELDS");
 			
-			tableDefinition.Columns.Add("TABNAME", connection.IsUnicode == true?60:30, RFCTYPE.CHAR);
-			tableDefinition.Columns.Add("FIELDNAME",connection.IsUnicode == true?60:30, RFCTYPE.CHAR);
+			tableDefinition.Columns.Add("TABNAME", connection.IsUnicode?60:30, RFCTYPE.CHAR);
+			tableDefinition.Columns.Add("FIELDNAME",connection.IsUnicode?60:30, RFCTYPE.CHAR);
 			tableDefinition.Columns.Add("POSITION", 4, RFCTYPE.INT);
 			tableDefinition.Columns.Add("OFFSET", 4, RFCTYPE.INT);
 			tableDefinition.Columns.Add("INTLENGTH", 4, RFCTYPE.INT);
 			tableDefinition.Columns.Add("DECIMALS", 4, RFCTYPE.INT);
-			tableDefinition.Columns.Add("EXID", connection.IsUnicode == true?2:1, RFCTYPE.CHAR);
+			tableDefinition.Columns.Add("EXID", connection.IsUnicode?2:1, RFCTYPE.CHAR);
 						
 			Funcao.Tables.Add(tableDefinition);
 
@@ -134,7 +134,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 				}
 
 				//Log Parameters
-				if (string.IsNullOrEmpty(filename) == false)
+				if (!string.IsNullOrEmpty(filename))
 				{
 					buffer.AppendLine(string.Format("<{0}>", table[i, "FIELDNAME"]));
 					buffer.AppendLine(string.Format("    <EXID>{0}</EXID>", table[i, "EXID"]));
@@ -151,7 +151,7 @@ namespace Zallavel.Software.ETL.EXT.Common.SAPClasses
 
 			try
 			{
-				if (string.IsNullOrEmpty(filename) == false)
+				if (!string.IsNullOrEmpty(filename))
 				{
 					using (StreamWriter writer = new StreamWriter(filename))
 					{
